@@ -1,0 +1,105 @@
+using VeldaNix.LibCs;
+using System;
+using System.Diagnostics;
+
+namespace VeldaNix.PCSC.Bridge.Forms
+{
+	/// <summary>
+	/// Starts bridge tools from the application's execution directory and reports success as a
+	/// bool. Failures are logged, not thrown.
+	/// </summary>
+	public static class PcscBridgeInvoker
+	{
+		public const string CliExeName = "PcscBridge.exe";
+		public const string TrayExeName = "PcscBridgeTray.exe";
+		public const string ConfigExeName = "PcscBridgeConfig.exe";
+		public const string ServiceName = "VeldaNixPcscBridge";
+
+		/// <summary>
+		/// Runs the command-line tool with the given arguments.
+		/// </summary>
+		public static bool Execute(string arguments, bool show = false)
+		{
+			return Execute(CliExeName, arguments, show);
+		}
+
+		public static bool Execute(string program, string arguments, bool show = false)
+		{
+			Process process = new Process();
+			process.StartInfo = new ProcessStartInfo(program, arguments);
+			process.StartInfo.WorkingDirectory = AppInfo.ExecutionDirectory;
+			if (!show)
+			{
+				process.StartInfo.CreateNoWindow = true;
+				process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+				// Shell execution must be off for the hidden, windowless start to take effect.
+				process.StartInfo.UseShellExecute = false;
+			}
+			else
+			{
+				process.StartInfo.CreateNoWindow = false;
+				process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+				// A shown window is started through the shell and is not waited on.
+				process.StartInfo.UseShellExecute = true;
+			}
+			Logger.Trace("Launching {0}", new object[] { process.StartInfo.FileName });
+			Logger.Trace("Arguments: {0}", new object[] { process.StartInfo.Arguments });
+			Logger.Trace("Directory: {0}", new object[] { process.StartInfo.WorkingDirectory });
+			try
+			{
+				if (process.Start())
+				{
+					if (show)
+					{
+						Logger.Trace("Launched OK, process Id={0}, leaving window open until termination", new object[] { process.Id });
+						// No exit code is available here, so true means only that the process
+						// started.
+						return true;
+					}
+					Logger.Trace("Launched OK, process Id={0}, waiting for termination", new object[] { process.Id });
+					// Waits at most 3000 ms. A tool still running after that counts as a failure
+					// and false is returned.
+					if (process.WaitForExit(3000))
+					{
+						if (process.ExitCode == 0)
+						{
+							Logger.Trace("Exited OK");
+							return true;
+						}
+						Logger.Error("Command {0} {1} has exited with error {2}", new object[]
+						{
+							program,
+							arguments,
+							process.ExitCode
+						});
+						return false;
+					}
+					else
+					{
+						Logger.Error("Command {0} {1} did not exit", new object[]
+						{
+							program,
+							arguments
+						});
+					}
+				}
+				else
+				{
+					Logger.Error("Failed to execute {0} {1}", new object[]
+					{
+						program,
+						arguments
+					});
+				}
+			}
+			catch (Exception ex)
+			{
+				// Start throws for a missing or unlaunchable program. That is logged and reported
+				// as false.
+				Logger.Error("Failed to execute {0}", new object[] { program });
+				Logger.Error("Exception {0}", new object[] { ex.Message });
+			}
+			return false;
+		}
+	}
+}
