@@ -153,12 +153,12 @@ namespace VeldaNix.PCSC.Bridge
 			// licence.
 			if (bridgeConfig.SimulateNoLicense)
 				bridgeLicense = License.VerifyE.NoLicense;
-			if (bridgeConfig.SimulateFreeLicense && bridgeLicense == License.VerifyE.Open)
+			if (bridgeConfig.SimulateFreeLicense && bridgeLicense == License.VerifyE.FullLicense)
 				bridgeLicense = License.VerifyE.FreeLicense;
 
 			switch (bridgeLicense)
 			{
-				case License.VerifyE.Open:
+				case License.VerifyE.FullLicense:
 					serviceLogger.info("License: Open");
 					break;
 
@@ -170,18 +170,18 @@ namespace VeldaNix.PCSC.Bridge
 					serviceLogger.warning("No license");
 					break;
 
-				case License.VerifyE.Incomplete:
+				case License.VerifyE.Invalid:
 					serviceLogger.error("Invalid license ({0})", message);
 					break;
 
-				case License.VerifyE.InvalidLicense:
+				case License.VerifyE.Corrupt:
 					serviceLogger.error("Invalid license Library ({0})", message);
 					break;
 			}
 
 			// Incomplete and InvalidLicense stop the service here. NoLicense still starts, but its
 			// bridges stop themselves after 10 minutes.
-			if (bridgeLicense == License.VerifyE.Open || bridgeLicense == License.VerifyE.NoLicense || bridgeLicense == License.VerifyE.FreeLicense)
+			if (bridgeLicense == License.VerifyE.FullLicense || bridgeLicense == License.VerifyE.NoLicense || bridgeLicense == License.VerifyE.FreeLicense)
 			{
 				serviceLogger.info("Service is ready to start");
 				startThread = new System.Threading.Thread(StartProc);
@@ -797,7 +797,7 @@ namespace VeldaNix.PCSC.Bridge
 
 			// Pipe server, pipe client and TCP server need an Open licence. TCP client and BLE
 			// client also run on Free or no licence.
-			if (bNeedLicense && bridgeLicense != License.VerifyE.Open)
+			if (bNeedLicense && bridgeLicense != License.VerifyE.FullLicense)
 			{
 				instanceLogger.error("Instance {0} requires an Open license", staticInstanceConfig.InstanceNumber);
 				instanceStartingMutex.ReleaseMutex();

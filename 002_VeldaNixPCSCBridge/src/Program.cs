@@ -451,7 +451,7 @@ namespace VeldaNix.PCSC.Bridge
 
             // The free license allows only TcpClient and BleClient links. Pipe links in either
             // role and the TCP server are refused with LicenseError before anything is started.
-            if (bridgeLicense == License.VerifyE.FreeServer)
+            if (bridgeLicense == License.VerifyE.FreeLicense)
             {
                 if (!(
                     (bridgeLink is Link.BridgeLink.TcpClient) || (bridgeLink is Link.BridgeLink.BleClient)
@@ -1611,41 +1611,41 @@ namespace VeldaNix.PCSC.Bridge
             // Several long names share one short code: name and reader-name, the four slot
             // spellings, instance and static, host/addr/address, clear and cleanup, window and
             // windows. Any of them sets the same field.
-            opts.Add(new LongOpt("server", Argument.no, null, (int)'S'));
-            opts.Add(new LongOpt("client", Argument.no, null, (int)'C'));
-            opts.Add(new LongOpt("tcp", Argument.no, null, (int)'T'));
-            opts.Add(new LongOpt("pipe", Argument.optional, null, (int)'P'));
+            opts.Add(new LongOpt("server", Argument.No, null, (int)'S'));
+            opts.Add(new LongOpt("client", Argument.No, null, (int)'C'));
+            opts.Add(new LongOpt("tcp", Argument.No, null, (int)'T'));
+            opts.Add(new LongOpt("pipe", Argument.Optional, null, (int)'P'));
 
-            opts.Add(new LongOpt("name", Argument.required, null, (int)'n'));
-            opts.Add(new LongOpt("reader-name", Argument.required, null, (int)'n'));
+            opts.Add(new LongOpt("name", Argument.Required, null, (int)'n'));
+            opts.Add(new LongOpt("reader-name", Argument.Required, null, (int)'n'));
 
-            opts.Add(new LongOpt("slots", Argument.required, null, (int)'s'));
-            opts.Add(new LongOpt("slot-names", Argument.required, null, (int)'s'));
-            opts.Add(new LongOpt("slot", Argument.required, null, (int)'s'));
-            opts.Add(new LongOpt("slot-name", Argument.required, null, (int)'s'));
+            opts.Add(new LongOpt("slots", Argument.Required, null, (int)'s'));
+            opts.Add(new LongOpt("slot-names", Argument.Required, null, (int)'s'));
+            opts.Add(new LongOpt("slot", Argument.Required, null, (int)'s'));
+            opts.Add(new LongOpt("slot-name", Argument.Required, null, (int)'s'));
 
-            opts.Add(new LongOpt("instance", Argument.required, null, (int)'i'));
-            opts.Add(new LongOpt("static", Argument.required, null, (int)'i'));
-            opts.Add(new LongOpt("dynamic", Argument.required, null, (int)'d'));
+            opts.Add(new LongOpt("instance", Argument.Required, null, (int)'i'));
+            opts.Add(new LongOpt("static", Argument.Required, null, (int)'i'));
+            opts.Add(new LongOpt("dynamic", Argument.Required, null, (int)'d'));
 
-            opts.Add(new LongOpt("host", Argument.required, null, (int)'a'));
-            opts.Add(new LongOpt("addr", Argument.required, null, (int)'a'));
-            opts.Add(new LongOpt("address", Argument.required, null, (int)'a'));
-            opts.Add(new LongOpt("port", Argument.required, null, (int)'p'));
-            opts.Add(new LongOpt("open", Argument.optional, null, (int)'o'));
+            opts.Add(new LongOpt("host", Argument.Required, null, (int)'a'));
+            opts.Add(new LongOpt("addr", Argument.Required, null, (int)'a'));
+            opts.Add(new LongOpt("address", Argument.Required, null, (int)'a'));
+            opts.Add(new LongOpt("port", Argument.Required, null, (int)'p'));
+            opts.Add(new LongOpt("open", Argument.Optional, null, (int)'o'));
 
-            opts.Add(new LongOpt("auth-mode", Argument.required, null, (int)'m'));
-            opts.Add(new LongOpt("auth-key", Argument.required, null, (int)'k'));
+            opts.Add(new LongOpt("auth-mode", Argument.Required, null, (int)'m'));
+            opts.Add(new LongOpt("auth-key", Argument.Required, null, (int)'k'));
 
-            opts.Add(new LongOpt("all", Argument.no, null, (int)'y'));
-            opts.Add(new LongOpt("clear", Argument.no, null, (int)'z'));
-            opts.Add(new LongOpt("cleanup", Argument.no, null, (int)'z'));
+            opts.Add(new LongOpt("all", Argument.No, null, (int)'y'));
+            opts.Add(new LongOpt("clear", Argument.No, null, (int)'z'));
+            opts.Add(new LongOpt("cleanup", Argument.No, null, (int)'z'));
 
-            opts.Add(new LongOpt("window", Argument.no, null, (int)'W'));
-            opts.Add(new LongOpt("windows", Argument.no, null, (int)'W'));
-            opts.Add(new LongOpt("verbose", Argument.optional, null, (int)'v'));
-            opts.Add(new LongOpt("pause", Argument.no, null, (int)'w'));
-            opts.Add(new LongOpt("help", Argument.no, null, (int)'h'));
+            opts.Add(new LongOpt("window", Argument.No, null, (int)'W'));
+            opts.Add(new LongOpt("windows", Argument.No, null, (int)'W'));
+            opts.Add(new LongOpt("verbose", Argument.Optional, null, (int)'v'));
+            opts.Add(new LongOpt("pause", Argument.No, null, (int)'w'));
+            opts.Add(new LongOpt("help", Argument.No, null, (int)'h'));
 
             // In the short-option string, a single ':' means the option requires a value and '::'
             // means the value is optional. That is why P, o and v may appear with or without a
@@ -2106,7 +2106,7 @@ namespace VeldaNix.PCSC.Bridge
                 {
                     if (bridgeLicense == License.VerifyE.FullLicense)
                     {
-                        bridgeLicense = License.VerifyE.FreeServer;
+                        bridgeLicense = License.VerifyE.FreeLicense;
                     }
                 }
 
@@ -2115,7 +2115,7 @@ namespace VeldaNix.PCSC.Bridge
                     case License.VerifyE.FullLicense:
                         logger.info("License: Open");
                         break;
-                    case License.VerifyE.FreeServer:
+                    case License.VerifyE.FreeLicense:
                         logger.info("License: Freeware");
                         break;
                     case License.VerifyE.NoLicense:

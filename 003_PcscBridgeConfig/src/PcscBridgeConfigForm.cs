@@ -110,21 +110,21 @@ namespace PcscBridgeConfig
             License.VerifyE verify = License.Verify(config, out message);
 
             if (config.SimulateNoLicense)
-                verify = License.VerifyE.VERIFY_NOLIC;
+                verify = License.VerifyE.NoLicense;
             // The free-license simulation only downgrades an open license, never an unlicensed
             // one.
-            if (config.SimulateFreeLicense && verify == License.VerifyE.VERIFY_OPEN)
-                verify = License.VerifyE.VERIFY_FREE;
+            if (config.SimulateFreeLicense && verify == License.VerifyE.FullLicense)
+                verify = License.VerifyE.FreeLicense;
 
             switch (verify)
             {
-                case License.VerifyE.VERIFY_OPEN:
+                case License.VerifyE.FullLicense:
                     lbLicense.Text = T._("Open license");
                     licenseValid = true;
                     licenseOpen = true;
                     break;
 
-                case License.VerifyE.VERIFY_FREE:
+                case License.VerifyE.FreeLicense:
                     lbLicense.Text = T._("Free license");
                     licenseValid = true;
                     licenseOpen = false;
@@ -132,11 +132,11 @@ namespace PcscBridgeConfig
 
                 // Returns true with licenseValid false. The caller then keeps offering the license
                 // dialog instead of exiting.
-                case License.VerifyE.VERIFY_NOLIC:
+                case License.VerifyE.NoLicense:
                     lbLicense.Text = T._("EVALUATION - NO LICENSE");
                     break;
 
-                case License.VerifyE.VERIFY_BADLIC:
+                case License.VerifyE.Invalid:
                     lbLicense.Text = T._("BAD LICENSE");
                     if (showMessage)
                     {

@@ -231,7 +231,7 @@ namespace PcscBridgeConfig
                     // uses Logger.IntToLevel(2).
                     case 'v':
                         SystemConsole.Show();
-                        Logger.ConsoleLevel = Logger.Level.TRACE;
+                        Logger.ConsoleLevel = Logger.Level.Trace;
                         int level;
                         if ((optarg != null) && Int32.TryParse(optarg, out level))
                             Logger.ConsoleLevel = Logger.IntToLevel(level);

@@ -15,7 +15,7 @@ using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
 using VeldaNix.PCSC.Bridge.Driver;
 using VeldaNix.PCSC.Bridge.Forms;
-using VeldaNix.PCSC.Bridge.Library;
+using static VeldaNix.PCSC.Bridge.Library;
 using License = VeldaNix.PCSC.Bridge.License;
 
 namespace PcscBridgeTray
@@ -236,26 +236,26 @@ namespace PcscBridgeTray
 
             switch (validity)
             {
-                case License.VerifyE.VALID:
+                case License.VerifyE.FreeLicense:
                     lbLicense.Text = "";
                     Title = DefaultTitle;
                     licenseValid = true;
                     licenseOpen = false;
                     break;
 
-                case License.VerifyE.VALID_OPEN:
+                case License.VerifyE.FullLicense:
                     Title = String.Format("{0} [{1}]", DefaultTitle, T._("Open"));
                     licenseValid = true;
                     licenseOpen = true;
                     lbLicense.Text = T._("Open edition");
                     break;
 
-                case License.VerifyE.NOLICENSE:
+                case License.VerifyE.NoLicense:
                     Title = String.Format("{0} [{1}]", DefaultTitle, T._("Evaluation"));
                     lbLicense.Text = T._("EVALUATION - NO LICENSE");
                     break;
 
-                case License.VerifyE.INVALID_LIC:
+                case License.VerifyE.Invalid:
                     lbLicense.Text = T._("BAD LICENSE");
                     if (showMessage)
                     {
@@ -270,7 +270,7 @@ namespace PcscBridgeTray
                     }
                     return false;
 
-                case License.VerifyE.INVALID_LIB:
+                case License.VerifyE.Corrupt:
                     lbLicense.Text = T._("UNSUPPORTED LICENSE LIBRARY");
                     if (showMessage)
                     {

@@ -292,7 +292,7 @@ namespace PcscBridgeTray
                     case 'v':
                         SystemConsole.Show();
                         // Allow everything to the console
-                        Logger.ConsoleLevel = Logger.Level.TRACE;
+                        Logger.ConsoleLevel = Logger.Level.Trace;
                         // Support for log level with value
                         {
                             int l;

@@ -79,11 +79,11 @@ namespace PcscBridgeTray
             lok = License.Verify(eLicenseString.Text, out reason);
             var licenseOk = false;
 
-            // Only the two GOOD_SIGNATURE results set licenseOk. Any other result, including one
+            // Only the two accepted results (FreeLicense, FullLicense) set licenseOk. Any other result, including one
             // not listed here, shows its message or nothing and leaves the dialog open.
             switch (lok)
             {
-                case License.VerifyE.INVALID_STRING:
+                case License.VerifyE.InvalidString:
                     MessageBox.Show(
                         this,
                         VeldaNix.LibCs.T._("The license string you have entered can't be processed ({0}).", reason) + "\n" +
@@ -91,7 +91,7 @@ namespace PcscBridgeTray
 						VeldaNix.LibCs.T._("Invalid license string"), 
                         MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     break;
-                case License.VerifyE.NOT_SUPPORTED:
+                case License.VerifyE.Corrupt:
                     MessageBox.Show(
                         this,
                         VeldaNix.LibCs.T._("The license Library is not able to parse the license string ({0}).", reason) + "\n" +
@@ -99,7 +99,7 @@ namespace PcscBridgeTray
 						VeldaNix.LibCs.T._("Invalid license string"), 
                         MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     break;
-                case License.VerifyE.BAD_SIGNATURE:
+                case License.VerifyE.Invalid:
                     MessageBox.Show(
                         this,
 						VeldaNix.LibCs.T._("The license string you have entered is invalid ({0}).", reason) + "\n" +
@@ -107,7 +107,7 @@ namespace PcscBridgeTray
 						VeldaNix.LibCs.T._("Invalid license string"), 
                         MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     break;
-				case License.VerifyE.GOOD_SIGNATURE_OPEN:
+				case License.VerifyE.FreeLicense:
 					MessageBox.Show(
 						this,
 						VeldaNix.LibCs.T._("Thanks for registering this software.") + "\n" +
@@ -118,7 +118,7 @@ namespace PcscBridgeTray
 					licenseOk = true;
 
 					break;
-				case License.VerifyE.GOOD_SIGNATURE_CLOSED:
+				case License.VerifyE.FullLicense:
                     MessageBox.Show(
                         this,
 						VeldaNix.LibCs.T._("Thanks for registering this software.") + "\n" +

@@ -425,7 +425,13 @@ namespace VeldaNix.PCSC.Bridge.Driver
         {
             EnumOnly = 0,               // Uniquement l'enumeration
             WithParameters = 1 << 0,    // Avec parametres
-            WithPathNames = 1 << 1      // Avec Path names
+            WithPathNames = 1 << 1,     // Avec Path names
+            Manage = EnumOnly,
+            GenericRead = EnumOnly,
+            LocalSystem = EnumOnly,
+            Query = WithParameters,
+            List = WithParameters,
+            All = WithParameters | WithPathNames
         }
 
     }

@@ -43,7 +43,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
         {
             this.FriendlyName = String.Format("Instance{0}", InstanceNumber);
             this.logger = new Logger(parentLogger, this, FriendlyName);
-            this.logger.level = Library.Debug ? Logger.Level.DEBUG : Logger.Level.INFO;
+            this.logger.level = Library.Debug ? Logger.Level.Debug : Logger.Level.Info;
 
             this.InstanceNumber = InstanceNumber;
 

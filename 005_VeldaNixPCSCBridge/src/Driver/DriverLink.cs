@@ -1,5 +1,5 @@
 using VeldaNix.LibCs;
-using VeldaNix.PCSC.Bridge.Communication;
+using static VeldaNix.PCSC.Bridge.Driver.Communication;
 using System;
 using System.IO;
 using System.Security.Permissions;
