@@ -19,6 +19,7 @@ using VeldaNix.PCSC.Bridge.Forms;
 using VeldaNix.PCSC.Bridge.Link;
 
 using PcscBridgeConfig.Wizards;
+using License = VeldaNix.PCSC.Bridge.License;
 
 namespace PcscBridgeConfig
 {
@@ -437,8 +438,8 @@ namespace PcscBridgeConfig
                         // "#001A".
                         AddDriverEntry(string.Format("#{0:X04}  {1}  {2}",
                             driver.InstanceNumber,
-                            instanceConfig.LinkType,
-                            instanceConfig.Server),
+                            instanceConfig?.LinkType,
+                            instanceConfig?.Server),
                             running, 
                             control);
 

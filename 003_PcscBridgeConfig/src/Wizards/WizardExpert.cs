@@ -235,7 +235,7 @@ namespace PcscBridgeConfig.Wizards
 
         public void CancelClicked(ref WizardCancelAccept Accept)
         {
-            Accept = WizardCancelAccept.Allowed;
+            Accept = WizardCancelAccept.Accept;
         }
 
         #region GUI events handling
@@ -309,8 +309,9 @@ namespace PcscBridgeConfig.Wizards
                 try
                 {
                     Logger.Debug("Resolving address {0}", eTcpClientServerNameOrAddress.Text);
-                    IPHostEntry hostInfo = Dns.GetHostEntry(eTcpClientServerNameOrAddress.Text);
-                    if ((hostInfo.AddressList != null) && (hostInfo.AddressList.Length > 0))
+                    // An empty name is refused here: DNS would resolve it to this computer.
+                    IPHostEntry hostInfo = String.IsNullOrWhiteSpace(eTcpClientServerNameOrAddress.Text) ? null : Dns.GetHostEntry(eTcpClientServerNameOrAddress.Text);
+                    if ((hostInfo != null) && (hostInfo.AddressList != null) && (hostInfo.AddressList.Length > 0))
                     {
                         // Every returned address is logged, but only the first IPv4 one is kept. A
                         // host with only IPv6 addresses fails with a warning.

@@ -504,7 +504,7 @@ namespace PcscBridgeConfig.Wizards
             } else if (Data.LinkType == "TcpClient") {
                 // Step Resolve
                 Progress(ProbeProgressStep.Resolve);
-                BridgeLink.TcpClient link = new BridgeLink.TcpClient(Data.Server, null);
+                BridgeLink.TcpClient link = new BridgeLink.TcpClient(Data.Server, Data.TcpPort, null);
                 if (!link.Connect(1000))
                 {
                     Failed(

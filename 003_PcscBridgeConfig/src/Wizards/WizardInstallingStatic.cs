@@ -99,9 +99,10 @@ namespace PcscBridgeConfig.Wizards
         /// <param name="accept">Tells whether the Wizard can be cancelled now</param>
         public void CancelClicked(ref WizardCancelAccept accept)
         {
-            // This page always refuses Cancel, Next and Previous. Failed and Success re-enable the
-            // cancel button with the PLAIN or CLOSE caption.
-            accept = WizardCancelAccept.NO;
+            // This page refuses Cancel, Next and Previous while it installs. Failed and Success
+            // re-enable the cancel button with the Cancel or Close caption, and from then on
+            // Cancel is accepted.
+            accept = ((thread != null) && thread.IsAlive && !Data.InstallationOk) ? WizardCancelAccept.Refuse : WizardCancelAccept.Accept;
         }
 
         /// <summary>
@@ -322,7 +323,7 @@ namespace PcscBridgeConfig.Wizards
                 T._("Bridge installation Failed"),
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-            Wizard.EnableCancel(WizardCancelText.PLAIN);
+            Wizard.EnableCancel(WizardCancelText.Cancel);
         }
 
         public void Success()
@@ -337,7 +338,7 @@ namespace PcscBridgeConfig.Wizards
             // user leaves.
             Data.InstallationOk = true;
             SetSuccess("Done");
-            Wizard.EnableCancel(WizardCancelText.CLOSE);
+            Wizard.EnableCancel(WizardCancelText.Close);
         }
 
         /// <summary>

@@ -141,7 +141,7 @@ namespace PcscBridgeConfig.Wizards
         {
             Data = (WizardAddDevice.Data)data;
             Visible = true;
-            Wizard.EnableCancel(WizardCancelText.PLAIN);
+            Wizard.EnableCancel(WizardCancelText.Cancel);
             Wizard.EnablePrevious();
             // Next starts disabled. Only dataGridDiscovery_SelectionChanged enables it, once a
             // compliant, available row is selected.
@@ -212,7 +212,7 @@ namespace PcscBridgeConfig.Wizards
         public void CancelClicked(ref WizardCancelAccept Accept)
         {
             StopNddu();
-            Accept = WizardCancelAccept.NO;
+            Accept = WizardCancelAccept.Refuse;
         }
 
         #endregion
@@ -489,7 +489,7 @@ namespace PcscBridgeConfig.Wizards
 
             if (available)
             {
-                Wizard.EnableNext(WizardNextText.PLAIN);
+                Wizard.EnableNext(WizardNextText.Next);
             }
             else
             {

@@ -79,7 +79,7 @@ namespace PcscBridgeConfig.Wizards
             }
 
             this.Visible = true;
-            this.Wizard.EnableCancel(WizardCancelText.CANCEL);
+            this.Wizard.EnableCancel(WizardCancelText.Cancel);
             this.Wizard.EnablePrevious();
             this.UpdateState();
         }
@@ -164,7 +164,7 @@ namespace PcscBridgeConfig.Wizards
 
         public void CancelClicked(ref WizardCancelAccept Accept)
         {
-            Accept = WizardCancelAccept.OK;
+            Accept = WizardCancelAccept.Accept;
         }
 
         private void UpdateState()
@@ -219,7 +219,7 @@ namespace PcscBridgeConfig.Wizards
             }
 
             if (this.resolved && this.pinged && this.connected)
-                this.Wizard.EnableNext(WizardNextText.NEXT);
+                this.Wizard.EnableNext(WizardNextText.Next);
             else
                 this.Wizard.DisableNext();
         }
@@ -258,9 +258,10 @@ namespace PcscBridgeConfig.Wizards
                 try
                 {
                     Logger.Debug("Resolving address {0}", this.eServer.Text);
-                    IPHostEntry HostInfo = Dns.GetHostEntry(this.eServer.Text);
+                    // An empty name is refused here: DNS would resolve it to this computer.
+                    IPHostEntry HostInfo = String.IsNullOrWhiteSpace(this.eServer.Text) ? null : Dns.GetHostEntry(this.eServer.Text);
 
-                    if (HostInfo.AddressList == null || HostInfo.AddressList.Length == 0)
+                    if (HostInfo == null || HostInfo.AddressList == null || HostInfo.AddressList.Length == 0)
                     {
                         MessageBox.Show(this,
                             T._("Host {0} does not exist.", this.eServer.Text) + "\n\n" +

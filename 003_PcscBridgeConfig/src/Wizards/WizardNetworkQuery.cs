@@ -89,7 +89,7 @@ namespace PcscBridgeConfig.Wizards
 			else
 			{
 				Wizard.EnablePrevious();
-				Wizard.EnableCancel(WizardCancelText.CANCEL);
+				Wizard.EnableCancel(WizardCancelText.Cancel);
 				btnRetry.Visible = true;
 			}
 		}
@@ -101,7 +101,7 @@ namespace PcscBridgeConfig.Wizards
 
 		public void CancelClicked(ref WizardCancelAccept Accept)
 		{
-			Accept = WizardCancelAccept.CancelOk;
+			Accept = WizardCancelAccept.Accept;
 		}
 
 		public void NextClicked(ref bool Accept)
@@ -123,7 +123,7 @@ namespace PcscBridgeConfig.Wizards
 		private void SetTodo(ProbeProgressStep step)
 		{
 			// Labels are found by name, built from the step's name. The string indexer on Controls
-			// ignores case, so "lbStatusPING" would still find lbStatusPing. A missing name gives
+			// ignores case, so "lbStatusping" would still find lbStatusPing. A missing name gives
 			// null, and the NullReferenceException that follows is caught and logged.
 			String ControlName = String.Format("lbStatus{0}", step.ToString());
 			try
@@ -292,7 +292,7 @@ namespace PcscBridgeConfig.Wizards
 			}
 
 			SetError(lastStep);
-			if (lastStep == ProbeProgressStep.PING)
+			if (lastStep == ProbeProgressStep.Ping)
 			{
 				cbIgnorePingError.Visible = true;
 			}
@@ -300,7 +300,7 @@ namespace PcscBridgeConfig.Wizards
 			// user dismisses it.
 			MessageBox.Show(this, problem + "\n\n" + solution, T._("Device installation is not possible"),
 					MessageBoxButtons.OK, MessageBoxIcon.Hand);
-			Wizard.EnableCancel(WizardCancelText.CANCEL);
+			Wizard.EnableCancel(WizardCancelText.Cancel);
 			Wizard.EnablePrevious();
 			Wizard.DisableNext();
 
@@ -316,7 +316,7 @@ namespace PcscBridgeConfig.Wizards
 				return;
 			}
 
-			SetSuccess(ProbeProgressStep.SUCCESS);
+			SetSuccess(ProbeProgressStep.Success);
 
 			Logger.Info("Connection to device is OK");
 			Logger.Info("\tVendorName={0}", deviceMetaData.VendorName);
@@ -335,9 +335,9 @@ namespace PcscBridgeConfig.Wizards
 			Data.SlotNames = deviceMetaData.SlotNames;
 			Data.DeviceOk = true;
 
-			Wizard.EnableCancel(WizardCancelText.CANCEL);
+			Wizard.EnableCancel(WizardCancelText.Cancel);
 			Wizard.EnablePrevious();
-			Wizard.EnableNext(WizardNextText.NEXT);
+			Wizard.EnableNext(WizardNextText.Next);
 			// A successful probe moves the wizard to the next step without any click.
 			Wizard.GotoNext();
 		}
@@ -346,10 +346,10 @@ namespace PcscBridgeConfig.Wizards
 		{
 			DeviceMetaData deviceMetaData;
 
-			Progress(ProbeProgressStep.RESOLVE);
+			Progress(ProbeProgressStep.Resolve);
 			Logger.Info("Trying to ping host {0}", Data.Server);
 
-			Progress(ProbeProgressStep.PING);
+			Progress(ProbeProgressStep.Ping);
 			if (!Network.Ping(Data.Server))
 			{
 				// The checkbox is shown only after a ping has failed, so the first attempt can
@@ -375,7 +375,7 @@ namespace PcscBridgeConfig.Wizards
 
 			Logger.Info("Ping OK, trying connect to host {0}, TCP port {1}", Data.Server, Data.TcpPort);
 
-			Progress(ProbeProgressStep.CONNECT);
+			Progress(ProbeProgressStep.Connect);
 			BridgeLink.TcpClient link = new BridgeLink.TcpClient(Data.Server, Data.TcpPort);
 			if (!link.Connect(1000))
 			{
@@ -410,9 +410,9 @@ namespace PcscBridgeConfig.Wizards
 			Wizard.DisableNext();
 			Wizard.DisableCancel();
 
-			// Resets every row from RESOLVE through SUCCESS. This assumes the values between them
+			// Resets every row from Resolve through Success. This assumes the values between them
 			// are consecutive and each has a matching pair of labels.
-			for (ProbeProgressStep step = ProbeProgressStep.RESOLVE; step <= ProbeProgressStep.SUCCESS; step = (ProbeProgressStep) ((int) step + 1))
+			for (ProbeProgressStep step = ProbeProgressStep.Resolve; step <= ProbeProgressStep.Success; step = (ProbeProgressStep) ((int) step + 1))
 			{
 				SetTodo(step);
 			}

@@ -44,7 +44,9 @@ namespace PcscBridgeConfig.Wizards
                     Data.LinkType = "TcpClient";
                     foreach (WizardChild next in Nexts)
                     {
-                        if (next is WizardNetworkAuto)
+                        // Matched by name: the automatic network page and the BLE page are
+                        // built only once their discovery libraries exist.
+                        if (next.GetType().Name == "WizardNetworkAuto")
                             return next;
                     }
                     break;
@@ -60,7 +62,7 @@ namespace PcscBridgeConfig.Wizards
                     Data.LinkType = "BleClient";
                     foreach (WizardChild next in Nexts)
                     {
-                        if (next is WizardBleAuto)
+                        if (next.GetType().Name == "WizardBleAuto")
                             return next;
                     }
                     break;

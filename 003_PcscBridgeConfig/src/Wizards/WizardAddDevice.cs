@@ -1,0 +1,105 @@
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+using VeldaNix.LibCs.Windows.Forms;
+using VeldaNix.PCSC.Bridge;
+using VeldaNix.PCSC.Bridge.Config;
+using VeldaNix.PCSC.Bridge.Driver;
+
+namespace PcscBridgeConfig.Wizards
+{
+    /// <summary>
+    /// The add-device wizard: Welcome, then the page of the chosen mode, its query page, and the
+    /// installing page.
+    /// </summary>
+    public partial class WizardAddDevice : WizardParent
+    {
+        public enum Mode
+        {
+            None,
+            NetworkAuto,
+            NetworkManual,
+            BLE,
+            Expert,
+            ExpertTcpServer,
+            ExpertTcpClient,
+            ExpertPipeServer,
+            ExpertPipeClient
+        }
+
+        /// <summary>
+        /// What the pages share: every page gets this object in Appear.
+        /// </summary>
+        public class Data
+        {
+            public Mode WizardMode = Mode.None;
+            public bool LicenseOpen;
+            public List<string> KnowInstanceIds = new List<string>();
+
+            public string LinkType;
+            public string Server;
+            public int TcpPort;
+            public bool ServerOpen;
+            public string PipeName;
+            public string NdduDeviceType;
+
+            public bool DeviceOk;
+            public BridgeEngine.DeviceMetaData DeviceMetaData;
+            public string ReaderName;
+            public string[] SlotNames;
+
+            public bool InstallationOk;
+        }
+
+        public WizardAddDevice()
+        {
+            InitializeComponent();
+            SetWizardControls(pContent, lbTitle, lbSubTitle, btnPrevious, btnNext, btnCancel);
+        }
+
+        /// <summary>
+        /// Shows the wizard as a modal dialog and tells whether a device was installed. The
+        /// dynamic installing page is used only when dynamic instances are enabled and the service
+        /// that runs them is up.
+        /// </summary>
+        public static bool Run(Form owner, BridgeConfig config, bool serviceRunning, List<string> knownInstanceIds, bool licenseOpen)
+        {
+            // The installing pages write the driver parameters under this subtree, which a
+            // machine where no driver was ever installed does not have yet.
+            DriverParameters.Prepare();
+
+            Data data = new Data();
+            data.LicenseOpen = licenseOpen;
+            data.KnowInstanceIds.AddRange(knownInstanceIds);
+
+            using (WizardAddDevice wizard = new WizardAddDevice())
+            {
+                WizardWelcome welcome = new WizardWelcome();
+                WizardNetworkManual networkManual = new WizardNetworkManual();
+                WizardNetworkQuery networkQuery = new WizardNetworkQuery();
+                WizardExpert expert = new WizardExpert();
+                WizardExpertQuery expertQuery = new WizardExpertQuery();
+                WizardChild installing;
+                if (config.DynamicEnabled && serviceRunning)
+                    installing = new WizardInstallingDynamic();
+                else
+                    installing = new WizardInstallingStatic();
+
+                foreach (WizardChild page in new WizardChild[] { welcome, networkManual, networkQuery, expert, expertQuery, installing })
+                    page.WizardizeChild(wizard);
+
+                welcome.AddNext(networkManual);
+                welcome.AddNext(expert);
+                networkManual.AddNext(networkQuery);
+                networkQuery.AddNext(installing);
+                expert.AddNext(expertQuery);
+                expertQuery.AddNext(installing);
+
+                wizard.Start(welcome, data);
+                wizard.ShowDialog(owner);
+            }
+
+            return data.InstallationOk;
+        }
+    }
+}
