@@ -566,6 +566,9 @@ namespace PcscBridgeTray
         private void PcscBridgeTrayForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             logger.info("Closed");
+            // Removes the tray icon now: under Mono the closed form is not disposed, and the icon's
+            // finalizer would remove it after the display connection is gone, failing the exit.
+            notifyIcon.Dispose();
         }
 
         /// <summary>

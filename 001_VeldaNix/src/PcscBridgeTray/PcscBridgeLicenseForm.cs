@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using VeldaNix.PCSC.Bridge.Config;
 using VeldaNix.PCSC.Bridge;
+using License = VeldaNix.PCSC.Bridge.License;
 
 namespace PcscBridgeTray
 {

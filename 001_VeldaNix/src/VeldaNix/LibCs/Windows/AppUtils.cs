@@ -84,8 +84,16 @@ namespace VeldaNix.LibCs.Windows
         /// </summary>
         public static void Show()
         {
-            if (!AttachConsole(-1 /* ATTACH_PARENT_PROCESS */))
-                AllocConsole();
+            try
+            {
+                if (!AttachConsole(-1 /* ATTACH_PARENT_PROCESS */))
+                    AllocConsole();
+            }
+            catch (Exception ex) when ((ex is DllNotFoundException) || (ex is EntryPointNotFoundException))
+            {
+                // No Windows console API (Mono on Linux): the process already writes to the
+                // terminal it was started from.
+            }
         }
     }
 }

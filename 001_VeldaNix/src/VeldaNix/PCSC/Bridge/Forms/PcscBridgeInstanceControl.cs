@@ -17,7 +17,8 @@ namespace VeldaNix.PCSC.Bridge.Forms
 		{
 			NotRunning,
 			Running,
-			Connected
+			Connected,
+			Error
 		}
 
 		public PcscBridgeExpanderApp.PcscBridgeExpander hExpander { get; set; }

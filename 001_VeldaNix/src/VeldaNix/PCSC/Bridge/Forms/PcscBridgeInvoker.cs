@@ -16,11 +16,11 @@ namespace VeldaNix.PCSC.Bridge.Forms
 		public const string ServiceName = "VeldaNixPcscBridge";
 
 		/// <summary>
-		/// Runs the command-line tool with the given arguments.
+		/// Runs the command-line tool, beside this application, with the given arguments.
 		/// </summary>
 		public static bool Execute(string arguments, bool show = false)
 		{
-			return Execute(CliExeName, arguments, show);
+			return Execute(System.IO.Path.Combine(AppInfo.ExecutionDirectory, CliExeName), arguments, show);
 		}
 
 		public static bool Execute(string program, string arguments, bool show = false)

@@ -1,0 +1,284 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using PcscBridgeTray;
+using VeldaNix.LibCs;
+using VeldaNix.LibCs.Windows.Forms;
+using VeldaNix.PCSC.Bridge.Config;
+using VeldaNix.PCSC.Bridge.Forms;
+using Xunit;
+
+namespace PcscBridge.Tests
+{
+    /// <summary>
+    /// The tray program (004) and the forms it opens, run as under Xvfb (the test runner has a
+    /// display). The jobs of the menu are driven through the form's own handlers.
+    /// </summary>
+    public class TrayTests
+    {
+        private static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly BridgeConfig config;
+
+        public TrayTests()
+        {
+            TestEnv.Init();
+            BridgeConfig.Prepare();
+            config = new BridgeConfig();
+            config.LicenceString = "";
+        }
+
+        private static object Get(object o, string field)
+        {
+            return o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        private static void Call(object o, string handler)
+        {
+            o.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, new object[] { o, EventArgs.Empty });
+        }
+
+        /// <summary>
+        /// Runs the action and answers every message box it shows; returns "caption: text" of each.
+        /// </summary>
+        private static List<string> Answering(DialogResult answer, Action action)
+        {
+            var seen = new List<string>();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f.GetType().Name == "MessageBoxForm")
+                    {
+                        seen.Add(f.Text + ": " + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
+                        f.DialogResult = answer;
+                    }
+            };
+            timer.Start();
+            try { action(); }
+            finally { timer.Dispose(); }
+            return seen;
+        }
+
+        private static string Run(string args, out int exitCode)
+        {
+            var psi = new ProcessStartInfo("mono", Path.Combine(OutDir, "PcscBridgeTray.exe") + " " + args)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            psi.EnvironmentVariables["HOME"] = TestEnv.NewFolder("home");
+            using (var p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                exitCode = p.ExitCode;
+                return output;
+            }
+        }
+
+        private static string RunKeyValues()
+        {
+            string file = Path.Combine(TestEnv.RegistryPath, "LocalMachine", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
+        [Fact]
+        public void TrayStartsInEvaluationModeAndRunsStartAll()
+        {
+            // Started as a user does; the log tells the licence state and the start of the engines.
+            var psi = new ProcessStartInfo("mono", Path.Combine(OutDir, "PcscBridgeTray.exe") + " --verbose")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            var lines = new List<string>();
+            using (var p = Process.Start(psi))
+            {
+                DataReceivedEventHandler keep = (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+                p.OutputDataReceived += keep;
+                p.ErrorDataReceived += keep;
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                Func<string, bool> logged = text => { lock (lines) return lines.Any(l => l.Contains(text)); };
+                for (int i = 0; (i < 100) && !logged("Failed to start all instances") && !logged("Exited OK"); i++)
+                    Thread.Sleep(100);
+                p.Kill();
+                p.WaitForExit();
+
+                Assert.True(logged("No license -- Execution will stop after 10 minutes"), string.Join("\n", lines));
+                Assert.True(logged("Starting all instances"));
+                // PcscBridge.exe is started from the tray's own folder; without it the failure is
+                // reported as the code does.
+                if (File.Exists(Path.Combine(OutDir, "PcscBridge.exe")))
+                    Assert.True(logged("Exited OK") || logged("has exited with error"));
+                else
+                    Assert.True(logged("Failed to start all instances"));
+            }
+        }
+
+        [Fact]
+        public void WithoutLicenceTheTrayOffersTheLicenceMenuAndShowsTheSplash()
+        {
+            using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
+            {
+                var tray = new PcscBridgeTrayForm(false, config, stop, true);
+                Call(tray, "PcscBridgeTrayForm_Load");
+
+                Assert.True(((NotifyIcon)Get(tray, "notifyIcon")).Visible);
+                Assert.Equal("EVALUATION - NO LICENSE", ((Label)Get(tray, "lbLicense")).Text);
+                Assert.Equal("VeldaNix PC/SC Bridge [Unlicensed]", tray.Text);
+                Assert.True(((ToolStripMenuItem)Get(tray, "miLicense")).Available);
+                // The splash is shown for 3 s even with --no-splash, and the evaluation ends after 10 minutes.
+                Assert.Equal(3000, ((System.Windows.Forms.Timer)Get(tray, "timerHide")).Interval);
+                Assert.True(((System.Windows.Forms.Timer)Get(tray, "timerLicense")).Enabled);
+                Assert.Equal(600000, ((System.Windows.Forms.Timer)Get(tray, "timerLicense")).Interval);
+                // Configuration is offered only when PcscBridgeConfig.exe is there.
+                Assert.Equal(File.Exists(Path.Combine(AppInfo.ExecutionDirectory, "PcscBridgeConfig.exe")),
+                    ((ToolStripMenuItem)Get(tray, "miConfiguration")).Enabled);
+
+                stop.Set();
+                tray.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AnUnreadableStoredLicenceStopsTheTray()
+        {
+            config.LicenceString = "not a licence";
+            using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
+            {
+                var tray = new PcscBridgeTrayForm(false, config, null, true);
+                tray.GetType().GetField("stopEvent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tray, stop);
+                var boxes = Answering(DialogResult.OK, () => Call(tray, "PcscBridgeTrayForm_Load"));
+
+                Assert.Contains(boxes, b => b.Contains("An invalid license has been found."));
+                Assert.Equal("BAD LICENSE", ((Label)Get(tray, "lbLicense")).Text);
+                Assert.True(stop.WaitOne(0));
+                tray.Dispose();
+            }
+            config.LicenceString = "";
+        }
+
+        [Fact]
+        public void LicenceFormShowsTheRequestAndRefusesAMadeUpLicence()
+        {
+            var tray = new PcscBridgeTrayForm(false, config, null, true);
+            Call(tray, "PcscBridgeTrayForm_Load");
+            PcscBridgeLicenseForm form = null;
+            List<string> boxes = null;
+            string machineId = null;
+            bool verifyEnabled = true;
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                timer.Stop();
+                form = Application.OpenForms.OfType<PcscBridgeLicenseForm>().Single();
+                machineId = ((TextBox)Get(form, "eMachineId")).Text;
+                verifyEnabled = ((Button)Get(form, "btnVerifyLicenseString")).Enabled;
+                ((TextBox)Get(form, "eLicenseString")).Text = "VELDANIX-MADE-UP-LICENCE";
+                boxes = Answering(DialogResult.OK, () => ((Button)Get(form, "btnVerifyLicenseString")).PerformClick());
+                ((Button)Get(form, "btnClose")).PerformClick();
+            };
+            timer.Start();
+            // The menu opens the dialog modally, then checks the licence again.
+            Call(tray, "miLicense_Click");
+            timer.Dispose();
+
+            Assert.Equal(VeldaNix.PCSC.Bridge.License.ReadMachineId(), machineId);
+            Assert.False(verifyEnabled);
+            Assert.Single(boxes);
+            Assert.StartsWith("Invalid license string: The license string you have entered can't be processed (not a license string).", boxes[0]);
+            Assert.Equal(config.LicenceRequest, ((TextBox)Get(form, "eLicenseRequest")).Text);
+            Assert.NotEqual("", config.LicenceRequest);
+            Assert.Equal("", config.LicenceString);
+            Assert.True(((ToolStripMenuItem)Get(tray, "miLicense")).Available);
+            tray.Dispose();
+        }
+
+        [Fact]
+        public void StatusAndAboutOpenFromTheMenu()
+        {
+            var tray = new PcscBridgeTrayForm(false, config, null, true);
+            Call(tray, "miStatus_Click");
+            Call(tray, "miStatus_Click");
+            Call(tray, "miAbout_Click");
+            Application.DoEvents();
+
+            // One status window however often it is asked for.
+            var status = Application.OpenForms.OfType<PcscBridgeStatusForm>().Single();
+            Assert.Equal(new[] { "Instance", "Bridge status", "PC/SC readers" },
+                ((ListView)Get(status, "lvInstances")).Columns.Cast<ColumnHeader>().Select(c => c.Text));
+            var about = Application.OpenForms.OfType<AboutForm>().Single();
+            var texts = about.Controls.Cast<Control>().Select(c => c.Text).ToList();
+            Assert.Contains(AppInfo.Name, texts);
+            Assert.Contains("Version " + AppInfo.Version, texts);
+            Assert.Contains(AppInfo.Copyright, texts);
+
+            status.Close();
+            about.Close();
+            Assert.Empty(Application.OpenForms.OfType<PcscBridgeStatusForm>());
+            tray.Dispose();
+        }
+
+        [Fact]
+        public void ExitAsksAndClosesTheTrayOnlyWhenConfirmed()
+        {
+            using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
+            {
+                var tray = new PcscBridgeTrayForm(false, config, stop, true);
+                bool closed = false;
+                tray.FormClosed += (s, e) => closed = true;
+                Call(tray, "PcscBridgeTrayForm_Load");
+                tray.CreateControl();
+                Assert.NotEqual(IntPtr.Zero, tray.Handle);
+
+                var boxes = Answering(DialogResult.No, () => Call(tray, "miClose_Click"));
+                Assert.Single(boxes);
+                Assert.StartsWith("VeldaNix PC/SC Bridge [Evaluation]: Exiting VeldaNix PC/SC Bridge tray", boxes[0]);
+                Assert.False(stop.WaitOne(0));
+
+                Answering(DialogResult.Yes, () => Call(tray, "miClose_Click"));
+                // The watcher thread closes the form; closing stops the engines when no service runs.
+                for (int i = 0; (i < 50) && !closed; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                Assert.True(closed);
+            }
+        }
+
+        [Fact]
+        public void CommandLineInstallsAndUninstallsTheAutoStartEntry()
+        {
+            int rc;
+            string help = Run("--help", out rc);
+            foreach (string option in new[] { "--run", "--stop", "--install", "--uninstall", "--elevate", "--no-splash", "--lang", "--verbose", "--console", "--pause" })
+                Assert.Contains(option, help);
+
+            Run("--install", out rc);
+            Assert.Equal(0, rc);
+            Assert.Contains("\"" + Path.Combine(OutDir, "PcscBridgeTray.exe") + "\"", RunKeyValues().Replace("&quot;", "\""));
+
+            // Both actions at once are refused, and nothing changes.
+            Assert.Contains("Select either --install or --uninstall, not both.", Run("--install --uninstall --verbose", out rc));
+            Assert.Contains("PcscBridgeTray.exe", RunKeyValues());
+
+            Run("--uninstall", out rc);
+            Assert.DoesNotContain("PcscBridgeTray.exe", RunKeyValues());
+        }
+
+        [Fact]
+        public void InvokerReportsTheOutcomeOfTheProgramItStarts()
+        {
+            Assert.True(PcscBridgeInvoker.Execute("/bin/sh", "-c true"));
+            Assert.False(PcscBridgeInvoker.Execute("/bin/sh", "-c \"exit 3\""));
+            Assert.False(PcscBridgeInvoker.Execute(Path.Combine(TestEnv.Root, "missing.exe"), ""));
+            // A program still running after 3 s counts as a failure.
+            Assert.False(PcscBridgeInvoker.Execute("/bin/sh", "-c \"sleep 5\""));
+        }
+    }
+}
