@@ -252,6 +252,29 @@ namespace PcscBridge.Tests
         }
 
         [Fact]
+        public void HousekeepingKeepsTheNewestLogFiles()
+        {
+            string logs = TestEnv.NewFolder("logs");
+            for (int i = 0; i < 4; i++)
+            {
+                string file = Path.Combine(logs, "PcscBridgeTray-" + i + ".log");
+                File.WriteAllText(file, "");
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(i - 4));
+            }
+            File.WriteAllText(Path.Combine(logs, "notes.txt"), "");
+            config.LogDirectory = logs;
+            config.LogRotate = 2;
+            var tray = new PcscBridgeTrayForm(false, config, null, true);
+            Call(tray, "timerHouseKeeping_Tick");
+
+            Assert.Equal(new[] { "PcscBridgeTray-2.log", "PcscBridgeTray-3.log", "notes.txt" }, Directory.GetFiles(logs).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            // Then once an hour.
+            Assert.Equal(3600000, ((System.Windows.Forms.Timer)Get(tray, "timerHouseKeeping")).Interval);
+            config.LogRotate = 0;
+            tray.Dispose();
+        }
+
+        [Fact]
         public void CommandLineInstallsAndUninstallsTheAutoStartEntry()
         {
             int rc;
