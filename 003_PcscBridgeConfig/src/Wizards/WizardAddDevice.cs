@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using VeldaNix.LibCs.Windows.Forms;
 using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
-using VeldaNix.PCSC.Bridge.Driver;
 
 namespace PcscBridgeConfig.Wizards
 {
@@ -64,10 +63,6 @@ namespace PcscBridgeConfig.Wizards
         /// </summary>
         public static bool Run(Form owner, BridgeConfig config, bool serviceRunning, List<string> knownInstanceIds, bool licenseOpen)
         {
-            // The installing pages write the driver parameters under this subtree, which a
-            // machine where no driver was ever installed does not have yet.
-            DriverParameters.Prepare();
-
             Data data = new Data();
             data.LicenseOpen = licenseOpen;
             data.KnowInstanceIds.AddRange(knownInstanceIds);

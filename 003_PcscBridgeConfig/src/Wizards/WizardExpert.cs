@@ -200,11 +200,13 @@ namespace PcscBridgeConfig.Wizards
         }
 
         /// <summary>
-        /// The port was already copied into Data by UpdateState. This step fills in only the host,
-        /// pipe name and device type.
+        /// The port and listen choices have no change handlers of their own, so UpdateState copies
+        /// them into Data here. This step then fills in the host, pipe name and device type.
         /// </summary>
         public void NextClicked(ref bool Accept)
         {
+            UpdateState();
+
             if (rbModeTcpClient.Checked)
             {
                 Data.NdduDeviceType = eTcpClientServerNameOrAddress.Text;

@@ -289,7 +289,9 @@ namespace PcscBridgeConfig.Wizards
 				Failed();
 				return;
 			}
-			if (!DriverInstaller.Install(false, Data.ReaderName, Data.SlotNames, out var instanceNumber))
+			// The driver parameters subtree is created first: a machine where no driver was ever
+			// installed does not have it yet.
+			if (!DriverParameters.Prepare() || !DriverInstaller.Install(false, Data.ReaderName, Data.SlotNames, out var instanceNumber))
 			{
 				Logger.Error("Failed to install the PC/SC driver, error {0}", DriverInstaller.LastError);
 				DriverInstaller.LeaveExclusive();

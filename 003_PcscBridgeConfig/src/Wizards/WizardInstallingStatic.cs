@@ -361,7 +361,9 @@ namespace PcscBridgeConfig.Wizards
             // Instance number chosen by the installer. It keys both the config and the start
             // command.
             int instance;
-            if (!DriverInstaller.Install(false, Data.ReaderName, Data.SlotNames, out instance))
+            // The driver parameters subtree is created first: a machine where no driver was ever
+            // installed does not have it yet.
+            if (!DriverParameters.Prepare() || !DriverInstaller.Install(false, Data.ReaderName, Data.SlotNames, out instance))
             {
                 Logger.Error("Failed to install the PC/SC driver, error {0}", DriverInstaller.LastError);
                 DriverInstaller.LeaveExclusive();

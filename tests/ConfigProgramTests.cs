@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using PcscBridgeConfig;
+using PcscBridgeConfig.Wizards;
+using VeldaNix.PCSC.Bridge.Config;
+using Xunit;
+
+namespace PcscBridge.Tests
+{
+    /// <summary>
+    /// The configuration program (PcscBridgeConfig.exe): its main window, options dialog and
+    /// add-device wizard, driven the way a user does through their controls.
+    /// </summary>
+    public class ConfigProgramTests
+    {
+        public ConfigProgramTests()
+        {
+            TestEnv.Init();
+            Assert.True(BridgeConfig.Prepare());
+        }
+
+        /// <summary>
+        /// Plays steps against the open windows from a WinForms timer, so they also run while a
+        /// modal dialog or message box waits. A step returns false to be tried again on the next
+        /// tick. After a minute every window is closed, so a stuck test fails instead of hanging.
+        /// </summary>
+        private sealed class UiScript : IDisposable
+        {
+            private readonly Queue<Func<bool>> steps;
+            private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            private readonly DateTime deadline = DateTime.Now.AddSeconds(60);
+            private bool busy;
+            public bool Done { get { return steps.Count == 0; } }
+
+            public UiScript(params Func<bool>[] steps)
+            {
+                this.steps = new Queue<Func<bool>>(steps);
+                timer.Tick += (s, e) => Tick();
+                timer.Start();
+            }
+
+            private void Tick()
+            {
+                if (busy)
+                    return;
+                busy = true;
+                try
+                {
+                    if (DateTime.Now > deadline)
+                    {
+                        foreach (Form f in Enumerable.Reverse(Forms()))
+                            f.BeginInvoke(new Action(() => { f.Close(); f.Dispose(); }));
+                    }
+                    else if ((steps.Count > 0) && steps.Peek()())
+                        steps.Dequeue();
+                }
+                finally { busy = false; }
+            }
+
+            public void Dispose() { timer.Stop(); timer.Dispose(); }
+        }
+
+        private static Form[] Forms()
+        {
+            return Application.OpenForms.Cast<Form>().ToArray();
+        }
+
+        private static Form Window(string typeName)
+        {
+            return Forms().LastOrDefault(f => f.GetType().Name == typeName && f.Visible);
+        }
+
+        private static T Find<T>(string name) where T : Control
+        {
+            foreach (Form f in Forms())
+            {
+                Control[] found = f.Controls.Find(name, true);
+                if (found.Length > 0)
+                    return (T)found[0];
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Clicks a button later, so that a modal box it opens does not block the script.
+        /// </summary>
+        private static bool Click(Button b)
+        {
+            if ((b == null) || !b.Enabled || !b.Visible)
+                return false;
+            b.BeginInvoke(new Action(b.PerformClick));
+            return true;
+        }
+
+        private static bool Click(string name)
+        {
+            return Click(Find<Button>(name));
+        }
+
+        /// <summary>
+        /// Answers the message box on screen with the given button and keeps its text.
+        /// </summary>
+        private static Func<bool> Answer(string button, List<string> texts = null)
+        {
+            return () =>
+            {
+                Form box = Window("MessageBoxForm");
+                if (box == null)
+                    return false;
+                if (texts != null)
+                    texts.Add(string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)) + " " + box.Text);
+                return Click(box.Controls.OfType<Button>().FirstOrDefault(b => b.Text == button));
+            };
+        }
+
+        private static Func<bool> Do(Action a)
+        {
+            return () => { a(); return true; };
+        }
+
+        private static void SetSimulateNoLicense(bool value)
+        {
+            new BridgeConfig().SimulateNoLicense = value;
+        }
+
+        [Fact]
+        public void WithoutLicenceTheLicenceFormIsOfferedAndCancelExits()
+        {
+            SetSimulateNoLicense(false);
+            bool licenceFormShown = false;
+            var texts = new List<string>();
+            using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
+            using (var form = new PcscBridgeConfigForm(true, new BridgeConfig(), stop))
+            using (var script = new UiScript(
+                () => { Form f = Window("PcscBridgeLicenseForm"); if (f == null) return false; licenceFormShown = true; f.Close(); return true; },
+                Answer("Cancel", texts)))
+            {
+                Application.Run(form);
+                Assert.True(script.Done);
+            }
+            Assert.True(licenceFormShown);
+            Assert.StartsWith("Retry Cancel", texts.Single());
+        }
+
+        [Fact]
+        public void OptionsDialogWritesWhatItShowsAndRefusesAMissingLogDirectory()
+        {
+            string logs = TestEnv.NewFolder("logs");
+            var config = new BridgeConfig();
+            config.LogToFile = false;
+            var texts = new List<string>();
+            using (var form = new PcscBridgeOptionsForm(config, false))
+            using (var script = new UiScript(
+                Do(() =>
+                {
+                    Find<TextBox>("eLogDirectory").Text = logs;
+                    Find<CheckBox>("cbLogToFile").Checked = true;
+                    Find<RadioButton>("rbLogLevelDebug").Checked = true;
+                    Find<CheckBox>("cbRotateLogs").Checked = true;
+                    Find<NumericUpDown>("udRotateLogs").Value = 12;
+                    Find<CheckBox>("cbSyslog").Checked = true;
+                    Find<CheckBox>("cbDisableSplashScreen").Checked = true;
+                    Find<CheckBox>("cbServiceEnabled").Checked = true;
+                }),
+                // The experimental warning is answered Yes before dynamic instances are enabled.
+                Do(() => Find<CheckBox>("cbDynamicEnabled").BeginInvoke(new Action(() => Find<CheckBox>("cbDynamicEnabled").Checked = true))),
+                Answer("Yes"),
+                // A log directory that does not exist keeps the dialog open.
+                Do(() => { Find<TextBox>("eLogDirectory").Text = Path.Combine(logs, "missing"); Find<RadioButton>("rbLogLevelTrace").Checked = true; }),
+                () => Click("btnClose"),
+                Answer("OK", texts),
+                // Under Mono the Close button's DialogResult and its Close() each ask once.
+                () => Window("MessageBoxForm") == null || (Answer("OK")() && false),
+                Do(() => { Find<TextBox>("eLogDirectory").Text = logs; Find<RadioButton>("rbLogLevelDebug").Checked = true; }),
+                () => Click("btnClose")))
+            {
+                form.ShowDialog();
+                Assert.True(script.Done);
+            }
+
+            Assert.Contains("Invalid directory", texts.Single());
+            var read = new BridgeConfig();
+            Assert.True(read.LogToFile);
+            Assert.Equal(logs, read.LogDirectory);
+            Assert.Equal(VeldaNix.LibCs.Logger.Level.Debug, read.LogLevel);
+            Assert.Equal(12, read.LogRotate);
+            Assert.True(read.LogToSyslog);
+            Assert.True(read.DisableSplashScreen);
+            Assert.True(read.ServiceEnabled);
+            Assert.True(read.DynamicEnabled);
+            read.LogToFile = read.LogToSyslog = read.ServiceEnabled = read.DynamicEnabled = false;
+        }
+
+        [Fact]
+        public void NetworkManualPageRefusesAnEmptyOrUnresolvableAddress()
+        {
+            var texts = new List<string>();
+            bool installed = true;
+            string state = null;
+            using (var script = new UiScript(
+                Do(() => { Find<RadioButton>("rbNetworkGroup").Checked = true; Find<RadioButton>("rbNetworkManual").Checked = true; }),
+                () => Click("btnNext"),
+                () => Find<TextBox>("eServer") != null && Find<TextBox>("eServer").Visible,
+                () => Click("btnResolv"),
+                Answer("OK", texts),
+                Do(() => Find<TextBox>("eServer").Text = "no-such-host.invalid"),
+                () => Click("btnResolv"),
+                Answer("OK", texts),
+                Do(() => state = Find<TextBox>("eAddress").Text + Find<Button>("btnPing").Enabled + Find<Button>("btnNext").Enabled),
+                () => Click("btnCancel")))
+            {
+                installed = WizardAddDevice.Run(null, new BridgeConfig(), false, new List<string>(), false);
+                Assert.True(script.Done);
+            }
+            Assert.False(installed);
+            // No address, so neither Ping nor Next.
+            Assert.Equal("FalseFalse", state);
+            Assert.Equal(2, texts.Count);
+            Assert.All(texts, t => Assert.Contains("DNS resolution failed", t));
+        }
+    }
+}
