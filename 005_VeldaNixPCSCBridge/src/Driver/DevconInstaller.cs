@@ -24,7 +24,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
         public const string MutexName = "Global\\VeldaNixPcscBridge#DevconInstaller";
         private static Mutex mutex;
         private static Logger logger;
-        private static UInt32 LastError = 0;
+        internal static UInt32 LastError = 0;
         private bool disposed = false;
 
         /// <summary>

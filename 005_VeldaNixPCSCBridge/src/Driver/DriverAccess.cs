@@ -125,6 +125,9 @@ namespace VeldaNix.PCSC.Bridge.Driver
                     {
                         // Description du driver
                         driver.Description = (string)driverKey.GetValue("DeviceDesc");
+                        // Closed once read: Mono keeps an open key's folder and values cached, even
+                        // after the device manager has removed the key.
+                        driverKey.Close();
                         logger.trace("\t\tDescription={0}", driver.Description);
                         // The trailing space in "VeldaNix " is part of the match, so a description
                         // with the bare word alone is ignored.

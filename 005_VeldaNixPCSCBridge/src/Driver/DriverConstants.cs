@@ -83,7 +83,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
         }
         public static KeyValuePair<string, string> GetOSVersionAndCaption()
         {
-            KeyValuePair<string, string> kvp = new KeyValuePair<string, string>();
+            KeyValuePair<string, string> kvp = new KeyValuePair<string, string>("", "");
             ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT Caption, Version FROM Win32_OperatingSystem");
             try
             {

@@ -93,6 +93,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
             string driver_id;
             if (!di.Install(InstanceNumber, out driver_id))
             {
+                LastError = DevconInstaller.LastError;
                 logger.error("Failed to install the driver");
                 if (!DriverParameters.Remove(InstanceNumber))
                     logger.warning("You may have to do some manual cleanup in the registry and in the device manager");
@@ -123,7 +124,10 @@ namespace VeldaNix.PCSC.Bridge.Driver
             di.Dispose();
 
             if (!ret)
+            {
+                LastError = DevconInstaller.LastError;
                 logger.warning("Failed to uninstall {0}", driverInfo.InstanceNumber);
+            }
 
             logger.trace("Deleting driver keys from registry ({0})", driverInfo.RegistryKeyName);
             try
