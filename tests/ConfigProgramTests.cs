@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using PcscBridgeConfig;
 using PcscBridgeConfig.Wizards;
+using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
+using VeldaNix.PCSC.Bridge.Driver;
 using Xunit;
 
 namespace PcscBridge.Tests
@@ -117,9 +122,94 @@ namespace PcscBridge.Tests
             };
         }
 
+        private static Func<bool> Wait(int ms)
+        {
+            DateTime until = DateTime.MaxValue;
+            return () =>
+            {
+                if (until == DateTime.MaxValue)
+                    until = DateTime.Now.AddMilliseconds(ms);
+                return DateTime.Now >= until;
+            };
+        }
+
         private static Func<bool> Do(Action a)
         {
             return () => { a(); return true; };
+        }
+
+        private static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>
+        /// Starts the reader stand-in and returns it once it has printed its first line, such as
+        /// "listening on 127.0.0.1:PORT".
+        /// </summary>
+        private static Process StartReader(string args, out string line)
+        {
+            var p = Process.Start(new ProcessStartInfo("mono", Path.Combine(OutDir, "ReaderStandIn.exe") + " " + args)
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            line = p.StandardOutput.ReadLine();
+            return p;
+        }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static string Run(string program, string args)
+        {
+            var p = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+
+        /// <summary>
+        /// The last step of an installation: waits for the installing page to end and leaves the
+        /// wizard with its Cancel button, which then reads Close on success. Message boxes on the
+        /// way are kept and answered OK.
+        /// </summary>
+        private static Func<bool> LeaveWhenInstalled(List<string> texts)
+        {
+            return () =>
+            {
+                if (Answer("OK", texts)())
+                    return false;
+                Button cancel = Find<Button>("btnCancel");
+                return (Window("WizardAddDevice") != null) && cancel.Enabled && (cancel.Text == "Close" || texts.Count > 0) && Click(cancel);
+            };
+        }
+
+        /// <summary>
+        /// The instance the wizard installed for this link: its driver is present, its static
+        /// configuration written, its bridge running and carrying an APDU to the reader's card.
+        /// Removes it afterwards.
+        /// </summary>
+        private static void AssertBridged(Func<BridgeConfig.StaticInstanceConfig, bool> match)
+        {
+            var config = BridgeConfig.StaticInstanceConfig.Enum(false).Single(match);
+            int n = config.InstanceNumber;
+            try
+            {
+                Assert.Contains(DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List), d => d.InstanceNumber == n);
+                for (int i = 0; i < 100 && !BridgeEngine.IsRunning(n); i++)
+                    Thread.Sleep(100);
+                Assert.True(BridgeEngine.IsRunning(n));
+                // SELECT of the stand-in card's application.
+                Assert.EndsWith("9000", Run(Path.Combine(OutDir, "driver-standin"), string.Format("apdu {0} 0 00A4040005F0564E5801 -t 10000", n)).Trim());
+            }
+            finally
+            {
+                BridgeEngine.Stop(n);
+                foreach (var d in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Where(d => d.InstanceNumber == n))
+                    DriverInstaller.Uninstall(d);
+                BridgeConfig.StaticInstanceConfig.Remove(n);
+            }
         }
 
         private static void SetSimulateNoLicense(bool value)
@@ -221,6 +311,40 @@ namespace PcscBridge.Tests
             Assert.Equal("FalseFalse", state);
             Assert.Equal(2, texts.Count);
             Assert.All(texts, t => Assert.Contains("DNS resolution failed", t));
+        }
+        [Fact]
+        public void WithSimulatedNoLicenceTheMainWindowListsAnInstanceEvenWithoutItsConfiguration()
+        {
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            int n;
+            Assert.True(DriverParameters.Prepare());
+            Assert.True(DriverInstaller.Install(false, "VeldaNix Test", new[] { "Slot" }, out n));
+            SetSimulateNoLicense(true);
+            string count = null, header = null;
+            try
+            {
+                using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
+                using (var form = new PcscBridgeConfigForm(true, new BridgeConfig(), stop))
+                using (var script = new UiScript(
+                    () => { Form f = Window("PcscBridgeLicenseForm"); if (f == null) return false; f.Close(); return true; },
+                    Answer("Retry"),
+                    // No static configuration: the one-second refresh still lists the driver.
+                    () => (count = Find<Label>("lbInstanceCount").Text).Contains("Bridge driver"),
+                    Wait(1500),
+                    Do(() => { header = Find<Label>("lbInstanceCount").Text; form.Close(); })))
+                {
+                    Application.Run(form);
+                    Assert.True(script.Done);
+                }
+            }
+            finally
+            {
+                SetSimulateNoLicense(false);
+                foreach (var d in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Where(d => d.InstanceNumber == n))
+                    DriverInstaller.Uninstall(d);
+            }
+            Assert.Equal("1 Bridge driver, not running", count);
+            Assert.Equal(count, header);
         }
     }
 }

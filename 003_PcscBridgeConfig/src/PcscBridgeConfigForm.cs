@@ -476,7 +476,7 @@ namespace PcscBridgeConfig
             else if (driverCount == 1)
             {
                 msg = T._("{0} Bridge driver, {1}running", driverCount,
-                    (runningInstanceCount == 0) ? " " + T._("not") : "");
+                    (runningInstanceCount == 0) ? T._("not") + " " : "");
             }
             else
             {

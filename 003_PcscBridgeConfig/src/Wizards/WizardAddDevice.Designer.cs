@@ -18,7 +18,7 @@ namespace PcscBridgeConfig.Wizards
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(WizardAddDevice));
-            this.pLeft = new System.Windows.Forms.Panel();
+            this.pHeader = new System.Windows.Forms.Panel();
             this.imgWizard = new System.Windows.Forms.PictureBox();
             this.lbSubTitle = new System.Windows.Forms.Label();
             this.lbTitle = new System.Windows.Forms.Label();
@@ -27,19 +27,19 @@ namespace PcscBridgeConfig.Wizards
             this.btnCancel = new System.Windows.Forms.Button();
             this.btnNext = new System.Windows.Forms.Button();
             this.btnPrevious = new System.Windows.Forms.Button();
-            this.pLeft.SuspendLayout();
+            this.pHeader.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.imgWizard)).BeginInit();
             this.pBottom.SuspendLayout();
             this.SuspendLayout();
             // 
-            // pLeft
+            // pHeader
             // 
-            resources.ApplyResources(this.pLeft, "pLeft");
-            this.pLeft.BackColor = System.Drawing.SystemColors.Window;
-            this.pLeft.Controls.Add(this.imgWizard);
-            this.pLeft.Controls.Add(this.lbSubTitle);
-            this.pLeft.Controls.Add(this.lbTitle);
-            this.pLeft.Name = "pLeft";
+            resources.ApplyResources(this.pHeader, "pHeader");
+            this.pHeader.BackColor = System.Drawing.SystemColors.Window;
+            this.pHeader.Controls.Add(this.imgWizard);
+            this.pHeader.Controls.Add(this.lbSubTitle);
+            this.pHeader.Controls.Add(this.lbTitle);
+            this.pHeader.Name = "pHeader";
             // 
             // imgWizard
             // 
@@ -94,13 +94,13 @@ namespace PcscBridgeConfig.Wizards
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.Controls.Add(this.pContent);
             this.Controls.Add(this.pBottom);
-            this.Controls.Add(this.pLeft);
+            this.Controls.Add(this.pHeader);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "WizardAddDevice";
             this.ShowInTaskbar = false;
-            this.pLeft.ResumeLayout(false);
+            this.pHeader.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.imgWizard)).EndInit();
             this.pBottom.ResumeLayout(false);
             this.ResumeLayout(false);
@@ -108,7 +108,7 @@ namespace PcscBridgeConfig.Wizards
 
         #endregion
 
-        private System.Windows.Forms.Panel pLeft;
+        private System.Windows.Forms.Panel pHeader;
         private System.Windows.Forms.PictureBox imgWizard;
         private System.Windows.Forms.Label lbSubTitle;
         private System.Windows.Forms.Label lbTitle;
