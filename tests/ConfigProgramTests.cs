@@ -12,6 +12,7 @@ using PcscBridgeConfig.Wizards;
 using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
 using VeldaNix.PCSC.Bridge.Driver;
+using VeldaNix.PCSC.Bridge.Forms;
 using Xunit;
 
 namespace PcscBridge.Tests
@@ -31,7 +32,8 @@ namespace PcscBridge.Tests
         /// <summary>
         /// Plays steps against the open windows from a WinForms timer, so they also run while a
         /// modal dialog or message box waits. A step returns false to be tried again on the next
-        /// tick. After a minute every window is closed, so a stuck test fails instead of hanging.
+        /// tick. After a minute it throws, out of the modal loop, so a stuck test fails instead of
+        /// hanging.
         /// </summary>
         private sealed class UiScript : IDisposable
         {
@@ -57,8 +59,10 @@ namespace PcscBridge.Tests
                 {
                     if (DateTime.Now > deadline)
                     {
+                        timer.Stop();
                         foreach (Form f in Enumerable.Reverse(Forms()))
-                            f.BeginInvoke(new Action(() => { f.Close(); f.Dispose(); }));
+                            f.Dispose();
+                        throw new TimeoutException(string.Format("UI script stuck with {0} steps left", steps.Count));
                     }
                     else if ((steps.Count > 0) && steps.Peek()())
                         steps.Dequeue();
@@ -188,28 +192,40 @@ namespace PcscBridge.Tests
         /// <summary>
         /// The instance the wizard installed for this link: its driver is present, its static
         /// configuration written, its bridge running and carrying an APDU to the reader's card.
-        /// Removes it afterwards.
         /// </summary>
         private static void AssertBridged(Func<BridgeConfig.StaticInstanceConfig, bool> match)
         {
-            var config = BridgeConfig.StaticInstanceConfig.Enum(false).Single(match);
-            int n = config.InstanceNumber;
-            try
+            int n = BridgeConfig.StaticInstanceConfig.Enum(false).Single(match).InstanceNumber;
+            Assert.Contains(n, Instances());
+            for (int i = 0; i < 100 && !BridgeEngine.IsRunning(n); i++)
+                Thread.Sleep(100);
+            Assert.True(BridgeEngine.IsRunning(n));
+            // SELECT of the stand-in card's application.
+            Assert.EndsWith("9000", Run(Path.Combine(OutDir, "driver-standin"), string.Format("apdu {0} 0 00A4040005F0564E5801 -t 10000", n)).Trim());
+        }
+
+        private static List<int> Instances()
+        {
+            return DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Select(d => d.InstanceNumber).ToList();
+        }
+
+        /// <summary>
+        /// Stops, uninstalls and forgets every driver instance a test added to those it found.
+        /// </summary>
+        private static void RemoveInstancesBut(List<int> before)
+        {
+            foreach (var d in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Where(d => !before.Contains(d.InstanceNumber)))
             {
-                Assert.Contains(DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List), d => d.InstanceNumber == n);
-                for (int i = 0; i < 100 && !BridgeEngine.IsRunning(n); i++)
-                    Thread.Sleep(100);
-                Assert.True(BridgeEngine.IsRunning(n));
-                // SELECT of the stand-in card's application.
-                Assert.EndsWith("9000", Run(Path.Combine(OutDir, "driver-standin"), string.Format("apdu {0} 0 00A4040005F0564E5801 -t 10000", n)).Trim());
+                BridgeEngine.Stop(d.InstanceNumber);
+                DriverInstaller.Uninstall(d);
+                BridgeConfig.StaticInstanceConfig.Remove(d.InstanceNumber);
             }
-            finally
-            {
-                BridgeEngine.Stop(n);
-                foreach (var d in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Where(d => d.InstanceNumber == n))
-                    DriverInstaller.Uninstall(d);
-                BridgeConfig.StaticInstanceConfig.Remove(n);
-            }
+        }
+
+        private static void Kill(Process p)
+        {
+            if (!p.HasExited)
+                p.Kill();
         }
 
         private static void SetSimulateNoLicense(bool value)
@@ -312,10 +328,134 @@ namespace PcscBridge.Tests
             Assert.Equal(2, texts.Count);
             Assert.All(texts, t => Assert.Contains("DNS resolution failed", t));
         }
+        /// <summary>
+        /// Goes through the network manual page with the reader stand-in's address and port, then
+        /// installs.
+        /// </summary>
+        private static bool NetworkManualInstall(int port, List<string> texts)
+        {
+            using (var script = new UiScript(
+                Do(() => { Find<RadioButton>("rbNetworkGroup").Checked = true; Find<RadioButton>("rbNetworkManual").Checked = true; }),
+                () => Click("btnNext"),
+                () => Find<TextBox>("eServer") != null && Find<TextBox>("eServer").Visible,
+                Do(() => Find<TextBox>("eServer").Text = "127.0.0.1"),
+                () => Click("btnResolv"),
+                () => Click("btnPing"),
+                Do(() => { Find<CheckBox>("cbTcpPortDefault").Checked = false; Find<NumericUpDown>("udTcpPort").Value = port; }),
+                () => Click("btnTest"),
+                () => Click("btnNext"),
+                LeaveWhenInstalled(texts)))
+            {
+                bool installed = WizardAddDevice.Run(null, new BridgeConfig(), false, new List<string>(), false);
+                Assert.True(script.Done);
+                return installed;
+            }
+        }
+
+        [Fact(Skip = "needs PcscBridge.exe (issue 5), which starts the bridge")]
+        public void NetworkManualWizardInstallsADriverAndStartsABridgeThatAnswersAnApdu()
+        {
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            var texts = new List<string>();
+            string line;
+            Process reader = StartReader("--tcp-listen=0", out line);
+            List<int> before = Instances();
+            try
+            {
+                int port = int.Parse(line.Substring(line.LastIndexOf(':') + 1));
+                Assert.True(NetworkManualInstall(port, texts));
+                Assert.Empty(texts);
+                AssertBridged(c => c.LinkType == "TcpClient" && c.Server == "127.0.0.1" && c.TcpPort == port);
+            }
+            finally
+            {
+                RemoveInstancesBut(before);
+                Kill(reader);
+            }
+        }
+
+        [Fact]
+        public void InstallingPageThatFailedSaysSoAndLetsTheUserLeave()
+        {
+            // The device manager stand-in can't make its state folder under a file, so the
+            // driver install fails.
+            string file = Path.Combine(TestEnv.NewFolder("blocked"), "file");
+            File.WriteAllText(file, "");
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", Path.Combine(file, "standin"));
+            var texts = new List<string>();
+            string line;
+            Process reader = StartReader("--tcp-listen=0", out line);
+            try
+            {
+                Assert.False(NetworkManualInstall(int.Parse(line.Substring(line.LastIndexOf(':') + 1)), texts));
+                Assert.Contains("Bridge installation Failed", texts.Single());
+            }
+            finally { Kill(reader); }
+        }
+
+        /// <summary>
+        /// Goes through the Expert page with the given choice and test, then installs.
+        /// </summary>
+        private static void ExpertInstall(Func<bool> choose, Func<bool> test)
+        {
+            var texts = new List<string>();
+            bool installed;
+            using (var script = new UiScript(
+                Do(() => Find<RadioButton>("rbExpert").Checked = true),
+                () => Click("btnNext"),
+                () => Find<RadioButton>("rbModeTcpServer") != null && Find<RadioButton>("rbModeTcpServer").Visible,
+                choose,
+                test,
+                () => Click("btnNext"),
+                LeaveWhenInstalled(texts)))
+            {
+                installed = WizardAddDevice.Run(null, new BridgeConfig(), false, new List<string>(), true);
+                Assert.True(script.Done);
+            }
+            Assert.Empty(texts);
+            Assert.True(installed);
+        }
+
+        [Fact(Skip = "needs PcscBridge.exe (issue 5), which starts the bridge")]
+        public void ExpertWizardBridgesATcpServerAndAPipeClientLink()
+        {
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            int port = FreePort();
+            string pipe = "config-test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string line;
+            Process connecting = StartReader("--tcp-connect=" + port, out line);
+            Process serving = StartReader("--pipe-server=" + pipe, out line);
+            List<int> before = Instances();
+            try
+            {
+                ExpertInstall(
+                    Do(() =>
+                    {
+                        Find<RadioButton>("rbModeTcpServer").Checked = true;
+                        Find<CheckBox>("cbTcpServerDefaultPort").Checked = false;
+                        Find<NumericUpDown>("udTcpServerPort").Value = port;
+                        Find<RadioButton>("rbTcpServerClosed").Checked = true;
+                    }),
+                    () => Click("btnTcpServerTest"));
+                AssertBridged(c => c.LinkType == "TcpServer" && c.TcpPort == port);
+
+                ExpertInstall(
+                    Do(() => { Find<RadioButton>("rbModePipeClient").Checked = true; Find<TextBox>("ePipeName").Text = pipe; }),
+                    () => Click("btnPipeTest"));
+                AssertBridged(c => c.LinkType == "PipeClient" && c.PipeName == pipe);
+            }
+            finally
+            {
+                RemoveInstancesBut(before);
+                Kill(connecting);
+                Kill(serving);
+            }
+        }
         [Fact]
         public void WithSimulatedNoLicenceTheMainWindowListsAnInstanceEvenWithoutItsConfiguration()
         {
             Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            List<int> before = Instances();
             int n;
             Assert.True(DriverParameters.Prepare());
             Assert.True(DriverInstaller.Install(false, "VeldaNix Test", new[] { "Slot" }, out n));
@@ -340,11 +480,72 @@ namespace PcscBridge.Tests
             finally
             {
                 SetSimulateNoLicense(false);
-                foreach (var d in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Where(d => d.InstanceNumber == n))
-                    DriverInstaller.Uninstall(d);
+                RemoveInstancesBut(before);
             }
-            Assert.Equal("1 Bridge driver, not running", count);
+            Assert.Equal((before.Count == 0) ? "1 Bridge driver, not running" : string.Format("{0} Bridge drivers, 0 running", before.Count + 1), count);
             Assert.Equal(count, header);
+        }
+        [Fact(Skip = "needs PcscBridge.exe (issue 5), which starts the bridge")]
+        public void MainWindowStartsStopsAndRemovesAnInstanceThroughPcscBridge()
+        {
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            string line;
+            Process reader = StartReader("--tcp-listen=0", out line);
+            List<int> before = Instances();
+            int n;
+            Assert.True(DriverParameters.Prepare());
+            Assert.True(DriverInstaller.Install(false, "VeldaNix Remote Reader", new[] { "Contactless" }, out n));
+            var config = BridgeConfig.StaticInstanceConfig.Create(n);
+            config.LinkType = "TcpClient";
+            config.Server = "127.0.0.1";
+            config.TcpPort = int.Parse(line.Substring(line.LastIndexOf(':') + 1));
+            SetSimulateNoLicense(true);
+            var seen = new List<string>();
+            Func<bool, Func<bool>> count = running => () =>
+            {
+                string text = (before.Count == 0)
+                    ? (running ? "1 Bridge driver, running" : "1 Bridge driver, not running")
+                    : string.Format("{0} Bridge drivers, {1} running", before.Count + 1, running ? 1 : 0);
+                if (Find<Label>("lbInstanceCount").Text != text)
+                    return false;
+                seen.Add(text);
+                return true;
+            };
+            try
+            {
+                using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
+                using (var form = new PcscBridgeConfigForm(true, new BridgeConfig(), stop))
+                using (var script = new UiScript(
+                    () => { Form f = Window("PcscBridgeLicenseForm"); if (f == null) return false; f.Close(); return true; },
+                    Answer("Retry"),
+                    count(false),
+                    Do(() => Find<PcscBridgeInstanceControl>("PcscBridgeInstanceControl").hExpander.Expand()),
+                    () => Click("btnStart"),
+                    count(true),
+                    () => Click("btnStop"),
+                    count(false),
+                    () => Click("btnStartAll"),
+                    count(true),
+                    () => Click("btnStopAll"),
+                    count(false),
+                    () => Click("btnRemove"),
+                    Answer("Yes"),
+                    () => !Instances().Contains(n),
+                    Do(() => form.Close())))
+                {
+                    Application.Run(form);
+                    Assert.True(script.Done);
+                }
+            }
+            finally
+            {
+                SetSimulateNoLicense(false);
+                RemoveInstancesBut(before);
+                Kill(reader);
+            }
+            Assert.Equal(5, seen.Count);
+            Assert.Null(BridgeConfig.StaticInstanceConfig.Load(n));
+            Assert.DoesNotContain(DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List), d => d.InstanceNumber == n);
         }
     }
 }
