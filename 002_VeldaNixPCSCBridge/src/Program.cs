@@ -1928,9 +1928,11 @@ namespace VeldaNix.PCSC.Bridge
             VeldaNix.LibCs.Logger.UseFifo = true;
 
             // When the Service Control Manager starts the process, UserInteractive is false and
-            // the same executable runs as PcscBridgeService instead of parsing an action.
+            // the same executable runs as PcscBridgeService instead of parsing an action. Mono
+            // reports UserInteractive false even from a shell, and its mono-service starts the
+            // process with no arguments, so any argument also means the command line.
             // ServiceBase.Run blocks until the service stops.
-            if (Environment.UserInteractive)
+            if (Environment.UserInteractive || (args.Length > 0))
             {
                 Program program = new Program();
                 return (int)program._Main(args);
