@@ -153,9 +153,9 @@ namespace PcscBridge.Tests
             Assert.Equal(2, meta.SlotCount);
             Assert.Equal(new[] { "Contactless", "Contact" }, meta.SlotNames);
 
-            // The probe releases the device, so the bridge can take it next; a callback that
-            // answers false stops the probe.
-            Assert.True(link.Connect(1000));
+            // The probe releases the device, so the bridge can take it next once the reader has
+            // seen the host leave; a callback that answers false stops the probe.
+            WaitFor(() => link.Connect(1000));
             Assert.False(ProbeDevice(link, out meta, s => s < ProbeProgressStep.ReadMetaData));
             Assert.False(link.IsConnected);
         }
