@@ -197,9 +197,10 @@ namespace PcscBridge.Tests
         {
             int n = BridgeConfig.StaticInstanceConfig.Enum(false).Single(match).InstanceNumber;
             Assert.Contains(n, Instances());
-            for (int i = 0; i < 100 && !BridgeEngine.IsRunning(n); i++)
+            Func<bool> connected = () => BridgeEngine.IsRunning(n) && (BridgeConfig.InstanceRuntime.Load(n)?.Connected ?? false);
+            for (int i = 0; i < 100 && !connected(); i++)
                 Thread.Sleep(100);
-            Assert.True(BridgeEngine.IsRunning(n));
+            Assert.True(connected());
             // SELECT of the stand-in card's application.
             Assert.EndsWith("9000", Run(Path.Combine(OutDir, "driver-standin"), string.Format("apdu {0} 0 00A4040005F0564E5801 -t 10000", n)).Trim());
         }
@@ -220,6 +221,19 @@ namespace PcscBridge.Tests
                 DriverInstaller.Uninstall(d);
                 BridgeConfig.StaticInstanceConfig.Remove(d.InstanceNumber);
             }
+        }
+
+        /// <summary>
+        /// PcscBridge.exe removed the driver parameters key of the instance in its own process,
+        /// while Mono's registry in this one still holds the key as the window opened it (and
+        /// would write a later instance of that number into a folder that is gone). The key is
+        /// laid on disk again and deleted here, which makes this process forget it too.
+        /// </summary>
+        private static void ForgetDriverParameters(int n)
+        {
+            string key = Path.Combine(DriverConstants.GetDriverConfigRegistryKey(), DriverConstants.GetDriverInstanceName(n));
+            Directory.CreateDirectory(Path.Combine(TestEnv.RegistryPath, "LocalMachine", key.Replace('\\', '/').ToLowerInvariant()));
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(key, false);
         }
 
         private static void Kill(Process p)
@@ -352,7 +366,7 @@ namespace PcscBridge.Tests
             }
         }
 
-        [Fact(Skip = "needs PcscBridge.exe (issue 5), which starts the bridge")]
+        [Fact]
         public void NetworkManualWizardInstallsADriverAndStartsABridgeThatAnswersAnApdu()
         {
             Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
@@ -416,7 +430,7 @@ namespace PcscBridge.Tests
             Assert.True(installed);
         }
 
-        [Fact(Skip = "needs PcscBridge.exe (issue 5), which starts the bridge")]
+        [Fact]
         public void ExpertWizardBridgesATcpServerAndAPipeClientLink()
         {
             Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
@@ -485,7 +499,7 @@ namespace PcscBridge.Tests
             Assert.Equal((before.Count == 0) ? "1 Bridge driver, not running" : string.Format("{0} Bridge drivers, 0 running", before.Count + 1), count);
             Assert.Equal(count, header);
         }
-        [Fact(Skip = "needs PcscBridge.exe (issue 5), which starts the bridge")]
+        [Fact]
         public void MainWindowStartsStopsAndRemovesAnInstanceThroughPcscBridge()
         {
             Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
@@ -543,6 +557,7 @@ namespace PcscBridge.Tests
                 RemoveInstancesBut(before);
                 Kill(reader);
             }
+            ForgetDriverParameters(n);
             Assert.Equal(5, seen.Count);
             Assert.Null(BridgeConfig.StaticInstanceConfig.Load(n));
             Assert.DoesNotContain(DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List), d => d.InstanceNumber == n);

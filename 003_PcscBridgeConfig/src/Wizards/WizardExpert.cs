@@ -461,11 +461,12 @@ namespace PcscBridgeConfig.Wizards
             if (bridge == null)
                 return;
 
-            // The wait happens only if the listener started. It blocks this handler for up to 5000
-            // ms until a device connects.
+            // The callback is set before listening starts, so a device already waiting to connect
+            // is not missed. The wait happens only if the listener started. It blocks this handler
+            // for up to 5000 ms until a device connects.
+            bridge.OnConnected = OnWaitClient;
             if (bridge.Start())
             {
-                bridge.OnConnected = OnWaitClient;
                 if (EventTodo.WaitOne(5000))
                 {
                     resolved = pinged = connected = true;
