@@ -800,14 +800,12 @@ namespace VeldaNix.PCSC.Bridge
 			if (bNeedLicense && bridgeLicense != License.VerifyE.FullLicense)
 			{
 				instanceLogger.error("Instance {0} requires an Open license", staticInstanceConfig.InstanceNumber);
-				instanceStartingMutex.ReleaseMutex();
 				return;
 			}
 
 			if (link == null)
 			{
 				instanceLogger.error("Link type {0} is not supported", staticInstanceConfig.LinkType);
-				instanceStartingMutex.ReleaseMutex();
 				return;
 			}
 
@@ -906,16 +904,19 @@ namespace VeldaNix.PCSC.Bridge
 		#endregion
 
 		private System.ComponentModel.IContainer components;
-		private System.Windows.Forms.Timer timerHouseKeeping;
+		private System.Timers.Timer timerHouseKeeping;
 
 		private void InitializeComponent()
 		{
 			this.components = new System.ComponentModel.Container();
 
-			this.timerHouseKeeping = new System.Windows.Forms.Timer(this.components);
+			// A System.Timers.Timer ticks on a pool thread: the service has no message loop for a
+			// Windows Forms timer.
+			this.timerHouseKeeping = new System.Timers.Timer();
+			this.components.Add(this.timerHouseKeeping);
 			this.timerHouseKeeping.Enabled = true;
 			this.timerHouseKeeping.Interval = 30000;
-			this.timerHouseKeeping.Tick += new System.EventHandler(this.timerHouseKeeping_Tick);
+			this.timerHouseKeeping.Elapsed += new System.Timers.ElapsedEventHandler(this.timerHouseKeeping_Tick);
 			
 			this.CanHandlePowerEvent = true;
 			this.CanShutdown = true;

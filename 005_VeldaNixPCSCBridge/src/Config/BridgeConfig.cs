@@ -280,8 +280,12 @@ namespace VeldaNix.PCSC.Bridge.Config
                 return string.Format(@"{0}\{1:D4}", StaticInstancesKeyName, instanceNumber);
             }
 
-            /// <summary>True (the default) when the service runs this instance; false when it is started in a user session only.</summary>
-            public bool RunInService { get { return Get("RunInService", true); } }
+            /// <summary>
+            /// The service runs every configured static instance: nothing stores a choice, and
+            /// "start --all" starts the same set in a user session (an instance already running is
+            /// skipped by either).
+            /// </summary>
+            public bool RunInService { get { return true; } }
 
             /// <summary>
             /// The id of the link this instance is configured for, as BridgeLink.GetConnectionId
