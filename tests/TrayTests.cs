@@ -10,6 +10,7 @@ using PcscBridgeTray;
 using VeldaNix.LibCs;
 using VeldaNix.LibCs.Windows.Forms;
 using VeldaNix.PCSC.Bridge.Config;
+using VeldaNix.PCSC.Bridge.Driver;
 using VeldaNix.PCSC.Bridge.Forms;
 using Xunit;
 
@@ -201,6 +202,20 @@ namespace PcscBridge.Tests
         [Fact]
         public void StatusAndAboutOpenFromTheMenu()
         {
+            // Three instances installed on the driver stand-in: one configured and stopped, one
+            // configured with its bridge running, one without configuration.
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            Assert.True(DriverParameters.Prepare());
+            var numbers = new List<int>();
+            foreach (string name in new[] { "Stopped", "Running", "Other" })
+            {
+                Assert.True(DriverInstaller.Install(false, name + " Reader", new[] { "Slot" }, out int n));
+                numbers.Add(n);
+            }
+            BridgeConfig.StaticInstanceConfig.Create(numbers[0]).LinkType = "TcpClient";
+            BridgeConfig.StaticInstanceConfig.Create(numbers[1]).LinkType = "PipeServer";
+            var runtime = BridgeConfig.InstanceRuntime.Create(numbers[1], false, false);
+
             var tray = new PcscBridgeTrayForm(false, config, null, true);
             Call(tray, "miStatus_Click");
             Call(tray, "miStatus_Click");
@@ -209,8 +224,18 @@ namespace PcscBridge.Tests
 
             // One status window however often it is asked for.
             var status = Application.OpenForms.OfType<PcscBridgeStatusForm>().Single();
-            Assert.Equal(new[] { "Instance", "Bridge status", "PC/SC readers" },
-                ((ListView)Get(status, "lvInstances")).Columns.Cast<ColumnHeader>().Select(c => c.Text));
+            var list = (ListView)Get(status, "lvInstances");
+            Assert.Equal(new[] { "Instance", "Bridge status", "PC/SC readers" }, list.Columns.Cast<ColumnHeader>().Select(c => c.Text));
+            Func<string[]> rows = () => list.Items.Cast<ListViewItem>().OrderBy(i => int.Parse(i.Text))
+                .Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text))).ToArray();
+            Assert.Equal(new[] { numbers[0] + "|Not running|Stopped Reader Slot", numbers[1] + "|Waiting for reader|Running Reader Slot",
+                numbers[2] + "||(Error, dynamic instances not implemented)" }, rows());
+            // The list follows the bridge every second.
+            runtime.Connected = true;
+            Thread.Sleep(1100);
+            Application.DoEvents();
+            Assert.Equal(numbers[1] + "|Active|Running Reader Slot", rows()[1]);
+
             var about = Application.OpenForms.OfType<AboutForm>().Single();
             var texts = about.Controls.Cast<Control>().Select(c => c.Text).ToList();
             Assert.Contains(AppInfo.Name, texts);
@@ -221,6 +246,12 @@ namespace PcscBridge.Tests
             about.Close();
             Assert.Empty(Application.OpenForms.OfType<PcscBridgeStatusForm>());
             tray.Dispose();
+            BridgeConfig.InstanceRuntime.Remove(numbers[1]);
+            foreach (int n in numbers)
+            {
+                BridgeConfig.StaticInstanceConfig.Remove(n);
+                DriverInstaller.Uninstall(DriverAccess.GetDriver(n));
+            }
         }
 
         [Fact]
