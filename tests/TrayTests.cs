@@ -9,9 +9,11 @@ using System.Windows.Forms;
 using PcscBridgeTray;
 using VeldaNix.LibCs;
 using VeldaNix.LibCs.Windows.Forms;
+using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
 using VeldaNix.PCSC.Bridge.Driver;
 using VeldaNix.PCSC.Bridge.Forms;
+using VeldaNix.PCSC.Bridge.Link;
 using Xunit;
 
 namespace PcscBridge.Tests
@@ -255,8 +257,18 @@ namespace PcscBridge.Tests
         }
 
         [Fact]
-        public void ExitAsksAndClosesTheTrayOnlyWhenConfirmed()
+        public void ExitAsksAndStopsTheEnginesOnlyWhenConfirmed()
         {
+            // An engine of an installed instance runs (in this process), waiting for its reader.
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            Assert.True(DriverParameters.Prepare());
+            Assert.True(DriverInstaller.Install(false, "Exit Reader", new[] { "Slot" }, out int instance));
+            var engine = new BridgeEngine(new BridgeLink.PipeServer("tray-exit-" + Guid.NewGuid().ToString("N"), null), null, new DriverInterface(instance), false, null);
+            Assert.True(engine.Start());
+            for (int i = 0; (i < 100) && !BridgeEngine.IsRunning(instance); i++)
+                Thread.Sleep(50);
+            Assert.True(BridgeEngine.IsRunning(instance));
+
             using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
             {
                 var tray = new PcscBridgeTrayForm(false, config, stop, true);
@@ -270,16 +282,20 @@ namespace PcscBridge.Tests
                 Assert.Single(boxes);
                 Assert.StartsWith("VeldaNix PC/SC Bridge [Evaluation]: Exiting VeldaNix PC/SC Bridge tray", boxes[0]);
                 Assert.False(stop.WaitOne(0));
+                Assert.True(BridgeEngine.IsRunning(instance));
 
                 Answering(DialogResult.Yes, () => Call(tray, "miClose_Click"));
-                // The watcher thread closes the form; closing stops the engines when no service runs.
-                for (int i = 0; (i < 50) && !closed; i++)
+                // The watcher thread closes the form; closing stops the engines, as no service runs.
+                for (int i = 0; (i < 100) && !closed; i++)
                 {
                     Application.DoEvents();
                     Thread.Sleep(50);
                 }
                 Assert.True(closed);
             }
+            Assert.True(System.Threading.Tasks.Task.Run(() => engine.Join()).Wait(10000));
+            Assert.False(BridgeEngine.IsRunning(instance));
+            DriverInstaller.Uninstall(DriverAccess.GetDriver(instance));
         }
 
         [Fact]
