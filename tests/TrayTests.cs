@@ -138,13 +138,34 @@ namespace PcscBridge.Tests
                 Assert.Equal(3000, ((System.Windows.Forms.Timer)Get(tray, "timerHide")).Interval);
                 Assert.True(((System.Windows.Forms.Timer)Get(tray, "timerLicense")).Enabled);
                 Assert.Equal(600000, ((System.Windows.Forms.Timer)Get(tray, "timerLicense")).Interval);
-                // Configuration is offered only when PcscBridgeConfig.exe is there.
-                Assert.Equal(File.Exists(Path.Combine(AppInfo.ExecutionDirectory, "PcscBridgeConfig.exe")),
-                    ((ToolStripMenuItem)Get(tray, "miConfiguration")).Enabled);
 
                 stop.Set();
                 tray.Dispose();
             }
+        }
+
+        [Fact]
+        public void ConfigurationStartsTheConfigProgramWhenItIsThere()
+        {
+            string exe = Path.Combine(OutDir, "PcscBridgeConfig.exe");
+            var tray = new PcscBridgeTrayForm(false, config, null, true);
+            Call(tray, "PcscBridgeTrayForm_Load");
+            Assert.Equal(File.Exists(exe), ((ToolStripMenuItem)Get(tray, "miConfiguration")).Enabled);
+            if (File.Exists(exe))
+            {
+                Func<int[]> running = () => Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(n => n.All(char.IsDigit))
+                    .Where(n => { try { return File.ReadAllText("/proc/" + n + "/cmdline").Contains(exe); } catch (Exception) { return false; } })
+                    .Select(int.Parse).ToArray();
+                var before = running();
+                Call(tray, "miConfiguration_Click");
+                int[] started = null;
+                for (int i = 0; (i < 50) && ((started = running().Except(before).ToArray()).Length == 0); i++)
+                    Thread.Sleep(100);
+                Assert.NotEmpty(started);
+                foreach (int pid in started)
+                    Process.GetProcessById(pid).Kill();
+            }
+            tray.Dispose();
         }
 
         [Fact]
