@@ -97,6 +97,9 @@ namespace PcscBridge.Tests
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
+            // A registry and a device stack of its own: no instance of other tests is started.
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestEnv.NewFolder("registry");
+            psi.EnvironmentVariables["PCSC_STANDIN_DIR"] = TestEnv.NewFolder("standin");
             var lines = new List<string>();
             using (var p = Process.Start(psi))
             {
@@ -116,7 +119,7 @@ namespace PcscBridge.Tests
                 // PcscBridge.exe is started from the tray's own folder; without it the failure is
                 // reported as the code does.
                 if (File.Exists(Path.Combine(OutDir, "PcscBridge.exe")))
-                    Assert.True(logged("Exited OK") || logged("has exited with error"));
+                    Assert.True(logged("Exited OK"), string.Join("\n", lines));
                 else
                     Assert.True(logged("Failed to start all instances"));
             }
