@@ -84,16 +84,8 @@ namespace VeldaNix.LibCs.Windows
         /// </summary>
         public static void Show()
         {
-            try
-            {
-                if (!AttachConsole(-1 /* ATTACH_PARENT_PROCESS */))
-                    AllocConsole();
-            }
-            catch (Exception ex) when ((ex is DllNotFoundException) || (ex is EntryPointNotFoundException))
-            {
-                // No Windows console API (Mono on Linux): the process already writes to the
-                // terminal it was started from.
-            }
+            if (!AttachConsole(-1 /* ATTACH_PARENT_PROCESS */))
+                AllocConsole();
         }
     }
 }
