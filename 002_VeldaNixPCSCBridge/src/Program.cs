@@ -258,7 +258,7 @@ namespace VeldaNix.PCSC.Bridge
             if ((!clientMode) && (!serverMode) && (!tcpMode) && (!pipeMode))
             {
 
-                switch (instanceConfig.LinkType.ToLower())
+                switch ((instanceConfig.LinkType ?? "").ToLower())
                 {
                     case "pipeserver":
                         pipeMode = true;
@@ -870,7 +870,7 @@ namespace VeldaNix.PCSC.Bridge
                         }
                         // The open flag is only meaningful for a TCP server, so it is shown only
                         // for that link type, compared case-insensitively.
-                        if (staticInstanceConfig.LinkType.ToLower() == "tcpserver")
+                        if ((staticInstanceConfig.LinkType ?? "").ToLower() == "tcpserver")
                         {
                             Console.WriteLine("\t\tTcpServerOpen: {0}", staticInstanceConfig.TcpServerOpen.ToString().ToLower());
                         }
@@ -954,7 +954,7 @@ namespace VeldaNix.PCSC.Bridge
                 {
                     Console.WriteLine("\tTcpPort: {0}", instanceConfig.TcpPort);
                 }
-                if (instanceConfig.LinkType.ToLower() == "tcpserver")
+                if ((instanceConfig.LinkType ?? "").ToLower() == "tcpserver")
                 {
                     Console.WriteLine("\tTcpServerOpen: {0}", instanceConfig.TcpServerOpen.ToString().ToLower());
                 }
@@ -2517,7 +2517,9 @@ namespace VeldaNix.PCSC.Bridge
                         }
                     }
                     Console.WriteLine("\tServiceType: {0}", scController.ServiceType.ToString());
-                    Console.WriteLine("\tStartType: {0}", scController.StartType.ToString());
+                    // Read by name: Mono's ServiceController has no StartType, and a direct read
+                    // keeps this whole method from compiling there (MissingMethodException).
+                    Console.WriteLine("\tStartType: {0}", typeof(ServiceController).GetProperty("StartType").GetValue(scController).ToString());
 
                     Console.Write("\tStatus: ");
                     Console.BackgroundColor = backColor;
