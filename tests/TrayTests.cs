@@ -9,8 +9,11 @@ using System.Windows.Forms;
 using PcscBridgeTray;
 using VeldaNix.LibCs;
 using VeldaNix.LibCs.Windows.Forms;
+using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
+using VeldaNix.PCSC.Bridge.Driver;
 using VeldaNix.PCSC.Bridge.Forms;
+using VeldaNix.PCSC.Bridge.Link;
 using Xunit;
 
 namespace PcscBridge.Tests
@@ -94,6 +97,9 @@ namespace PcscBridge.Tests
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
+            // A registry and a device stack of its own: no instance of other tests is started.
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestEnv.NewFolder("registry");
+            psi.EnvironmentVariables["PCSC_STANDIN_DIR"] = TestEnv.NewFolder("standin");
             var lines = new List<string>();
             using (var p = Process.Start(psi))
             {
@@ -113,7 +119,7 @@ namespace PcscBridge.Tests
                 // PcscBridge.exe is started from the tray's own folder; without it the failure is
                 // reported as the code does.
                 if (File.Exists(Path.Combine(OutDir, "PcscBridge.exe")))
-                    Assert.True(logged("Exited OK") || logged("has exited with error"));
+                    Assert.True(logged("Exited OK"), string.Join("\n", lines));
                 else
                     Assert.True(logged("Failed to start all instances"));
             }
@@ -135,13 +141,34 @@ namespace PcscBridge.Tests
                 Assert.Equal(3000, ((System.Windows.Forms.Timer)Get(tray, "timerHide")).Interval);
                 Assert.True(((System.Windows.Forms.Timer)Get(tray, "timerLicense")).Enabled);
                 Assert.Equal(600000, ((System.Windows.Forms.Timer)Get(tray, "timerLicense")).Interval);
-                // Configuration is offered only when PcscBridgeConfig.exe is there.
-                Assert.Equal(File.Exists(Path.Combine(AppInfo.ExecutionDirectory, "PcscBridgeConfig.exe")),
-                    ((ToolStripMenuItem)Get(tray, "miConfiguration")).Enabled);
 
                 stop.Set();
                 tray.Dispose();
             }
+        }
+
+        [Fact]
+        public void ConfigurationStartsTheConfigProgramWhenItIsThere()
+        {
+            string exe = Path.Combine(OutDir, "PcscBridgeConfig.exe");
+            var tray = new PcscBridgeTrayForm(false, config, null, true);
+            Call(tray, "PcscBridgeTrayForm_Load");
+            Assert.Equal(File.Exists(exe), ((ToolStripMenuItem)Get(tray, "miConfiguration")).Enabled);
+            if (File.Exists(exe))
+            {
+                Func<int[]> running = () => Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(n => n.All(char.IsDigit))
+                    .Where(n => { try { return File.ReadAllText("/proc/" + n + "/cmdline").Contains(exe); } catch (Exception) { return false; } })
+                    .Select(int.Parse).ToArray();
+                var before = running();
+                Call(tray, "miConfiguration_Click");
+                int[] started = null;
+                for (int i = 0; (i < 50) && ((started = running().Except(before).ToArray()).Length == 0); i++)
+                    Thread.Sleep(100);
+                Assert.NotEmpty(started);
+                foreach (int pid in started)
+                    Process.GetProcessById(pid).Kill();
+            }
+            tray.Dispose();
         }
 
         [Fact]
@@ -201,6 +228,20 @@ namespace PcscBridge.Tests
         [Fact]
         public void StatusAndAboutOpenFromTheMenu()
         {
+            // Three instances installed on the driver stand-in: one configured and stopped, one
+            // configured with its bridge running, one without configuration.
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            Assert.True(DriverParameters.Prepare());
+            var numbers = new List<int>();
+            foreach (string name in new[] { "Stopped", "Running", "Other" })
+            {
+                Assert.True(DriverInstaller.Install(false, name + " Reader", new[] { "Slot" }, out int n));
+                numbers.Add(n);
+            }
+            BridgeConfig.StaticInstanceConfig.Create(numbers[0]).LinkType = "TcpClient";
+            BridgeConfig.StaticInstanceConfig.Create(numbers[1]).LinkType = "PipeServer";
+            var runtime = BridgeConfig.InstanceRuntime.Create(numbers[1], false, false);
+
             var tray = new PcscBridgeTrayForm(false, config, null, true);
             Call(tray, "miStatus_Click");
             Call(tray, "miStatus_Click");
@@ -209,8 +250,18 @@ namespace PcscBridge.Tests
 
             // One status window however often it is asked for.
             var status = Application.OpenForms.OfType<PcscBridgeStatusForm>().Single();
-            Assert.Equal(new[] { "Instance", "Bridge status", "PC/SC readers" },
-                ((ListView)Get(status, "lvInstances")).Columns.Cast<ColumnHeader>().Select(c => c.Text));
+            var list = (ListView)Get(status, "lvInstances");
+            Assert.Equal(new[] { "Instance", "Bridge status", "PC/SC readers" }, list.Columns.Cast<ColumnHeader>().Select(c => c.Text));
+            Func<string[]> rows = () => list.Items.Cast<ListViewItem>().OrderBy(i => int.Parse(i.Text))
+                .Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text))).ToArray();
+            Assert.Equal(new[] { numbers[0] + "|Not running|Stopped Reader Slot", numbers[1] + "|Waiting for reader|Running Reader Slot",
+                numbers[2] + "||(Error, dynamic instances not implemented)" }, rows());
+            // The list follows the bridge every second.
+            runtime.Connected = true;
+            Thread.Sleep(1100);
+            Application.DoEvents();
+            Assert.Equal(numbers[1] + "|Active|Running Reader Slot", rows()[1]);
+
             var about = Application.OpenForms.OfType<AboutForm>().Single();
             var texts = about.Controls.Cast<Control>().Select(c => c.Text).ToList();
             Assert.Contains(AppInfo.Name, texts);
@@ -221,11 +272,27 @@ namespace PcscBridge.Tests
             about.Close();
             Assert.Empty(Application.OpenForms.OfType<PcscBridgeStatusForm>());
             tray.Dispose();
+            BridgeConfig.InstanceRuntime.Remove(numbers[1]);
+            foreach (int n in numbers)
+            {
+                BridgeConfig.StaticInstanceConfig.Remove(n);
+                DriverInstaller.Uninstall(DriverAccess.GetDriver(n));
+            }
         }
 
         [Fact]
-        public void ExitAsksAndClosesTheTrayOnlyWhenConfirmed()
+        public void ExitAsksAndStopsTheEnginesOnlyWhenConfirmed()
         {
+            // An engine of an installed instance runs (in this process), waiting for its reader.
+            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
+            Assert.True(DriverParameters.Prepare());
+            Assert.True(DriverInstaller.Install(false, "Exit Reader", new[] { "Slot" }, out int instance));
+            var engine = new BridgeEngine(new BridgeLink.PipeServer("tray-exit-" + Guid.NewGuid().ToString("N"), null), null, new DriverInterface(instance), false, null);
+            Assert.True(engine.Start());
+            for (int i = 0; (i < 100) && !BridgeEngine.IsRunning(instance); i++)
+                Thread.Sleep(50);
+            Assert.True(BridgeEngine.IsRunning(instance));
+
             using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
             {
                 var tray = new PcscBridgeTrayForm(false, config, stop, true);
@@ -239,16 +306,20 @@ namespace PcscBridge.Tests
                 Assert.Single(boxes);
                 Assert.StartsWith("VeldaNix PC/SC Bridge [Evaluation]: Exiting VeldaNix PC/SC Bridge tray", boxes[0]);
                 Assert.False(stop.WaitOne(0));
+                Assert.True(BridgeEngine.IsRunning(instance));
 
                 Answering(DialogResult.Yes, () => Call(tray, "miClose_Click"));
-                // The watcher thread closes the form; closing stops the engines when no service runs.
-                for (int i = 0; (i < 50) && !closed; i++)
+                // The watcher thread closes the form; closing stops the engines, as no service runs.
+                for (int i = 0; (i < 100) && !closed; i++)
                 {
                     Application.DoEvents();
                     Thread.Sleep(50);
                 }
                 Assert.True(closed);
             }
+            Assert.True(System.Threading.Tasks.Task.Run(() => engine.Join()).Wait(10000));
+            Assert.False(BridgeEngine.IsRunning(instance));
+            DriverInstaller.Uninstall(DriverAccess.GetDriver(instance));
         }
 
         [Fact]
