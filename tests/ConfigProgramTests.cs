@@ -229,13 +229,6 @@ namespace PcscBridge.Tests
         /// would write a later instance of that number into a folder that is gone). The key is
         /// laid on disk again and deleted here, which makes this process forget it too.
         /// </summary>
-        private static void ForgetDriverParameters(int n)
-        {
-            string key = Path.Combine(DriverConstants.GetDriverConfigRegistryKey(), DriverConstants.GetDriverInstanceName(n));
-            Directory.CreateDirectory(Path.Combine(TestEnv.RegistryPath, "LocalMachine", key.Replace('\\', '/').ToLowerInvariant()));
-            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(key, false);
-        }
-
         private static void Kill(Process p)
         {
             if (!p.HasExited)
@@ -557,7 +550,6 @@ namespace PcscBridge.Tests
                 RemoveInstancesBut(before);
                 Kill(reader);
             }
-            ForgetDriverParameters(n);
             Assert.Equal(5, seen.Count);
             Assert.Null(BridgeConfig.StaticInstanceConfig.Load(n));
             Assert.DoesNotContain(DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List), d => d.InstanceNumber == n);

@@ -164,6 +164,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 parameters.Dynamic = Convert.ToInt32(rk.GetValue("Dynamic", "0")) != 0;
                 logger.trace("\t\tDynamic={0}", parameters.Dynamic);
 
+                rk.Close();
                 return parameters;
             }
             catch (Exception ex)
