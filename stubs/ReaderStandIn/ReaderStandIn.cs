@@ -4,6 +4,9 @@
  * TcpServer) or over a named pipe (server or client). The card in a slot is a small ISO 7816-4
  * card that computes its answers from each APDU: SELECT by AID (or the MF), GET CHALLENGE, READ /
  * UPDATE BINARY on its own memory, anything else refused with its status word.
+ * With --nddu it also answers NDDU lookups (VeldaNix.LibCs.Nddu.NdduManager has the format) on
+ * that UDP port of 127.0.0.1 with its own data: type "<vendor> <product>", a MAC made from that
+ * port, 127.0.0.1, its TCP port, mode PC/SC or the one given.
  * Commands on stdin: "insert <slot>", "remove <slot>", "quit". */
 using System;
 using System.Collections.Generic;
@@ -157,11 +160,13 @@ namespace ReaderStandIn
         static readonly object sync = new object();
         static Stream peer;
         static bool configured;
+        static int tcpPort;
 
         static int Usage()
         {
             Console.Error.WriteLine("usage: ReaderStandIn.exe (--tcp-listen=PORT | --tcp-connect=[127.0.0.1:]PORT | --pipe-server=NAME | --pipe-client=NAME)\n" +
                 "         [--vendor=TEXT] [--product=TEXT] [--serial=TEXT] [--slots=NAME[,NAME]] [--card=SLOT[,SLOT]] [--aid=HEX]\n" +
+                "         [--nddu=UDP-PORT [--nddu-mode=MODE]]   (answer NDDU lookups; port 0 picks a free one; mode PC/SC)\n" +
                 "  defaults: --vendor=VeldaNix --product=\"Remote Reader\" --serial=RS000001 --slots=Contactless --card=0 --aid=F0564E5801\n" +
                 "  stdin: insert SLOT | remove SLOT | quit");
             return 1;
@@ -205,7 +210,7 @@ namespace ReaderStandIn
             {
                 TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(v));
                 listener.Start();
-                Console.WriteLine("listening on 127.0.0.1:{0}", ((IPEndPoint)listener.LocalEndpoint).Port);
+                Console.WriteLine("listening on 127.0.0.1:{0}", tcpPort = ((IPEndPoint)listener.LocalEndpoint).Port);
                 transport = new Thread(() => { for (;;) Serve(listener.AcceptTcpClient().GetStream(), false); });
             }
             else if (options.TryGetValue("tcp-connect", out v))
@@ -249,6 +254,8 @@ namespace ReaderStandIn
 
             transport.IsBackground = true;
             transport.Start();
+            if (options.TryGetValue("nddu", out v))
+                Nddu(int.Parse(v), options.TryGetValue("nddu-mode", out v) ? v : "PC/SC");
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -274,6 +281,36 @@ namespace ReaderStandIn
             if (line == null)
                 Thread.Sleep(Timeout.Infinite);
             return 0;
+        }
+
+        /// <summary>
+        /// Answers every NDDU lookup that reaches this UDP port with the reader's own data.
+        /// </summary>
+        static void Nddu(int port, string mode)
+        {
+            UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+            port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+            string mac = string.Format("02:56:4E:58:{0:X2}:{1:X2}", port >> 8, port & 0xFF);
+            byte[] reply = Encoding.UTF8.GetBytes(string.Format("NDDU DEVICE\nType={0} {1}\nMAC={2}\nIPv4=127.0.0.1\nDHCP=static\nInfo={3}\nMode={4}\nPort={5}\n",
+                vendor, product, mac, serial, mode, tcpPort));
+            Console.WriteLine("nddu on 127.0.0.1:{0}, MAC {1}", port, mac);
+            Thread thread = new Thread(() =>
+            {
+                for (;;)
+                {
+                    IPEndPoint from = null;
+                    try
+                    {
+                        if (Encoding.UTF8.GetString(udp.Receive(ref from)).Trim() == "NDDU LOOKUP")
+                            udp.Send(reply, reply.Length, from);
+                    }
+                    catch (SocketException)
+                    {
+                    }
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
         }
 
         static byte[] Hex(string s)

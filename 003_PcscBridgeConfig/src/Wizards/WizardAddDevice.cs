@@ -70,6 +70,7 @@ namespace PcscBridgeConfig.Wizards
             using (WizardAddDevice wizard = new WizardAddDevice())
             {
                 WizardWelcome welcome = new WizardWelcome();
+                WizardNetworkAuto networkAuto = new WizardNetworkAuto();
                 WizardNetworkManual networkManual = new WizardNetworkManual();
                 WizardNetworkQuery networkQuery = new WizardNetworkQuery();
                 WizardExpert expert = new WizardExpert();
@@ -80,11 +81,13 @@ namespace PcscBridgeConfig.Wizards
                 else
                     installing = new WizardInstallingStatic();
 
-                foreach (WizardChild page in new WizardChild[] { welcome, networkManual, networkQuery, expert, expertQuery, installing })
+                foreach (WizardChild page in new WizardChild[] { welcome, networkAuto, networkManual, networkQuery, expert, expertQuery, installing })
                     page.WizardizeChild(wizard);
 
+                welcome.AddNext(networkAuto);
                 welcome.AddNext(networkManual);
                 welcome.AddNext(expert);
+                networkAuto.AddNext(networkQuery);
                 networkManual.AddNext(networkQuery);
                 networkQuery.AddNext(installing);
                 expert.AddNext(expertQuery);

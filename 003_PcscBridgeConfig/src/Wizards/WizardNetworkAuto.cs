@@ -195,6 +195,8 @@ namespace PcscBridgeConfig.Wizards
                 {
                     Data.NdduDeviceType = row_data.device.Type;
                     Data.Server = row_data.device.Ipv4Address;
+                    // The device's own port; 0 (none or unparsable) is the 3999 default.
+                    int.TryParse(row_data.device.Port, out Data.TcpPort);
                 }
             }
 

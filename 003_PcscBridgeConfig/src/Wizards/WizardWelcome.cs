@@ -44,9 +44,7 @@ namespace PcscBridgeConfig.Wizards
                     Data.LinkType = "TcpClient";
                     foreach (WizardChild next in Nexts)
                     {
-                        // Matched by name: the automatic network page and the BLE page are
-                        // built only once their discovery libraries exist.
-                        if (next.GetType().Name == "WizardNetworkAuto")
+                        if (next is WizardNetworkAuto)
                             return next;
                     }
                     break;

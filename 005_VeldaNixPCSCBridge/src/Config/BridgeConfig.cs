@@ -179,6 +179,11 @@ namespace VeldaNix.PCSC.Bridge.Config
         public string TrayTitle { get { return GetString("TrayTitle"); } set { SetString("TrayTitle", value); } }
         public string ConfigTitle { get { return GetString("ConfigTitle"); } set { SetString("ConfigTitle", value); } }
         public string ApplicationProvider { get { return GetString("ApplicationProvider"); } set { SetString("ApplicationProvider", value); } }
+        /// <summary>
+        /// Where the NDDU discovery sends its lookups: "address[:port]", the port 3999 when not
+        /// given. This machine unless set otherwise, e.g. to the LAN's broadcast address.
+        /// </summary>
+        public string NdduLookupAddress { get { return GetString("NdduLookupAddress", "127.0.0.1"); } set { SetString("NdduLookupAddress", value); } }
 
         /// <summary>
         /// The values of one registry key as they were read when the object was made; a setter
