@@ -7,7 +7,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using VeldaNix.Bluetooth;
+using VeldaNix.Bluetooth.BLE;
 using VeldaNix.LibCs;
+using VeldaNix.PCSC.Bridge.Legacy;
 
 namespace VeldaNix.PCSC.Bridge.Link
 {
@@ -645,11 +648,18 @@ namespace VeldaNix.PCSC.Bridge.Link
         }
 
         /// <summary>
-        /// The bridge connects to a Bluetooth LE reader (CCID over GATT).
+        /// The bridge connects to a Bluetooth LE reader (CCID over GATT): the frames go to the
+        /// reader by writes of its PC_to_RDR characteristic and come back as notifications of its
+        /// RDR_to_PC characteristic, in pieces of at most one ATT payload.
         /// </summary>
         public class BleClient : BridgeLink
         {
+            // ATT MTU 247 (the largest payload of a Bluetooth 4.2 link) less its 3-byte header.
+            private const int MaxWriteLength = 244;
+
             private readonly string bluetoothAddress;
+            private GattConnection gatt;
+            private GattCharacteristic status, pcToRdr, rdrToPc;
 
             public BleClient(string bluetoothAddress, Logger logger) : base(logger)
             {
@@ -657,30 +667,193 @@ namespace VeldaNix.PCSC.Bridge.Link
                 ClientInfoData["LinkDescription"] = string.Format("BLE client to {0}", bluetoothAddress);
             }
 
+            /// <summary>
+            /// Connects to the reader, finds its CCID service, turns on the notifications of
+            /// RDR_to_PC and reads the reader's version.
+            /// </summary>
             public override bool Connect(int timeoutMs)
             {
-                logger.error("Bluetooth LE is not available");
-                return false;
+                Disconnect();
+                BluetoothAddress address;
+                if (!BluetoothAddress.TryParse(bluetoothAddress, out address))
+                {
+                    logger.error("Invalid Bluetooth address {0}", bluetoothAddress);
+                    return false;
+                }
+                Adapter adapter = WindowsAdapter.Instance;
+                if (!adapter.Open())
+                {
+                    logger.error("Bluetooth LE is not available");
+                    return false;
+                }
+                GattConnection connection = adapter.Connect(address, timeoutMs);
+                if (connection == null)
+                {
+                    logger.trace("No connection to {0} within {1} ms", address, timeoutMs);
+                    return false;
+                }
+                gatt = connection;
+                GattStream s = new GattStream(connection, this);
+                connection.OnDisconnected = s.End;
+                if (!VerifyGattProfile() || !connection.Subscribe(rdrToPc, s.Notified))
+                {
+                    logger.error("Can't open the CCID channel of {0}", address);
+                    s.Dispose();
+                    return false;
+                }
+                return Attach(s, string.Format("BLE client connected to {0}", address), timeoutMs);
             }
 
+            /// <summary>
+            /// The reader has the (unbonded) CCID service with its Status, PC_to_RDR (written) and
+            /// RDR_to_PC (notified) characteristics.
+            /// </summary>
             public bool VerifyGattProfile()
             {
-                return false;
+                GattConnection connection = gatt;
+                GattService service = (connection == null) ? null : connection.FindService(new Guid(BledduDevice.CcidUnbondedServiceUuid));
+                if (service == null)
+                {
+                    logger.error("No CCID service on {0}", bluetoothAddress);
+                    return false;
+                }
+                status = service.Find(new Guid(BledduDevice.CcidUnbondedStatusCharacteristicUuid));
+                pcToRdr = service.Find(new Guid(BledduDevice.CcidUnbondedPcToRdrCharacteristicUuid));
+                rdrToPc = service.Find(new Guid(BledduDevice.CcidUnbondedRdrToPcCharacteristicUuid));
+                if ((status == null) || (pcToRdr == null) || ((pcToRdr.Properties & GattProperties.Write) == 0)
+                    || (rdrToPc == null) || ((rdrToPc.Properties & GattProperties.Notify) == 0))
+                {
+                    logger.error("The CCID service of {0} lacks its characteristics", bluetoothAddress);
+                    return false;
+                }
+                return true;
             }
 
+            /// <summary>
+            /// Reads the Software Revision String (0x2A28) of the reader.
+            /// </summary>
             public bool ReadSoftwareVersion()
             {
-                return false;
+                GattConnection connection = gatt;
+                GattCharacteristic revision = (connection == null) ? null : connection.FindCharacteristic(new Guid(BledduDevice.SoftwareRevisionCharacteristicUuid));
+                byte[] value = (revision == null) ? null : connection.Read(revision.Handle);
+                if (value == null)
+                {
+                    logger.error("No software revision from {0}", bluetoothAddress);
+                    return false;
+                }
+                logger.info("{0}: software revision {1}", bluetoothAddress, Encoding.UTF8.GetString(value));
+                return true;
             }
 
+            /// <summary>
+            /// Reads the descriptors of the CCID characteristics: RDR_to_PC's Client
+            /// Characteristic Configuration must have the notifications on.
+            /// </summary>
             public bool GetDescriptors()
             {
-                return false;
+                GattConnection connection = gatt;
+                if ((connection == null) || (rdrToPc == null))
+                    return false;
+                bool notifying = false;
+                foreach (GattCharacteristic c in new GattCharacteristic[] { status, pcToRdr, rdrToPc })
+                {
+                    foreach (GattDescriptor d in c.Descriptors)
+                    {
+                        byte[] value = connection.Read(d.Handle);
+                        if (value == null)
+                        {
+                            logger.error("Can't read descriptor {0} of {1}", d.Uuid, c.Uuid);
+                            return false;
+                        }
+                        if ((c == rdrToPc) && (d.Uuid == GattConnection.ClientCharacteristicConfigurationUuid))
+                            notifying = (value.Length > 0) && ((value[0] & 0x01) != 0);
+                    }
+                }
+                if (!notifying)
+                    logger.error("RDR_to_PC of {0} does not notify", bluetoothAddress);
+                return notifying;
             }
 
             public override string GetConnectionId()
             {
                 return string.Format("BleClient:{0}", bluetoothAddress);
+            }
+
+            /// <summary>
+            /// The byte stream of the frames over the CCID characteristics; disposing it closes
+            /// the GATT connection.
+            /// </summary>
+            private class GattStream : Stream
+            {
+                private readonly GattConnection connection;
+                private readonly BleClient link;
+                private readonly BlockingCollection<byte[]> notified = new BlockingCollection<byte[]>();
+                private byte[] current = new byte[0];
+                private int offset;
+
+                public GattStream(GattConnection connection, BleClient link)
+                {
+                    this.connection = connection;
+                    this.link = link;
+                }
+
+                public void Notified(byte[] value)
+                {
+                    try
+                    {
+                        notified.Add(value);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                }
+
+                public void End()
+                {
+                    notified.CompleteAdding();
+                }
+
+                public override int Read(byte[] buffer, int index, int count)
+                {
+                    while (offset == current.Length)
+                    {
+                        if (!notified.TryTake(out current, Timeout.Infinite))
+                            return 0;
+                        offset = 0;
+                    }
+                    int n = Math.Min(count, current.Length - offset);
+                    Array.Copy(current, offset, buffer, index, n);
+                    offset += n;
+                    return n;
+                }
+
+                public override void Write(byte[] buffer, int index, int count)
+                {
+                    for (int done = 0; done < count; done += MaxWriteLength)
+                    {
+                        byte[] piece = new byte[Math.Min(MaxWriteLength, count - done)];
+                        Array.Copy(buffer, index + done, piece, 0, piece.Length);
+                        if (!connection.Write(link.pcToRdr.Handle, piece))
+                            throw new IOException("GATT write failed");
+                    }
+                }
+
+                protected override void Dispose(bool disposing)
+                {
+                    End();
+                    connection.Close();
+                    base.Dispose(disposing);
+                }
+
+                public override void Flush() { }
+                public override bool CanRead { get { return true; } }
+                public override bool CanWrite { get { return true; } }
+                public override bool CanSeek { get { return false; } }
+                public override long Length { get { throw new NotSupportedException(); } }
+                public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+                public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+                public override void SetLength(long value) { throw new NotSupportedException(); }
             }
         }
     }

@@ -1,5 +1,5 @@
 /* Stand-in for the remote reader the bridge talks to (a VeldaNix network reader in PC/SC mode, a
- * pipe peer): a CCID reader with one or more slots, speaking the bridge protocol of
+ * pipe peer, a Bluetooth LE reader: see Ble.cs): a CCID reader with one or more slots, speaking the bridge protocol of
  * VeldaNix.PCSC.Bridge.Link.BridgeLink over TCP (listening on 127.0.0.1, or connecting to a bridge
  * TcpServer) or over a named pipe (server or client). The card in a slot is a small ISO 7816-4
  * card that computes its answers from each APDU: SELECT by AID (or the MF), GET CHALLENGE, READ /
@@ -146,7 +146,7 @@ namespace ReaderStandIn
         public bool Powered;
     }
 
-    class Program
+    partial class Program
     {
         const byte MSG_VERSION = 0x01, MSG_HANDSHAKE = 0x02, MSG_GET_DESCRIPTOR = 0x03, MSG_GET_STRING = 0x04,
             MSG_SET_CONFIGURATION = 0x05, MSG_CCID = 0x10, MSG_NOTIFY = 0x11, MSG_ERROR = 0x7F;
@@ -160,7 +160,8 @@ namespace ReaderStandIn
 
         static int Usage()
         {
-            Console.Error.WriteLine("usage: ReaderStandIn.exe (--tcp-listen=PORT | --tcp-connect=[127.0.0.1:]PORT | --pipe-server=NAME | --pipe-client=NAME)\n" +
+            Console.Error.WriteLine("usage: ReaderStandIn.exe (--tcp-listen=PORT | --tcp-connect=[127.0.0.1:]PORT | --pipe-server=NAME | --pipe-client=NAME\n" +
+                "         | --ble=XX:XX:XX:XX:XX:XX [--ble-name=TEXT])\n" +
                 "         [--vendor=TEXT] [--product=TEXT] [--serial=TEXT] [--slots=NAME[,NAME]] [--card=SLOT[,SLOT]] [--aid=HEX]\n" +
                 "  defaults: --vendor=VeldaNix --product=\"Remote Reader\" --serial=RS000001 --slots=Contactless --card=0 --aid=F0564E5801\n" +
                 "  stdin: insert SLOT | remove SLOT | quit");
@@ -244,6 +245,8 @@ namespace ReaderStandIn
                 }));
                 Console.WriteLine("connecting to pipe {0}", name);
             }
+            else if (options.TryGetValue("ble", out v))
+                transport = StartBle(v, options.TryGetValue("ble-name", out string bleName) ? bleName : vendor + " " + product);
             else
                 return Usage();
 

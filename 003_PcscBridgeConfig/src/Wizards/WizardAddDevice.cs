@@ -74,21 +74,26 @@ namespace PcscBridgeConfig.Wizards
                 WizardNetworkQuery networkQuery = new WizardNetworkQuery();
                 WizardExpert expert = new WizardExpert();
                 WizardExpertQuery expertQuery = new WizardExpertQuery();
+                WizardBleAuto bleAuto = new WizardBleAuto();
+                WizardBluetoothQuery bluetoothQuery = new WizardBluetoothQuery();
                 WizardChild installing;
                 if (config.DynamicEnabled && serviceRunning)
                     installing = new WizardInstallingDynamic();
                 else
                     installing = new WizardInstallingStatic();
 
-                foreach (WizardChild page in new WizardChild[] { welcome, networkManual, networkQuery, expert, expertQuery, installing })
+                foreach (WizardChild page in new WizardChild[] { welcome, networkManual, networkQuery, expert, expertQuery, bleAuto, bluetoothQuery, installing })
                     page.WizardizeChild(wizard);
 
                 welcome.AddNext(networkManual);
                 welcome.AddNext(expert);
+                welcome.AddNext(bleAuto);
                 networkManual.AddNext(networkQuery);
                 networkQuery.AddNext(installing);
                 expert.AddNext(expertQuery);
                 expertQuery.AddNext(installing);
+                bleAuto.AddNext(bluetoothQuery);
+                bluetoothQuery.AddNext(installing);
 
                 wizard.Start(welcome, data);
                 wizard.ShowDialog(owner);

@@ -62,7 +62,7 @@ namespace PcscBridgeConfig.Wizards
                     Data.LinkType = "BleClient";
                     foreach (WizardChild next in Nexts)
                     {
-                        if (next.GetType().Name == "WizardBleAuto")
+                        if (next is WizardBleAuto)
                             return next;
                     }
                     break;

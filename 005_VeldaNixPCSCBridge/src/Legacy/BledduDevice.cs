@@ -28,7 +28,7 @@ namespace VeldaNix.PCSC.Bridge.Legacy
         /// <summary>
         /// SOFTWARE_REVISION_UUID 
         /// </summary>
-        public const string SoftwareRevisionCharacteristicUuid = "2A28-0000-1000-8000-00805F9B34FB";
+        public const string SoftwareRevisionCharacteristicUuid = "00002A28-0000-1000-8000-00805F9B34FB";
     }
 
     public abstract class BledduListenner
@@ -105,12 +105,12 @@ namespace VeldaNix.PCSC.Bridge.Legacy
             string _device_address = deviceInfo.Address.ToString();
 
             // Matches only if the joined service list contains the unbonded reader service UUID
-            // text (ordinal, case-sensitive) and the name holds one of two expected fragments;
-            // anything else is ignored.
+            // text (in upper case, as the constant is written; a Guid prints in lower case) and
+            // the name holds one of two expected fragments; anything else is ignored.
             if (
                     deviceInfo.PrimaryServicesUuid != null && 
                     deviceInfo.PrimaryServicesUuid.Count > 0 && 
-                    String.Join(" ", deviceInfo.PrimaryServicesUuid).Contains(BledduDevice.CcidUnbondedServiceUuid) 
+                    String.Join(" ", deviceInfo.PrimaryServicesUuid).ToUpperInvariant().Contains(BledduDevice.CcidUnbondedServiceUuid) 
                     && deviceInfo.Name!=null
                     && (deviceInfo.Name.Contains("AF Care")||deviceInfo.Name.Contains("VeldaNix"))
                 )
