@@ -75,23 +75,28 @@ namespace PcscBridgeConfig.Wizards
                 WizardNetworkQuery networkQuery = new WizardNetworkQuery();
                 WizardExpert expert = new WizardExpert();
                 WizardExpertQuery expertQuery = new WizardExpertQuery();
+                WizardBleAuto bleAuto = new WizardBleAuto();
+                WizardBluetoothQuery bluetoothQuery = new WizardBluetoothQuery();
                 WizardChild installing;
                 if (config.DynamicEnabled && serviceRunning)
                     installing = new WizardInstallingDynamic();
                 else
                     installing = new WizardInstallingStatic();
 
-                foreach (WizardChild page in new WizardChild[] { welcome, networkAuto, networkManual, networkQuery, expert, expertQuery, installing })
+                foreach (WizardChild page in new WizardChild[] { welcome, networkAuto, networkManual, networkQuery, expert, expertQuery, bleAuto, bluetoothQuery, installing })
                     page.WizardizeChild(wizard);
 
                 welcome.AddNext(networkAuto);
                 welcome.AddNext(networkManual);
                 welcome.AddNext(expert);
+                welcome.AddNext(bleAuto);
                 networkAuto.AddNext(networkQuery);
                 networkManual.AddNext(networkQuery);
                 networkQuery.AddNext(installing);
                 expert.AddNext(expertQuery);
                 expertQuery.AddNext(installing);
+                bleAuto.AddNext(bluetoothQuery);
+                bluetoothQuery.AddNext(installing);
 
                 wizard.Start(welcome, data);
                 wizard.ShowDialog(owner);
