@@ -214,6 +214,13 @@ namespace VeldaNix.PCSC.Bridge.Driver
                     rk.DeleteSubKeyTree(RegistryKeyName, true);
                 return true;
             }
+            catch (DirectoryNotFoundException)
+            {
+                // Removed meanwhile by another process: a dynamic bridge whose driver goes (e.g.
+                // by driver-cleanup) removes the parameters of its instance too.
+                logger.trace("Key {0} has been removed meanwhile", RegistryKeyName);
+                return true;
+            }
             catch (Exception ex)
             {
                 Logger.Error("Exception {0} while erasing the driver parameters", ex.Message);
