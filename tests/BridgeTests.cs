@@ -1,15 +1,13 @@
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
 using VeldaNix.PCSC.Bridge.Driver;
 using VeldaNix.PCSC.Bridge.Link;
 using Xunit;
+using static PcscBridge.Tests.TestEnv;
 using static VeldaNix.PCSC.Bridge.BridgeEngine;
 
 namespace PcscBridge.Tests
@@ -17,66 +15,15 @@ namespace PcscBridge.Tests
     /// <summary>
     /// The bridge engine and its links, against the reader stand-in (out/ReaderStandIn.exe).
     /// </summary>
-    public class BridgeTests : IDisposable
+    public class BridgeTests : TestBase
     {
-        static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
-        readonly List<Process> processes = new List<Process>();
-
-        public BridgeTests()
-        {
-            TestEnv.Init();
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
-            Assert.True(DriverParameters.Prepare());
-        }
-
-        public void Dispose()
-        {
-            foreach (Process p in processes)
-            {
-                try { p.Kill(); p.WaitForExit(2000); } catch (Exception) { }
-            }
-            foreach (DriverAccess.DriverInfo driver in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.EnumOnly))
-                DriverInstaller.Uninstall(driver);
-        }
-
-        /// <summary>
-        /// Runs the driver-side tool (a PC/SC application on the driver) and returns its output.
-        /// </summary>
-        static string Tool(string args, out int exitCode)
-        {
-            var p = Process.Start(new ProcessStartInfo(Path.Combine(OutDir, "driver-standin"), args)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            string output = p.StandardOutput.ReadToEnd().Trim();
-            Assert.True(p.WaitForExit(10000));
-            exitCode = p.ExitCode;
-            return output;
-        }
-
-        static string Apdu(int instance, string apdu)
-        {
-            string answer = Tool($"apdu {instance} 0 {apdu}", out int exitCode);
-            Assert.Equal(0, exitCode);
-            return answer;
-        }
-
         /// <summary>
         /// The lines the bridge wrote on the control channel of the instance so far.
         /// </summary>
         static string[] Control(int instance)
         {
-            string output = Tool($"control {instance}", out int exitCode);
-            return Array.FindAll(output.Split('\n'), l => !l.StartsWith("slot"));
-        }
-
-        static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; (i < 200) && !condition(); i++)
-                Thread.Sleep(50);
-            Assert.True(condition());
+            Run(Exe("driver-standin"), $"control {instance}", out string output);
+            return System.Array.FindAll(output.Trim().Split('\n'), l => !l.StartsWith("slot"));
         }
 
         static bool Connected(int instance)
@@ -90,46 +37,9 @@ namespace PcscBridge.Tests
             Assert.True(System.Threading.Tasks.Task.Run(() => bridge.Join()).Wait(10000));
         }
 
-        static int FreePort()
+        Proc StartReader(string args)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        static string PipeName()
-        {
-            return "bridge-test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
-
-        /// <summary>
-        /// Starts the reader stand-in and waits for its first line (what it listens on / connects to).
-        /// </summary>
-        Process StartReader(string args)
-        {
-            var p = Process.Start(new ProcessStartInfo("mono", Path.Combine(OutDir, "ReaderStandIn.exe") + " " + args)
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            });
-            processes.Add(p);
-            Assert.NotNull(p.StandardOutput.ReadLine());
-            return p;
-        }
-
-        /// <summary>
-        /// Reads the reader's output until a line contains the text.
-        /// </summary>
-        static string WaitLine(Process p, string text)
-        {
-            string line;
-            while ((line = p.StandardOutput.ReadLine()) != null)
-                if (line.Contains(text))
-                    return line;
-            return null;
+            return StartReader(args, out string _);
         }
 
         [Fact]
@@ -155,7 +65,7 @@ namespace PcscBridge.Tests
 
             // The probe releases the device, so the bridge can take it next once the reader has
             // seen the host leave; a callback that answers false stops the probe.
-            WaitFor(() => link.Connect(1000));
+            WaitFor(() => link.Connect(1000), "connected again", 10);
             Assert.False(ProbeDevice(link, out meta, s => s < ProbeProgressStep.ReadMetaData));
             Assert.False(link.IsConnected);
         }
@@ -165,11 +75,11 @@ namespace PcscBridge.Tests
         {
             Assert.True(DriverInstaller.Install(false, "Bridge Reader", new[] { "Contactless" }, out int instance));
             int port = FreePort();
-            Process reader = StartReader($"--tcp-listen={port}");
+            Proc reader = StartReader($"--tcp-listen={port}");
             var bridge = new BridgeEngine(new BridgeLink.TcpClient("127.0.0.1", port), new List<string> { "Bridge Reader Contactless " + instance },
                 new DriverInterface(instance), false, null);
             Assert.True(bridge.Start());
-            WaitFor(() => Connected(instance));
+            WaitFor(() => Connected(instance), "connected", 10);
 
             var runtime = BridgeConfig.InstanceRuntime.Load(instance);
             Assert.Equal("TcpClient:127.0.0.1:" + port, runtime.ConnectionId);
@@ -180,20 +90,19 @@ namespace PcscBridge.Tests
 
             // SELECT of the card's application, answered by the card with its FCI
             Assert.Equal("6F078405F0564E58019000", Apdu(instance, "00A4040005F0564E5801"));
-            reader.StandardInput.WriteLine("remove 0");
-            WaitFor(() => Control(instance).Length == 2);
+            reader.Send("remove 0");
+            WaitFor(() => Control(instance).Length == 2, "slot change", 10);
             Assert.Equal(new[] { "5003", "5002" }, Control(instance));
 
             // Link lost: all cards absent, disconnected, commands answered "no card" by the bridge
             reader.Kill();
-            WaitFor(() => !Connected(instance));
+            WaitFor(() => !Connected(instance), "disconnected", 10);
             Assert.Equal("5000", Control(instance)[2]);
-            Tool($"apdu {instance} 0 00A4040000", out int exitCode);
-            Assert.Equal(4, exitCode);
+            Assert.Equal(4, Apdu(instance, out string _, 10000, "00A4040000"));
 
             // The reader is back: the bridge connects again, until it is told to stop.
             StartReader($"--tcp-listen={port}");
-            WaitFor(() => Connected(instance));
+            WaitFor(() => Connected(instance), "connected", 10);
             Assert.True(Stop(instance));
             Ends(bridge);
             Assert.False(IsRunning(instance));
@@ -205,21 +114,21 @@ namespace PcscBridge.Tests
         {
             Assert.True(DriverInstaller.Install(false, "Bridge Reader", new[] { "Contactless" }, out int instance));
             string pipe = PipeName();
-            Process reader = StartReader($"--pipe-client={pipe}");
+            Proc reader = StartReader($"--pipe-client={pipe}");
             var bridge = new BridgeEngine(new BridgeLink.PipeServer(pipe, null), null, new DriverInterface(instance), true, null);
             Assert.True(bridge.Start());
-            WaitFor(() => Connected(instance));
+            WaitFor(() => Connected(instance), "connected", 10);
             Assert.Equal("PipeServer:" + pipe, BridgeConfig.InstanceRuntime.Load(instance).ConnectionId);
             Assert.True(BridgeConfig.InstanceRuntime.Load(instance).Service);
 
             Assert.Equal("6D00", Apdu(instance, "00CA000000"));
 
             Assert.True(Suspend(instance));
-            WaitFor(() => !Connected(instance));
-            Assert.NotNull(WaitLine(reader, "disconnected"));
+            WaitFor(() => !Connected(instance), "disconnected", 10);
+            Assert.NotNull(reader.WaitLine("disconnected"));
             Assert.True(IsRunning(instance));
             Assert.True(Resume(instance));
-            WaitFor(() => Connected(instance));
+            WaitFor(() => Connected(instance), "connected", 10);
 
             Assert.True(Stop(instance));
             Ends(bridge);
@@ -231,20 +140,20 @@ namespace PcscBridge.Tests
         public void DynamicEngineInstallsTheReadersDriverWhileTheDeviceIsThere()
         {
             int port = FreePort();
-            Process reader = StartReader($"--tcp-listen={port} --vendor=ACME --product=Pad --slots=Contact,Contactless,SAM");
+            Proc reader = StartReader($"--tcp-listen={port} --vendor=ACME --product=Pad --slots=Contact,Contactless,SAM");
             var bridge = new BridgeEngineDynamic(new BridgeLink.TcpClient("127.0.0.1", port));
             Assert.True(bridge.Start());
-            WaitFor(() => DriverAccess.EnumDrivers().Count == 1);
+            WaitFor(() => DriverAccess.EnumDrivers().Count == 1, "driver installed", 10);
             DriverAccess.DriverInfo driver = DriverAccess.EnumDrivers()[0];
             Assert.True(driver.Parameters.Dynamic);
             Assert.Equal(new[] { "ACME Pad Contact", "ACME Pad Contactless" }, driver.Parameters.ReaderNames);
-            WaitFor(() => Connected(driver.InstanceNumber));
+            WaitFor(() => Connected(driver.InstanceNumber), "connected", 10);
             Assert.True(BridgeConfig.InstanceRuntime.Load(driver.InstanceNumber).Dynamic);
             Assert.EndsWith("9000", Apdu(driver.InstanceNumber, "0084000008"));
 
             // The device goes: its reader goes with it.
             reader.Kill();
-            WaitFor(() => (DriverAccess.EnumDrivers().Count == 0) && (BridgeConfig.InstanceRuntime.Load(driver.InstanceNumber) == null));
+            WaitFor(() => (DriverAccess.EnumDrivers().Count == 0) && (BridgeConfig.InstanceRuntime.Load(driver.InstanceNumber) == null), "driver removed", 10);
             bridge.SetAutoStopAfter(1);
             Ends(bridge);
         }

@@ -1,14 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
+using static PcscBridge.Tests.TestEnv;
 
 namespace PcscBridge.Tests
 {
@@ -17,73 +12,44 @@ namespace PcscBridge.Tests
     /// test with a registry and a driver stand-in state folder of its own, against the reader
     /// stand-in and the driver-side tool.
     /// </summary>
-    public class CliTests : IDisposable
+    public class CliTests : TestBase
     {
-        static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
-        const string Select = "00A4040005F0564E5801", SelectAnswer = "6F078405F0564E58019000";
-        readonly string registry = TestEnv.NewFolder("cli-registry");
-        readonly string standin = TestEnv.NewFolder("cli-standin");
-        readonly List<Process> processes = new List<Process>();
+        readonly string registry = NewFolder("cli-registry");
         readonly List<int> bridges = new List<int>();
 
-        public void Dispose()
+        public override void Dispose()
         {
-            foreach (Process p in processes)
-                try { if (!p.HasExited) p.Kill(); p.WaitForExit(5000); } catch (Exception) { }
             Cli("stop --all");
             foreach (int pid in bridges)
-                try { Process.GetProcessById(pid).Kill(); } catch (Exception) { }
-            Cli("driver-uninstall --all", out string _);
+                Proc.End(pid);
+            Cli("driver-uninstall --all");
+            base.Dispose();
         }
 
         /// <summary>
-        /// Starts a program with this test's environment; its output (stdout and stderr) is
-        /// collected until it closes.
+        /// The programs run with the test's registry.
         /// </summary>
-        Process Launch(string file, string args, StringBuilder output, out Task readers)
+        void Env(ProcessStartInfo info)
         {
-            var info = new ProcessStartInfo(file, args)
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
-            info.EnvironmentVariables["PCSC_STANDIN_DIR"] = standin;
-            Process p = Process.Start(info);
-            processes.Add(p);
-            Func<StreamReader, Task> copy = r => Task.Run(() =>
-            {
-                string line;
-                while ((line = r.ReadLine()) != null)
-                    lock (output)
-                        output.AppendLine(line);
-            });
-            readers = Task.WhenAll(copy(p.StandardOutput), copy(p.StandardError));
-            return p;
         }
 
-        int Exec(string file, string args, out string output, int drainMs = 20000)
-        {
-            var text = new StringBuilder();
-            Process p = Launch(file, args, text, out Task readers);
-            Assert.True(p.WaitForExit(120000), args);
-            // A bridge launched by "start" keeps the output open: don't wait for its end then.
-            readers.Wait(drainMs);
-            lock (text)
-                output = text.ToString();
-            return p.ExitCode;
-        }
-
+        /// <summary>
+        /// A bridge launched by "start" keeps the output open: don't wait for its end then.
+        /// </summary>
         int Cli(string args, out string output, int drainMs = 20000)
         {
-            return Exec("mono", Path.Combine(OutDir, "PcscBridge.exe") + " " + args, out output, drainMs);
+            return Run("mono", Exe("PcscBridge.exe") + " " + args, out output, Env, drainMs);
         }
 
         int Cli(string args)
         {
             return Cli(args, out string _);
+        }
+
+        Proc StartCli(string args)
+        {
+            return Start("mono", Exe("PcscBridge.exe") + " " + args, Env);
         }
 
         string Status()
@@ -92,58 +58,15 @@ namespace PcscBridge.Tests
             return output;
         }
 
-        int Apdu(int instance, out string answer)
-        {
-            int code = Exec(Path.Combine(OutDir, "driver-standin"), $"apdu {instance} 0 {Select} -t 3000", out answer);
-            answer = answer.Trim();
-            return code;
-        }
-
-        static void WaitFor(Func<bool> condition, string what)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.ElapsedMilliseconds < 60000, "timeout: " + what);
-                Thread.Sleep(300);
-            }
-        }
-
         void WaitForApdu(int instance)
         {
-            WaitFor(() => (Apdu(instance, out string answer) == 0) && (answer == SelectAnswer), "APDU answered on instance " + instance);
+            WaitFor(() => (Apdu(instance, out string answer, 3000) == 0) && (answer == SelectAnswer), "APDU answered on instance " + instance);
         }
 
         int InstallDriver(string name, string slots)
         {
             Assert.Equal(0, Cli($"driver-install --name \"{name}\" --slots \"{slots}\"", out string output));
             return int.Parse(Regex.Match(output, @"Success install driver instance (\d+)").Groups[1].Value);
-        }
-
-        /// <summary>
-        /// Starts the reader stand-in; returns its first line (what it listens on / connects to).
-        /// </summary>
-        string StartReader(string args, out Process reader)
-        {
-            var output = new StringBuilder();
-            reader = Launch("mono", Path.Combine(OutDir, "ReaderStandIn.exe") + " " + args, output, out Task _);
-            WaitFor(() => { lock (output) return output.ToString().Contains("\n"); }, "reader started");
-            lock (output)
-                return output.ToString();
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        static string PipeName()
-        {
-            return "cli-test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
         [Fact]
@@ -255,27 +178,23 @@ namespace PcscBridge.Tests
         {
             int port = FreePort();
             string pipe = PipeName();
-            Match listening = Regex.Match(StartReader(string.Format(readerArgs, port, pipe), out Process _), @"listening on 127\.0\.0\.1:(\d+)");
+            StartReader(string.Format(readerArgs, port, pipe), out string line);
+            Match listening = Regex.Match(line, @"listening on 127\.0\.0\.1:(\d+)");
             if (listening.Success)
                 port = int.Parse(listening.Groups[1].Value);
             int instance = InstallDriver("Bridge Reader", "Contact|Contactless");
             Assert.Equal(0, Cli($"config-write --instance={instance} " + string.Format(link, port, pipe)));
 
-            var output = new StringBuilder();
-            Process run = Launch("mono", Path.Combine(OutDir, "PcscBridge.exe") + $" run --instance={instance}", output, out Task readers);
+            Proc run = StartCli($"run --instance={instance}");
             WaitFor(() => Status().Contains("Status: RUNNING, CONNECTED TO READER"), "bridge connected");
             WaitForApdu(instance);
 
             Assert.Equal(0, Cli($"stop --instance={instance}"));
-            Assert.True(run.WaitForExit(30000));
-            Assert.Equal(0, run.ExitCode);
-            readers.Wait(20000);
-            lock (output)
-            {
-                Assert.Contains("*** Demo installation ***\n", output.ToString());
-                Assert.Contains("Execution will stop after 10 minutes\n", output.ToString());
-                Assert.Contains("No valid license, the bridge will stop in 10 minutes", output.ToString());
-            }
+            Assert.True(run.Process.WaitForExit(30000));
+            Assert.Equal(0, run.Finish(out string output));
+            Assert.Contains("*** Demo installation ***\n", output);
+            Assert.Contains("Execution will stop after 10 minutes\n", output);
+            Assert.Contains("No valid license, the bridge will stop in 10 minutes", output);
             Assert.Contains("Status: NOT RUNNING", Status());
         }
 
@@ -283,8 +202,9 @@ namespace PcscBridge.Tests
         public void StartStopSuspendResumeOneInstanceAndAll()
         {
             string pipe = PipeName();
-            string port = Regex.Match(StartReader("--tcp-listen=0", out Process _), @":(\d+)").Groups[1].Value;
-            StartReader($"--pipe-client={pipe} --slots=X", out Process _);
+            StartReader("--tcp-listen=0", out string line);
+            int port = Port(line);
+            StartReader($"--pipe-client={pipe} --slots=X", out line);
             int tcp = InstallDriver("Bridge Reader", "Contact|Contactless");
             int piped = InstallDriver("Other", "X");
             Assert.Equal(0, Cli($"config-write --instance={tcp} --tcp --client --addr=127.0.0.1 --port={port}"));
@@ -301,13 +221,13 @@ namespace PcscBridge.Tests
 
             WaitForApdu(tcp);
             Assert.Equal(0, Cli($"suspend --instance={tcp}"));
-            WaitFor(() => Apdu(tcp, out string _) != 0, "suspended instance without card");
+            WaitFor(() => Apdu(tcp, out string _, 3000) != 0, "suspended instance without card");
             Assert.Equal(0, Cli($"resume --instance={tcp}"));
             WaitForApdu(tcp);
 
             WaitForApdu(piped);
             Assert.Equal(0, Cli("suspend --all"));
-            WaitFor(() => (Apdu(tcp, out string _) != 0) && (Apdu(piped, out string _) != 0), "all suspended");
+            WaitFor(() => (Apdu(tcp, out string _, 3000) != 0) && (Apdu(piped, out string _, 3000) != 0), "all suspended");
             Assert.Equal(0, Cli("resume --all"));
             WaitForApdu(tcp);
             WaitForApdu(piped);
@@ -319,16 +239,17 @@ namespace PcscBridge.Tests
             WaitFor(() => Regex.Matches(Status(), "Status: NOT RUNNING").Count == 2, "all stopped");
             Assert.Equal(8, Cli($"stop --instance={piped}"));
             foreach (int pid in bridges)
-                WaitFor(() => { try { return Process.GetProcessById(pid).HasExited; } catch (ArgumentException) { return true; } }, "bridge process ended");
+                WaitFor(() => { try { return Process.GetProcessById(pid).HasExited; } catch (System.ArgumentException) { return true; } }, "bridge process ended");
         }
 
         [Fact]
         public void DynamicRunInstallsTheReadersDriverWhileConnectedAndCleanupRemovesIt()
         {
-            string port = Regex.Match(StartReader("--tcp-listen=0 --vendor=ACME --product=Pad --slots=Contact,Contactless", out Process reader), @":(\d+)").Groups[1].Value;
+            Proc reader = StartReader("--tcp-listen=0 --vendor=ACME --product=Pad --slots=Contact,Contactless", out string line);
+            int port = Port(line);
             int stat = InstallDriver("Static", "S");
             Assert.Equal(0, Cli($"config-write --dynamic=pad --tcp --client --addr=127.0.0.1 --port={port}"));
-            Process run = Launch("mono", Path.Combine(OutDir, "PcscBridge.exe") + " run --dynamic=pad", new StringBuilder(), out Task _);
+            Proc run = StartCli("run --dynamic=pad");
 
             string list = null;
             WaitFor(() => { Cli("driver-list", out list); return list.Contains("ReaderName: ACME Pad"); }, "dynamic driver installed");
@@ -340,7 +261,7 @@ namespace PcscBridge.Tests
             // The device goes, its driver goes; it comes back, so does its driver.
             reader.Kill();
             WaitFor(() => { Cli("driver-list", out list); return !list.Contains("ACME Pad"); }, "dynamic driver removed");
-            StartReader($"--tcp-listen={port} --vendor=ACME --product=Pad --slots=Contact,Contactless", out reader);
+            StartReader($"--tcp-listen={port} --vendor=ACME --product=Pad --slots=Contact,Contactless", out line);
             WaitFor(() => { Cli("driver-list", out list); return list.Contains("ReaderName: ACME Pad"); }, "dynamic driver installed again");
 
             // driver-cleanup removes the dynamic instance only; the bridge loses its driver and ends.
@@ -349,7 +270,7 @@ namespace PcscBridge.Tests
             Assert.Equal(0, Cli("driver-list", out list));
             Assert.DoesNotContain("ACME Pad", list);
             Assert.Contains("ReaderName: Static", list);
-            Assert.True(run.WaitForExit(30000));
+            Assert.True(run.Process.WaitForExit(30000));
         }
 
         [Fact]

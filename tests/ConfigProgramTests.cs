@@ -1,19 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Diagnostics;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using PcscBridgeConfig;
-using PcscBridgeConfig.Wizards;
-using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
 using VeldaNix.PCSC.Bridge.Driver;
 using VeldaNix.PCSC.Bridge.Forms;
 using Xunit;
+using static PcscBridge.Tests.TestEnv;
+using static PcscBridge.Tests.UiScript;
 
 namespace PcscBridge.Tests
 {
@@ -21,174 +18,8 @@ namespace PcscBridge.Tests
     /// The configuration program (PcscBridgeConfig.exe): its main window, options dialog and
     /// add-device wizard, driven the way a user does through their controls.
     /// </summary>
-    public class ConfigProgramTests
+    public class ConfigProgramTests : TestBase
     {
-        public ConfigProgramTests()
-        {
-            TestEnv.Init();
-            Assert.True(BridgeConfig.Prepare());
-        }
-
-        /// <summary>
-        /// Plays steps against the open windows from a WinForms timer, so they also run while a
-        /// modal dialog or message box waits. A step returns false to be tried again on the next
-        /// tick. After a minute it throws, out of the modal loop, so a stuck test fails instead of
-        /// hanging.
-        /// </summary>
-        private sealed class UiScript : IDisposable
-        {
-            private readonly Queue<Func<bool>> steps;
-            private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
-            private readonly DateTime deadline = DateTime.Now.AddSeconds(60);
-            private bool busy;
-            public bool Done { get { return steps.Count == 0; } }
-
-            public UiScript(params Func<bool>[] steps)
-            {
-                this.steps = new Queue<Func<bool>>(steps);
-                timer.Tick += (s, e) => Tick();
-                timer.Start();
-            }
-
-            private void Tick()
-            {
-                if (busy)
-                    return;
-                busy = true;
-                try
-                {
-                    if (DateTime.Now > deadline)
-                    {
-                        timer.Stop();
-                        foreach (Form f in Enumerable.Reverse(Forms()))
-                            f.Dispose();
-                        throw new TimeoutException(string.Format("UI script stuck with {0} steps left", steps.Count));
-                    }
-                    else if ((steps.Count > 0) && steps.Peek()())
-                        steps.Dequeue();
-                }
-                finally { busy = false; }
-            }
-
-            public void Dispose() { timer.Stop(); timer.Dispose(); }
-        }
-
-        private static Form[] Forms()
-        {
-            return Application.OpenForms.Cast<Form>().ToArray();
-        }
-
-        private static Form Window(string typeName)
-        {
-            return Forms().LastOrDefault(f => f.GetType().Name == typeName && f.Visible);
-        }
-
-        private static T Find<T>(string name) where T : Control
-        {
-            foreach (Form f in Forms())
-            {
-                Control[] found = f.Controls.Find(name, true);
-                if (found.Length > 0)
-                    return (T)found[0];
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// Clicks a button later, so that a modal box it opens does not block the script.
-        /// </summary>
-        private static bool Click(Button b)
-        {
-            if ((b == null) || !b.Enabled || !b.Visible)
-                return false;
-            b.BeginInvoke(new Action(b.PerformClick));
-            return true;
-        }
-
-        private static bool Click(string name)
-        {
-            return Click(Find<Button>(name));
-        }
-
-        /// <summary>
-        /// Answers the message box on screen with the given button and keeps its text.
-        /// </summary>
-        private static Func<bool> Answer(string button, List<string> texts = null)
-        {
-            return () =>
-            {
-                Form box = Window("MessageBoxForm");
-                if (box == null)
-                    return false;
-                if (texts != null)
-                    texts.Add(string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)) + " " + box.Text);
-                return Click(box.Controls.OfType<Button>().FirstOrDefault(b => b.Text == button));
-            };
-        }
-
-        private static Func<bool> Wait(int ms)
-        {
-            DateTime until = DateTime.MaxValue;
-            return () =>
-            {
-                if (until == DateTime.MaxValue)
-                    until = DateTime.Now.AddMilliseconds(ms);
-                return DateTime.Now >= until;
-            };
-        }
-
-        private static Func<bool> Do(Action a)
-        {
-            return () => { a(); return true; };
-        }
-
-        private static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
-
-        /// <summary>
-        /// Starts the reader stand-in and returns it once it has printed its first line, such as
-        /// "listening on 127.0.0.1:PORT".
-        /// </summary>
-        private static Process StartReader(string args, out string line)
-        {
-            var p = Process.Start(new ProcessStartInfo("mono", Path.Combine(OutDir, "ReaderStandIn.exe") + " " + args)
-            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-            line = p.StandardOutput.ReadLine();
-            return p;
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        private static string Run(string program, string args)
-        {
-            var p = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            return output;
-        }
-
-        /// <summary>
-        /// The last step of an installation: waits for the installing page to end and leaves the
-        /// wizard with its Cancel button, which then reads Close on success. Message boxes on the
-        /// way are kept and answered OK.
-        /// </summary>
-        private static Func<bool> LeaveWhenInstalled(List<string> texts)
-        {
-            return () =>
-            {
-                if (Answer("OK", texts)())
-                    return false;
-                Button cancel = Find<Button>("btnCancel");
-                return (Window("WizardAddDevice") != null) && cancel.Enabled && (cancel.Text == "Close" || texts.Count > 0) && Click(cancel);
-            };
-        }
-
         /// <summary>
         /// The instance the wizard installed for this link: its driver is present, its static
         /// configuration written, its bridge running and carrying an APDU to the reader's card.
@@ -197,47 +28,33 @@ namespace PcscBridge.Tests
         {
             int n = BridgeConfig.StaticInstanceConfig.Enum(false).Single(match).InstanceNumber;
             Assert.Contains(n, Instances());
-            Func<bool> connected = () => BridgeEngine.IsRunning(n) && (BridgeConfig.InstanceRuntime.Load(n)?.Connected ?? false);
-            for (int i = 0; i < 100 && !connected(); i++)
-                Thread.Sleep(100);
-            Assert.True(connected());
-            // SELECT of the stand-in card's application.
-            Assert.EndsWith("9000", Run(Path.Combine(OutDir, "driver-standin"), string.Format("apdu {0} 0 00A4040005F0564E5801 -t 10000", n)).Trim());
-        }
-
-        private static List<int> Instances()
-        {
-            return DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Select(d => d.InstanceNumber).ToList();
-        }
-
-        /// <summary>
-        /// Stops, uninstalls and forgets every driver instance a test added to those it found.
-        /// </summary>
-        private static void RemoveInstancesBut(List<int> before)
-        {
-            foreach (var d in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Where(d => !before.Contains(d.InstanceNumber)))
-            {
-                BridgeEngine.Stop(d.InstanceNumber);
-                DriverInstaller.Uninstall(d);
-                BridgeConfig.StaticInstanceConfig.Remove(d.InstanceNumber);
-            }
-        }
-
-        /// <summary>
-        /// PcscBridge.exe removed the driver parameters key of the instance in its own process,
-        /// while Mono's registry in this one still holds the key as the window opened it (and
-        /// would write a later instance of that number into a folder that is gone). The key is
-        /// laid on disk again and deleted here, which makes this process forget it too.
-        /// </summary>
-        private static void Kill(Process p)
-        {
-            if (!p.HasExited)
-                p.Kill();
+            WaitFor(() => Bridged(n), "bridge connected");
+            Assert.Equal(0, Apdu(n, out string answer));
+            Assert.EndsWith("9000", answer);
         }
 
         private static void SetSimulateNoLicense(bool value)
         {
             new BridgeConfig().SimulateNoLicense = value;
+        }
+
+        /// <summary>
+        /// Runs the main window with the steps, after the licence form it opens first is closed.
+        /// </summary>
+        private static void RunMainWindow(Func<bool> licenceForm, params Func<bool>[] steps)
+        {
+            using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
+            using (var form = new PcscBridgeConfigForm(true, new BridgeConfig(), stop))
+            using (var script = new UiScript(new[] { licenceForm }.Concat(steps).ToArray()))
+            {
+                Application.Run(form);
+                script.AssertDone();
+            }
+        }
+
+        private static Func<bool> CloseLicenceForm(Action seen = null)
+        {
+            return () => { Form f = Window("PcscBridgeLicenseForm"); if (f == null) return false; seen?.Invoke(); f.Close(); return true; };
         }
 
         [Fact]
@@ -246,15 +63,7 @@ namespace PcscBridge.Tests
             SetSimulateNoLicense(false);
             bool licenceFormShown = false;
             var texts = new List<string>();
-            using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
-            using (var form = new PcscBridgeConfigForm(true, new BridgeConfig(), stop))
-            using (var script = new UiScript(
-                () => { Form f = Window("PcscBridgeLicenseForm"); if (f == null) return false; licenceFormShown = true; f.Close(); return true; },
-                Answer("Cancel", texts)))
-            {
-                Application.Run(form);
-                Assert.True(script.Done);
-            }
+            RunMainWindow(CloseLicenceForm(() => licenceFormShown = true), Answer("Cancel", texts));
             Assert.True(licenceFormShown);
             Assert.StartsWith("Retry Cancel", texts.Single());
         }
@@ -262,7 +71,7 @@ namespace PcscBridge.Tests
         [Fact]
         public void OptionsDialogWritesWhatItShowsAndRefusesAMissingLogDirectory()
         {
-            string logs = TestEnv.NewFolder("logs");
+            string logs = NewFolder("logs");
             var config = new BridgeConfig();
             config.LogToFile = false;
             var texts = new List<string>();
@@ -292,7 +101,7 @@ namespace PcscBridge.Tests
                 () => Click("btnClose")))
             {
                 form.ShowDialog();
-                Assert.True(script.Done);
+                script.AssertDone();
             }
 
             Assert.Contains("Invalid directory", texts.Single());
@@ -308,77 +117,65 @@ namespace PcscBridge.Tests
             read.LogToFile = read.LogToSyslog = read.ServiceEnabled = read.DynamicEnabled = false;
         }
 
+        private static Func<bool>[] NetworkManualPage()
+        {
+            return new Func<bool>[]
+            {
+                Do(() => { Find<RadioButton>("rbNetworkGroup").Checked = true; Find<RadioButton>("rbNetworkManual").Checked = true; }),
+                () => Click("btnNext"),
+                () => Find<TextBox>("eServer") != null && Find<TextBox>("eServer").Visible,
+            };
+        }
+
         [Fact]
         public void NetworkManualPageRefusesAnEmptyOrUnresolvableAddress()
         {
             var texts = new List<string>();
-            bool installed = true;
             string state = null;
-            using (var script = new UiScript(
-                Do(() => { Find<RadioButton>("rbNetworkGroup").Checked = true; Find<RadioButton>("rbNetworkManual").Checked = true; }),
-                () => Click("btnNext"),
-                () => Find<TextBox>("eServer") != null && Find<TextBox>("eServer").Visible,
+            bool installed = RunWizard(NetworkManualPage().Concat(new[]
+            {
                 () => Click("btnResolv"),
                 Answer("OK", texts),
                 Do(() => Find<TextBox>("eServer").Text = "no-such-host.invalid"),
                 () => Click("btnResolv"),
                 Answer("OK", texts),
                 Do(() => state = Find<TextBox>("eAddress").Text + Find<Button>("btnPing").Enabled + Find<Button>("btnNext").Enabled),
-                () => Click("btnCancel")))
-            {
-                installed = WizardAddDevice.Run(null, new BridgeConfig(), false, new List<string>(), false);
-                Assert.True(script.Done);
-            }
+                () => Click("btnCancel"),
+            }).ToArray());
             Assert.False(installed);
             // No address, so neither Ping nor Next.
             Assert.Equal("FalseFalse", state);
             Assert.Equal(2, texts.Count);
             Assert.All(texts, t => Assert.Contains("DNS resolution failed", t));
         }
+
         /// <summary>
         /// Goes through the network manual page with the reader stand-in's address and port, then
         /// installs.
         /// </summary>
         private static bool NetworkManualInstall(int port, List<string> texts)
         {
-            using (var script = new UiScript(
-                Do(() => { Find<RadioButton>("rbNetworkGroup").Checked = true; Find<RadioButton>("rbNetworkManual").Checked = true; }),
-                () => Click("btnNext"),
-                () => Find<TextBox>("eServer") != null && Find<TextBox>("eServer").Visible,
+            return RunWizard(NetworkManualPage().Concat(new[]
+            {
                 Do(() => Find<TextBox>("eServer").Text = "127.0.0.1"),
                 () => Click("btnResolv"),
                 () => Click("btnPing"),
                 Do(() => { Find<CheckBox>("cbTcpPortDefault").Checked = false; Find<NumericUpDown>("udTcpPort").Value = port; }),
                 () => Click("btnTest"),
                 () => Click("btnNext"),
-                LeaveWhenInstalled(texts)))
-            {
-                bool installed = WizardAddDevice.Run(null, new BridgeConfig(), false, new List<string>(), false);
-                Assert.True(script.Done);
-                return installed;
-            }
+                LeaveWhenInstalled(texts),
+            }).ToArray());
         }
 
         [Fact]
         public void NetworkManualWizardInstallsADriverAndStartsABridgeThatAnswersAnApdu()
         {
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
             var texts = new List<string>();
-            string line;
-            Process reader = StartReader("--tcp-listen=0", out line);
-            List<int> before = Instances();
-            try
-            {
-                int port = int.Parse(line.Substring(line.LastIndexOf(':') + 1));
-                Assert.True(NetworkManualInstall(port, texts));
-                Assert.Empty(texts);
-                AssertBridged(c => c.LinkType == "TcpClient" && c.Server == "127.0.0.1" && c.TcpPort == port);
-            }
-            finally
-            {
-                RemoveInstancesBut(before);
-                Kill(reader);
-            }
+            StartReader("--tcp-listen=0", out string line);
+            int port = Port(line);
+            Assert.True(NetworkManualInstall(port, texts));
+            Assert.Empty(texts);
+            AssertBridged(c => c.LinkType == "TcpClient" && c.Server == "127.0.0.1" && c.TcpPort == port);
         }
 
         [Fact]
@@ -386,18 +183,13 @@ namespace PcscBridge.Tests
         {
             // The device manager stand-in can't make its state folder under a file, so the
             // driver install fails.
-            string file = Path.Combine(TestEnv.NewFolder("blocked"), "file");
+            string file = Path.Combine(Standin, "file");
             File.WriteAllText(file, "");
             Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", Path.Combine(file, "standin"));
             var texts = new List<string>();
-            string line;
-            Process reader = StartReader("--tcp-listen=0", out line);
-            try
-            {
-                Assert.False(NetworkManualInstall(int.Parse(line.Substring(line.LastIndexOf(':') + 1)), texts));
-                Assert.Contains("Bridge installation Failed", texts.Single());
-            }
-            finally { Kill(reader); }
+            StartReader("--tcp-listen=0", out string line);
+            Assert.False(NetworkManualInstall(Port(line), texts));
+            Assert.Contains("Bridge installation Failed", texts.Single());
         }
 
         /// <summary>
@@ -406,19 +198,14 @@ namespace PcscBridge.Tests
         private static void ExpertInstall(Func<bool> choose, Func<bool> test)
         {
             var texts = new List<string>();
-            bool installed;
-            using (var script = new UiScript(
+            bool installed = RunWizard(true, new List<string>(),
                 Do(() => Find<RadioButton>("rbExpert").Checked = true),
                 () => Click("btnNext"),
                 () => Find<RadioButton>("rbModeTcpServer") != null && Find<RadioButton>("rbModeTcpServer").Visible,
                 choose,
                 test,
                 () => Click("btnNext"),
-                LeaveWhenInstalled(texts)))
-            {
-                installed = WizardAddDevice.Run(null, new BridgeConfig(), false, new List<string>(), true);
-                Assert.True(script.Done);
-            }
+                LeaveWhenInstalled(texts));
             Assert.Empty(texts);
             Assert.True(installed);
         }
@@ -426,86 +213,57 @@ namespace PcscBridge.Tests
         [Fact]
         public void ExpertWizardBridgesATcpServerAndAPipeClientLink()
         {
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
             int port = FreePort();
-            string pipe = "config-test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            string line;
-            Process connecting = StartReader("--tcp-connect=" + port, out line);
-            Process serving = StartReader("--pipe-server=" + pipe, out line);
-            List<int> before = Instances();
-            try
-            {
-                ExpertInstall(
-                    Do(() =>
-                    {
-                        Find<RadioButton>("rbModeTcpServer").Checked = true;
-                        Find<CheckBox>("cbTcpServerDefaultPort").Checked = false;
-                        Find<NumericUpDown>("udTcpServerPort").Value = port;
-                        Find<RadioButton>("rbTcpServerClosed").Checked = true;
-                    }),
-                    () => Click("btnTcpServerTest"));
-                AssertBridged(c => c.LinkType == "TcpServer" && c.TcpPort == port);
+            string pipe = PipeName();
+            StartReader("--tcp-connect=" + port, out string _);
+            StartReader("--pipe-server=" + pipe, out string _);
+            ExpertInstall(
+                Do(() =>
+                {
+                    Find<RadioButton>("rbModeTcpServer").Checked = true;
+                    Find<CheckBox>("cbTcpServerDefaultPort").Checked = false;
+                    Find<NumericUpDown>("udTcpServerPort").Value = port;
+                    Find<RadioButton>("rbTcpServerClosed").Checked = true;
+                }),
+                () => Click("btnTcpServerTest"));
+            AssertBridged(c => c.LinkType == "TcpServer" && c.TcpPort == port);
 
-                ExpertInstall(
-                    Do(() => { Find<RadioButton>("rbModePipeClient").Checked = true; Find<TextBox>("ePipeName").Text = pipe; }),
-                    () => Click("btnPipeTest"));
-                AssertBridged(c => c.LinkType == "PipeClient" && c.PipeName == pipe);
-            }
-            finally
-            {
-                RemoveInstancesBut(before);
-                Kill(connecting);
-                Kill(serving);
-            }
+            ExpertInstall(
+                Do(() => { Find<RadioButton>("rbModePipeClient").Checked = true; Find<TextBox>("ePipeName").Text = pipe; }),
+                () => Click("btnPipeTest"));
+            AssertBridged(c => c.LinkType == "PipeClient" && c.PipeName == pipe);
         }
+
         [Fact]
         public void WithSimulatedNoLicenceTheMainWindowListsAnInstanceEvenWithoutItsConfiguration()
         {
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
             List<int> before = Instances();
-            int n;
-            Assert.True(DriverParameters.Prepare());
-            Assert.True(DriverInstaller.Install(false, "VeldaNix Test", new[] { "Slot" }, out n));
+            Assert.True(DriverInstaller.Install(false, "VeldaNix Test", new[] { "Slot" }, out int n));
             SetSimulateNoLicense(true);
             string count = null, header = null;
             try
             {
-                using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
-                using (var form = new PcscBridgeConfigForm(true, new BridgeConfig(), stop))
-                using (var script = new UiScript(
-                    () => { Form f = Window("PcscBridgeLicenseForm"); if (f == null) return false; f.Close(); return true; },
-                    Answer("Retry"),
+                RunMainWindow(CloseLicenceForm(), Answer("Retry"),
                     // No static configuration: the one-second refresh still lists the driver.
                     () => (count = Find<Label>("lbInstanceCount").Text).Contains("Bridge driver"),
                     Wait(1500),
-                    Do(() => { header = Find<Label>("lbInstanceCount").Text; form.Close(); })))
-                {
-                    Application.Run(form);
-                    Assert.True(script.Done);
-                }
+                    Do(() => { header = Find<Label>("lbInstanceCount").Text; Window("PcscBridgeConfigForm").Close(); }));
             }
-            finally
-            {
-                SetSimulateNoLicense(false);
-                RemoveInstancesBut(before);
-            }
+            finally { SetSimulateNoLicense(false); }
             Assert.Equal((before.Count == 0) ? "1 Bridge driver, not running" : string.Format("{0} Bridge drivers, 0 running", before.Count + 1), count);
             Assert.Equal(count, header);
         }
+
         [Fact]
         public void MainWindowStartsStopsAndRemovesAnInstanceThroughPcscBridge()
         {
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
-            string line;
-            Process reader = StartReader("--tcp-listen=0", out line);
+            StartReader("--tcp-listen=0", out string line);
             List<int> before = Instances();
-            int n;
-            Assert.True(DriverParameters.Prepare());
-            Assert.True(DriverInstaller.Install(false, "VeldaNix Remote Reader", new[] { "Contactless" }, out n));
+            Assert.True(DriverInstaller.Install(false, "VeldaNix Remote Reader", new[] { "Contactless" }, out int n));
             var config = BridgeConfig.StaticInstanceConfig.Create(n);
             config.LinkType = "TcpClient";
             config.Server = "127.0.0.1";
-            config.TcpPort = int.Parse(line.Substring(line.LastIndexOf(':') + 1));
+            config.TcpPort = Port(line);
             SetSimulateNoLicense(true);
             var seen = new List<string>();
             Func<bool, Func<bool>> count = running => () =>
@@ -520,11 +278,7 @@ namespace PcscBridge.Tests
             };
             try
             {
-                using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
-                using (var form = new PcscBridgeConfigForm(true, new BridgeConfig(), stop))
-                using (var script = new UiScript(
-                    () => { Form f = Window("PcscBridgeLicenseForm"); if (f == null) return false; f.Close(); return true; },
-                    Answer("Retry"),
+                RunMainWindow(CloseLicenceForm(), Answer("Retry"),
                     count(false),
                     Do(() => Find<PcscBridgeInstanceControl>("PcscBridgeInstanceControl").hExpander.Expand()),
                     () => Click("btnStart"),
@@ -538,18 +292,9 @@ namespace PcscBridge.Tests
                     () => Click("btnRemove"),
                     Answer("Yes"),
                     () => !Instances().Contains(n),
-                    Do(() => form.Close())))
-                {
-                    Application.Run(form);
-                    Assert.True(script.Done);
-                }
+                    Do(() => Window("PcscBridgeConfigForm").Close()));
             }
-            finally
-            {
-                SetSimulateNoLicense(false);
-                RemoveInstancesBut(before);
-                Kill(reader);
-            }
+            finally { SetSimulateNoLicense(false); }
             Assert.Equal(5, seen.Count);
             Assert.Null(BridgeConfig.StaticInstanceConfig.Load(n));
             Assert.DoesNotContain(DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List), d => d.InstanceNumber == n);

@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using VeldaNix.PCSC.Bridge.Driver;
 using Xunit;
+using static PcscBridge.Tests.TestEnv;
 
 namespace PcscBridge.Tests
 {
@@ -12,45 +11,8 @@ namespace PcscBridge.Tests
     /// The driver layer on the stand-in for the Windows device stack (stubs/DriverStandIn), each
     /// test with a state folder of its own.
     /// </summary>
-    public class DriverTests : IDisposable
+    public class DriverTests : TestBase
     {
-        private readonly string standin;
-
-        public DriverTests()
-        {
-            TestEnv.Init();
-            standin = TestEnv.NewFolder("standin");
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", standin);
-            Assert.True(DriverParameters.Prepare());
-        }
-
-        public void Dispose()
-        {
-            foreach (DriverAccess.DriverInfo driver in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.EnumOnly))
-                DriverInstaller.Uninstall(driver);
-        }
-
-        /// <summary>
-        /// Runs the driver-side tool (a PC/SC application) and returns its exit code and output.
-        /// </summary>
-        private static Process StartTool(string arguments)
-        {
-            string dir = Path.GetDirectoryName(typeof(DriverInterface).Assembly.Location);
-            var psi = new ProcessStartInfo(Path.Combine(dir, "driver-standin"), arguments);
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = true;
-            psi.RedirectStandardError = true;
-            return Process.Start(psi);
-        }
-
-        private static string Finish(Process tool, out int exitCode)
-        {
-            string output = tool.StandardOutput.ReadToEnd();
-            Assert.True(tool.WaitForExit(10000));
-            exitCode = tool.ExitCode;
-            return output;
-        }
-
         [Fact]
         public void InstalledReaderIsListedWithItsParametersAndUninstalled()
         {
@@ -85,7 +47,7 @@ namespace PcscBridge.Tests
         public void FailedInstallReportsTheErrorAndRemovesTheParameters()
         {
             // The device manager can't keep its devices under a file.
-            string file = Path.Combine(standin, "file");
+            string file = Path.Combine(Standin, "file");
             File.WriteAllText(file, "");
             Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", Path.Combine(file, "state"));
 
@@ -109,7 +71,8 @@ namespace PcscBridge.Tests
             Assert.True(driver.Open());
             Assert.Equal(2, driver.SlotCount);
 
-            Process tool = StartTool(string.Format("apdu {0} 1 00A4040000", instance));
+            // The driver-side tool plays a PC/SC application.
+            Proc tool = Start(Exe("driver-standin"), string.Format("apdu {0} 1 00A4040000", instance));
             // power on, then the APDU, each answered by the bridge on the same slot
             Assert.True(received.TryTake(out var command, 10000));
             Assert.Equal(1, command.Item1);
@@ -119,21 +82,19 @@ namespace PcscBridge.Tests
             Assert.Equal(1, command.Item1);
             Assert.Equal(new byte[] { 0x6F, 5, 0, 0, 0, 1, command.Item2[6], 0, 0, 0, 0x00, 0xA4, 0x04, 0x00, 0x00 }, command.Item2);
             Assert.True(driver.DataLinks[1].SendToDriver(new byte[] { 0x80, 2, 0, 0, 0, 1, command.Item2[6], 0, 0, 0, 0x90, 0x00 }));
-            Assert.Equal("9000", Finish(tool, out int exitCode).Trim());
-            Assert.Equal(0, exitCode);
+            Assert.Equal(0, tool.Finish(out string output));
+            Assert.Equal("9000", output.Trim());
 
             // what the bridge writes on the control channel: card present in slot 0 (and changed)
             Assert.True(driver.ControlLink.SendToDriver(new byte[] { 0x50, 0x03 }));
-            Assert.Contains("5003", Finish(StartTool(string.Format("control {0} -t 5000", instance)), out exitCode));
-            Assert.Equal(0, exitCode);
-            string readers = Finish(StartTool("readers"), out exitCode);
+            Assert.Equal(0, Run(Exe("driver-standin"), string.Format("control {0} -t 5000", instance), out output));
+            Assert.Contains("5003", output);
+            Run(Exe("driver-standin"), "readers", out string readers);
             Assert.Equal(new[] { "Test Reader A " + instance, "Test Reader B " + instance }, readers.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
 
             // The driver going away is the disconnection of the driver interface.
             Assert.True(DriverInstaller.Uninstall(DriverAccess.GetDriver(instance)));
-            for (int i = 0; i < 100 && !disconnected; i++)
-                System.Threading.Thread.Sleep(50);
-            Assert.True(disconnected);
+            WaitFor(() => disconnected, "driver interface disconnected", 5);
         }
     }
 }

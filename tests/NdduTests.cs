@@ -1,19 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using PcscBridgeConfig.Wizards;
 using VeldaNix.LibCs.Nddu;
-using VeldaNix.PCSC.Bridge;
 using VeldaNix.PCSC.Bridge.Config;
-using VeldaNix.PCSC.Bridge.Driver;
 using Xunit;
+using static PcscBridge.Tests.TestEnv;
+using static PcscBridge.Tests.UiScript;
 
 namespace PcscBridge.Tests
 {
@@ -21,31 +17,20 @@ namespace PcscBridge.Tests
     /// NDDU discovery of network readers: NdduManager and the wizard's automatic network page,
     /// against reader stand-ins that answer lookups on a UDP port of their own.
     /// </summary>
-    public class NdduTests
+    public class NdduTests : TestBase
     {
-        private static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
-
-        public NdduTests()
-        {
-            TestEnv.Init();
-            Assert.True(BridgeConfig.Prepare());
-        }
-
         /// <summary>
         /// A reader stand-in serving TCP and answering NDDU lookups, with the ports and MAC it printed.
         /// </summary>
-        private sealed class Reader : IDisposable
+        private sealed class Reader
         {
-            private readonly Process process;
             public readonly int TcpPort, NdduPort;
             public readonly string Mac;
 
-            public Reader(string args = "")
+            public Reader(Proc process)
             {
-                process = Process.Start(new ProcessStartInfo("mono", Path.Combine(OutDir, "ReaderStandIn.exe") + " --tcp-listen=0 --nddu=0 " + args)
-                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-                TcpPort = int.Parse(Regex.Match(process.StandardOutput.ReadLine(), @":(\d+)").Groups[1].Value);
-                Match m = Regex.Match(process.StandardOutput.ReadLine(), @":(\d+), MAC (\S+)");
+                TcpPort = Port(process.WaitLine(""));
+                Match m = Regex.Match(process.WaitLine(", MAC "), @":(\d+), MAC (\S+)");
                 NdduPort = int.Parse(m.Groups[1].Value);
                 Mac = m.Groups[2].Value;
             }
@@ -55,34 +40,31 @@ namespace PcscBridge.Tests
             {
                 new BridgeConfig().NdduLookupAddress = "127.0.0.1:" + NdduPort;
             }
+        }
 
-            public void Dispose()
-            {
-                if (!process.HasExited)
-                    process.Kill();
-            }
+        private Reader StartReader(string args = "")
+        {
+            return new Reader(StartReader("--tcp-listen=0 --nddu=0 " + args, out string _));
         }
 
         [Fact]
         public void ManagerSeesTheReaderStandInsReply()
         {
-            using (var reader = new Reader("--product=\"Desk Reader\""))
-            {
-                reader.LookUpHere();
-                var seen = new BlockingCollection<NdduDevice>();
-                var manager = new NdduManager();
-                manager.OnDeviceData = seen.Add;
-                manager.Start();
-                manager.Lookup();
-                NdduDevice d;
-                Assert.True(seen.TryTake(out d, 5000));
-                manager.Stop();
-                manager.Close();
-                Assert.Equal(new[] { "VeldaNix Desk Reader", reader.Mac, "127.0.0.1", "RS000001", "PC/SC", reader.TcpPort.ToString() },
-                    new[] { d.Type, d.MacAddress, d.Ipv4Address, d.Info, d.Mode, d.Port });
-                Assert.True(d.SupportsDhcp);
-                Assert.False(d.DhcpEnable);
-            }
+            Reader reader = StartReader("--product=\"Desk Reader\"");
+            reader.LookUpHere();
+            var seen = new BlockingCollection<NdduDevice>();
+            var manager = new NdduManager();
+            manager.OnDeviceData = seen.Add;
+            manager.Start();
+            manager.Lookup();
+            NdduDevice d;
+            Assert.True(seen.TryTake(out d, 5000));
+            manager.Stop();
+            manager.Close();
+            Assert.Equal(new[] { "VeldaNix Desk Reader", reader.Mac, "127.0.0.1", "RS000001", "PC/SC", reader.TcpPort.ToString() },
+                new[] { d.Type, d.MacAddress, d.Ipv4Address, d.Info, d.Mode, d.Port });
+            Assert.True(d.SupportsDhcp);
+            Assert.False(d.DhcpEnable);
         }
 
         [Fact]
@@ -104,53 +86,6 @@ namespace PcscBridge.Tests
 
             new BridgeConfig().NdduLookupAddress = "reader.example";
             Assert.ThrowsAny<Exception>(() => new NdduManager().Start());
-        }
-
-        // The wizard, driven from a WinForms timer while its modal loop runs (as in
-        // ConfigProgramTests): each step is tried again until it returns true.
-        private static bool RunWizard(List<string> knownInstanceIds, params Func<bool>[] steps)
-        {
-            var queue = new Queue<Func<bool>>(steps);
-            DateTime deadline = DateTime.Now.AddSeconds(60);
-            bool installed;
-            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    if (DateTime.Now > deadline)
-                    {
-                        timer.Stop();
-                        foreach (Form f in Enumerable.Reverse(Forms()))
-                            f.Dispose();
-                        throw new TimeoutException(string.Format("UI script stuck with {0} steps left", queue.Count));
-                    }
-                    if ((queue.Count > 0) && queue.Peek()())
-                        queue.Dequeue();
-                };
-                timer.Start();
-                installed = WizardAddDevice.Run(null, new BridgeConfig(), false, knownInstanceIds, false);
-            }
-            Assert.Empty(queue);
-            return installed;
-        }
-
-        private static Form[] Forms()
-        {
-            return Application.OpenForms.Cast<Form>().ToArray();
-        }
-
-        private static T Find<T>(string name) where T : Control
-        {
-            return Forms().SelectMany(f => f.Controls.Find(name, true)).OfType<T>().FirstOrDefault();
-        }
-
-        private static bool Click(string name)
-        {
-            Button b = Find<Button>(name);
-            if ((b == null) || !b.Enabled || !b.Visible)
-                return false;
-            b.BeginInvoke(new Action(b.PerformClick));
-            return true;
         }
 
         private static Func<bool> ChooseNetworkAuto()
@@ -183,53 +118,23 @@ namespace PcscBridge.Tests
         [Fact]
         public void NetworkAutoPageListsTheReaderAndInstallsABridgeThatAnswersAnApdu()
         {
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
-            var before = DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Select(d => d.InstanceNumber).ToList();
             var cells = new List<string>();
             var texts = new List<string>();
-            using (var reader = new Reader())
-            {
-                reader.LookUpHere();
-                try
-                {
-                    bool installed = RunWizard(new List<string>(),
-                        ChooseNetworkAuto(),
-                        SelectRow(reader.Mac, cells),
-                        () => Click("btnNext"),
-                        // The query page probes and goes on; the installing page ends with Close.
-                        // A message box on the way is kept and closed, and the wizard left.
-                        () =>
-                        {
-                            Form box = Forms().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
-                            if (box != null)
-                            {
-                                texts.Add(box.Text);
-                                box.Close();
-                                return false;
-                            }
-                            return (Find<Button>("btnCancel").Text == "Close" || texts.Count > 0) && Click("btnCancel");
-                        });
-                    Assert.Empty(texts);
-                    Assert.True(installed);
-                    Assert.Equal(new[] { "VeldaNix Remote Reader", reader.Mac, "127.0.0.1 (static)", "RS000001", "Available" }, cells);
+            Reader reader = StartReader();
+            reader.LookUpHere();
+            bool installed = RunWizard(
+                ChooseNetworkAuto(),
+                SelectRow(reader.Mac, cells),
+                () => Click("btnNext"),
+                // The query page probes and goes on; the installing page ends with Close.
+                LeaveWhenInstalled(texts));
+            Assert.Empty(texts);
+            Assert.True(installed);
+            Assert.Equal(new[] { "VeldaNix Remote Reader", reader.Mac, "127.0.0.1 (static)", "RS000001", "Available" }, cells);
 
-                    int n = BridgeConfig.StaticInstanceConfig.Enum(false).Single(c => c.LinkType == "TcpClient" && c.Server == "127.0.0.1" && c.TcpPort == reader.TcpPort).InstanceNumber;
-                    for (int i = 0; i < 100 && !(BridgeEngine.IsRunning(n) && (BridgeConfig.InstanceRuntime.Load(n)?.Connected ?? false)); i++)
-                        Thread.Sleep(100);
-                    var tool = Process.Start(new ProcessStartInfo(Path.Combine(OutDir, "driver-standin"), string.Format("apdu {0} 0 00A4040005F0564E5801 -t 10000", n))
-                    { UseShellExecute = false, RedirectStandardOutput = true });
-                    Assert.Equal("6F078405F0564E58019000", tool.StandardOutput.ReadToEnd().Trim());
-                }
-                finally
-                {
-                    foreach (var d in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.List).Where(d => !before.Contains(d.InstanceNumber)))
-                    {
-                        BridgeEngine.Stop(d.InstanceNumber);
-                        DriverInstaller.Uninstall(d);
-                        BridgeConfig.StaticInstanceConfig.Remove(d.InstanceNumber);
-                    }
-                }
-            }
+            int n = BridgeConfig.StaticInstanceConfig.Enum(false).Single(c => c.LinkType == "TcpClient" && c.Server == "127.0.0.1" && c.TcpPort == reader.TcpPort).InstanceNumber;
+            WaitFor(() => Bridged(n), "bridge connected");
+            Assert.Equal(SelectAnswer, Apdu(n));
         }
 
         [Fact]
@@ -238,20 +143,18 @@ namespace PcscBridge.Tests
             var notSupported = new List<string>();
             var installed = new List<string>();
             bool nextForNotSupported = true, nextForInstalled = true;
-            using (var rdr = new Reader("--nddu-mode=RDR"))
-            using (var pcsc = new Reader())
-            {
-                rdr.LookUpHere();
-                Assert.False(RunWizard(new List<string> { "TcpClient:127.0.0.1:" + pcsc.TcpPort },
-                    ChooseNetworkAuto(),
-                    SelectRow(rdr.Mac, notSupported),
-                    () => { nextForNotSupported = Find<Button>("btnNext").Enabled; return Click("btnPrevious"); },
-                    // Back on the page, the lookups go to the other reader.
-                    () => { pcsc.LookUpHere(); return Click("btnNext"); },
-                    SelectRow(pcsc.Mac, installed),
-                    () => { nextForInstalled = Find<Button>("btnNext").Enabled; return Click("btnPrevious"); },
-                    () => Click("btnCancel")));
-            }
+            Reader rdr = StartReader("--nddu-mode=RDR");
+            Reader pcsc = StartReader();
+            rdr.LookUpHere();
+            Assert.False(RunWizard(false, new List<string> { "TcpClient:127.0.0.1:" + pcsc.TcpPort },
+                ChooseNetworkAuto(),
+                SelectRow(rdr.Mac, notSupported),
+                () => { nextForNotSupported = Find<Button>("btnNext").Enabled; return Click("btnPrevious"); },
+                // Back on the page, the lookups go to the other reader.
+                () => { pcsc.LookUpHere(); return Click("btnNext"); },
+                SelectRow(pcsc.Mac, installed),
+                () => { nextForInstalled = Find<Button>("btnNext").Enabled; return Click("btnPrevious"); },
+                () => Click("btnCancel")));
             Assert.Equal("Not supported", notSupported.Last());
             Assert.False(nextForNotSupported);
             Assert.Equal("Already installed", installed.Last());

@@ -22,17 +22,16 @@ namespace PcscBridge.Tests
     /// The tray program (004) and the forms it opens, run as under Xvfb (the test runner has a
     /// display). The jobs of the menu are driven through the form's own handlers.
     /// </summary>
-    public class TrayTests
+    public class TrayTests : TestBase
     {
-        private static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
         private readonly BridgeConfig config;
 
+        /// <summary>
+        /// Made after the base constructor, which sets the tests' registry.
+        /// </summary>
         public TrayTests()
         {
-            TestEnv.Init();
-            BridgeConfig.Prepare();
-            config = new BridgeConfig();
-            config.LicenceString = "";
+            config = new BridgeConfig { LicenceString = "" };
         }
 
         private static object Get(object o, string field)
@@ -45,42 +44,10 @@ namespace PcscBridge.Tests
             o.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, new object[] { o, EventArgs.Empty });
         }
 
-        /// <summary>
-        /// Runs the action and answers every message box it shows; returns "caption: text" of each.
-        /// </summary>
-        private static List<string> Answering(DialogResult answer, Action action)
-        {
-            var seen = new List<string>();
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.GetType().Name == "MessageBoxForm")
-                    {
-                        seen.Add(f.Text + ": " + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
-                        f.DialogResult = answer;
-                    }
-            };
-            timer.Start();
-            try { action(); }
-            finally { timer.Dispose(); }
-            return seen;
-        }
-
         private static string Run(string args, out int exitCode)
         {
-            var psi = new ProcessStartInfo("mono", Path.Combine(OutDir, "PcscBridgeTray.exe") + " " + args)
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
-            psi.EnvironmentVariables["HOME"] = TestEnv.NewFolder("home");
-            using (var p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                exitCode = p.ExitCode;
-                return output;
-            }
+            exitCode = TestEnv.Run("mono", TestEnv.Exe("PcscBridgeTray.exe") + " " + args, out string output, i => i.EnvironmentVariables["HOME"] = TestEnv.NewFolder("home"));
+            return output;
         }
 
         private static string RunKeyValues()
@@ -93,33 +60,24 @@ namespace PcscBridge.Tests
         public void TrayStartsInEvaluationModeAndRunsStartAll()
         {
             // Started as a user does; the log tells the licence state and the start of the engines.
-            var psi = new ProcessStartInfo("mono", Path.Combine(OutDir, "PcscBridgeTray.exe") + " --verbose")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
             // A registry and a device stack of its own: no instance of other tests is started.
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestEnv.NewFolder("registry");
-            psi.EnvironmentVariables["PCSC_STANDIN_DIR"] = TestEnv.NewFolder("standin");
-            var lines = new List<string>();
-            using (var p = Process.Start(psi))
+            using (var p = new Proc("mono", TestEnv.Exe("PcscBridgeTray.exe") + " --verbose", i =>
             {
-                DataReceivedEventHandler keep = (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
-                p.OutputDataReceived += keep;
-                p.ErrorDataReceived += keep;
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                Func<string, bool> logged = text => { lock (lines) return lines.Any(l => l.Contains(text)); };
-                for (int i = 0; (i < 100) && !logged("Failed to start all instances") && !logged("Exited OK"); i++)
+                i.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestEnv.NewFolder("registry");
+                i.EnvironmentVariables["PCSC_STANDIN_DIR"] = TestEnv.NewFolder("standin");
+            }))
+            {
+                Func<string, bool> logged = text => p.Output.Contains(text);
+                for (int i = 0; (i < 300) && !logged("Failed to start all instances") && !logged("Exited OK"); i++)
                     Thread.Sleep(100);
                 p.Kill();
-                p.WaitForExit();
 
-                Assert.True(logged("No license -- Execution will stop after 10 minutes"), string.Join("\n", lines));
+                Assert.True(logged("No license -- Execution will stop after 10 minutes"), p.Output);
                 Assert.True(logged("Starting all instances"));
                 // PcscBridge.exe is started from the tray's own folder; without it the failure is
                 // reported as the code does.
-                if (File.Exists(Path.Combine(OutDir, "PcscBridge.exe")))
-                    Assert.True(logged("Exited OK"), string.Join("\n", lines));
+                if (File.Exists(TestEnv.Exe("PcscBridge.exe")))
+                    Assert.True(logged("Exited OK"), p.Output);
                 else
                     Assert.True(logged("Failed to start all instances"));
             }
@@ -150,7 +108,7 @@ namespace PcscBridge.Tests
         [Fact]
         public void ConfigurationStartsTheConfigProgramWhenItIsThere()
         {
-            string exe = Path.Combine(OutDir, "PcscBridgeConfig.exe");
+            string exe = TestEnv.Exe("PcscBridgeConfig.exe");
             var tray = new PcscBridgeTrayForm(false, config, null, true);
             Call(tray, "PcscBridgeTrayForm_Load");
             Assert.Equal(File.Exists(exe), ((ToolStripMenuItem)Get(tray, "miConfiguration")).Enabled);
@@ -179,7 +137,7 @@ namespace PcscBridge.Tests
             {
                 var tray = new PcscBridgeTrayForm(false, config, null, true);
                 tray.GetType().GetField("stopEvent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tray, stop);
-                var boxes = Answering(DialogResult.OK, () => Call(tray, "PcscBridgeTrayForm_Load"));
+                var boxes = UiScript.Answering(DialogResult.OK, () => Call(tray, "PcscBridgeTrayForm_Load"));
 
                 Assert.Contains(boxes, b => b.Contains("An invalid license has been found."));
                 Assert.Equal("BAD LICENSE", ((Label)Get(tray, "lbLicense")).Text);
@@ -198,21 +156,19 @@ namespace PcscBridge.Tests
             List<string> boxes = null;
             string machineId = null;
             bool verifyEnabled = true;
-            var timer = new System.Windows.Forms.Timer { Interval = 200 };
-            timer.Tick += (s, e) =>
+            using (new UiScript(() =>
             {
-                timer.Stop();
-                form = Application.OpenForms.OfType<PcscBridgeLicenseForm>().Single();
+                if ((form = Application.OpenForms.OfType<PcscBridgeLicenseForm>().SingleOrDefault()) == null)
+                    return false;
                 machineId = ((TextBox)Get(form, "eMachineId")).Text;
                 verifyEnabled = ((Button)Get(form, "btnVerifyLicenseString")).Enabled;
                 ((TextBox)Get(form, "eLicenseString")).Text = "VELDANIX-MADE-UP-LICENCE";
-                boxes = Answering(DialogResult.OK, () => ((Button)Get(form, "btnVerifyLicenseString")).PerformClick());
+                boxes = UiScript.Answering(DialogResult.OK, () => ((Button)Get(form, "btnVerifyLicenseString")).PerformClick());
                 ((Button)Get(form, "btnClose")).PerformClick();
-            };
-            timer.Start();
-            // The menu opens the dialog modally, then checks the licence again.
-            Call(tray, "miLicense_Click");
-            timer.Dispose();
+                return true;
+            }))
+                // The menu opens the dialog modally, then checks the licence again.
+                Call(tray, "miLicense_Click");
 
             Assert.Equal(VeldaNix.PCSC.Bridge.License.ReadMachineId(), machineId);
             Assert.False(verifyEnabled);
@@ -230,8 +186,6 @@ namespace PcscBridge.Tests
         {
             // Three instances installed on the driver stand-in: one configured and stopped, one
             // configured with its bridge running, one without configuration.
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
-            Assert.True(DriverParameters.Prepare());
             var numbers = new List<int>();
             foreach (string name in new[] { "Stopped", "Running", "Other" })
             {
@@ -272,26 +226,16 @@ namespace PcscBridge.Tests
             about.Close();
             Assert.Empty(Application.OpenForms.OfType<PcscBridgeStatusForm>());
             tray.Dispose();
-            BridgeConfig.InstanceRuntime.Remove(numbers[1]);
-            foreach (int n in numbers)
-            {
-                BridgeConfig.StaticInstanceConfig.Remove(n);
-                DriverInstaller.Uninstall(DriverAccess.GetDriver(n));
-            }
         }
 
         [Fact]
         public void ExitAsksAndStopsTheEnginesOnlyWhenConfirmed()
         {
             // An engine of an installed instance runs (in this process), waiting for its reader.
-            Environment.SetEnvironmentVariable("PCSC_STANDIN_DIR", TestEnv.NewFolder("standin"));
-            Assert.True(DriverParameters.Prepare());
             Assert.True(DriverInstaller.Install(false, "Exit Reader", new[] { "Slot" }, out int instance));
             var engine = new BridgeEngine(new BridgeLink.PipeServer("tray-exit-" + Guid.NewGuid().ToString("N"), null), null, new DriverInterface(instance), false, null);
             Assert.True(engine.Start());
-            for (int i = 0; (i < 100) && !BridgeEngine.IsRunning(instance); i++)
-                Thread.Sleep(50);
-            Assert.True(BridgeEngine.IsRunning(instance));
+            TestEnv.WaitFor(() => BridgeEngine.IsRunning(instance), "engine running", 5);
 
             using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset))
             {
@@ -302,13 +246,13 @@ namespace PcscBridge.Tests
                 tray.CreateControl();
                 Assert.NotEqual(IntPtr.Zero, tray.Handle);
 
-                var boxes = Answering(DialogResult.No, () => Call(tray, "miClose_Click"));
+                var boxes = UiScript.Answering(DialogResult.No, () => Call(tray, "miClose_Click"));
                 Assert.Single(boxes);
                 Assert.StartsWith("VeldaNix PC/SC Bridge [Evaluation]: Exiting VeldaNix PC/SC Bridge tray", boxes[0]);
                 Assert.False(stop.WaitOne(0));
                 Assert.True(BridgeEngine.IsRunning(instance));
 
-                Answering(DialogResult.Yes, () => Call(tray, "miClose_Click"));
+                UiScript.Answering(DialogResult.Yes, () => Call(tray, "miClose_Click"));
                 // The watcher thread closes the form; closing stops the engines, as no service runs.
                 for (int i = 0; (i < 100) && !closed; i++)
                 {
@@ -319,7 +263,6 @@ namespace PcscBridge.Tests
             }
             Assert.True(System.Threading.Tasks.Task.Run(() => engine.Join()).Wait(10000));
             Assert.False(BridgeEngine.IsRunning(instance));
-            DriverInstaller.Uninstall(DriverAccess.GetDriver(instance));
         }
 
         [Fact]
@@ -355,7 +298,7 @@ namespace PcscBridge.Tests
 
             Run("--install", out rc);
             Assert.Equal(0, rc);
-            Assert.Contains("\"" + Path.Combine(OutDir, "PcscBridgeTray.exe") + "\"", RunKeyValues().Replace("&quot;", "\""));
+            Assert.Contains("\"" + TestEnv.Exe("PcscBridgeTray.exe") + "\"", RunKeyValues().Replace("&quot;", "\""));
 
             // Both actions at once are refused, and nothing changes.
             Assert.Contains("Select either --install or --uninstall, not both.", Run("--install --uninstall --verbose", out rc));
