@@ -739,23 +739,33 @@ namespace VeldaNix.PCSC.Bridge
                 pipe.Dispose();
         }
 
+        /// <summary>
+        /// A caller that connects while the bridge swaps its listening pipe gets no answer at
+        /// all: it asks again.
+        /// </summary>
         private static bool SendControl(string pipeName, string command)
         {
-            try
+            for (int attempt = 0; attempt < 3; attempt++)
             {
-                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+                try
                 {
-                    pipe.Connect(1000);
-                    byte[] message = Encoding.ASCII.GetBytes(command + "\n");
-                    pipe.Write(message, 0, message.Length);
-                    pipe.Flush();
-                    return new StreamReader(pipe).ReadLine() == "OK";
+                    using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+                    {
+                        pipe.Connect(1000);
+                        byte[] message = Encoding.ASCII.GetBytes(command + "\n");
+                        pipe.Write(message, 0, message.Length);
+                        pipe.Flush();
+                        string answer = new StreamReader(pipe).ReadLine();
+                        if (answer != null)
+                            return answer == "OK";
+                    }
+                }
+                catch (Exception)
+                {
+                    return false;
                 }
             }
-            catch (Exception)
-            {
-                return false;
-            }
+            return false;
         }
 
         private static bool SendControl(int instance, string command)
