@@ -347,17 +347,14 @@ BOOL SetupDiClassGuidsFromName(const char *className, GUID *list, DWORD size, DW
     return 1;
 }
 
+void *SetupDiCreateDeviceInfoList(const GUID *guid, void *hwnd);
+
 void *SetupDiGetClassDevs(const GUID *guid, const char *enumerator, void *hwnd, DWORD flags)
 {
     const char *state = state_dir();
-    DevSet *set = calloc(1, sizeof(DevSet));
-    if (!set) {
-        set_error(ERROR_NOT_ENOUGH_MEMORY);
+    DevSet *set = SetupDiCreateDeviceInfoList(guid, hwnd);
+    if (set == INVALID_HANDLE)
         return INVALID_HANDLE;
-    }
-    set->magic = SET_MAGIC;
-    if (guid)
-        set->guid = *guid;
     if (!(flags & DIGCF_ALLCLASSES) && !guid_eq(guid, &SmartCardReaderGuid)) {
         set_error(ERROR_SUCCESS);
         return set; /* no device of any other class here */
