@@ -274,17 +274,36 @@ namespace PcscBridge.Tests
         }
 
         [Fact]
-        public void ServiceActionsReportTheMissingServiceControlManager()
+        public void ServiceActionsInstallStartStopAndUninstallTheService()
         {
-            foreach (string action in new[] { "install", "uninstall", "start", "stop", "setup" })
+            StartReader("--tcp-listen=0", out string line);
+            int instance = InstallDriver("Svc Reader", "Contactless");
+            Assert.Equal(0, Cli($"config-write --instance={instance} --tcp --client --addr=127.0.0.1 --port={Port(line)}"));
+
+            Assert.Equal(11, Cli("service-start", out string output));
+            Assert.Contains("Failed to start the service", output);
+            try
             {
-                Assert.Equal(11, Cli("service-" + action, out string output));
-                Assert.Contains("\tThe method or operation is not implemented.", output);
+                Assert.Equal(0, Cli("service-install"));
+                Assert.Equal(0, Cli("service-status", out output));
+                Assert.Contains("VeldaNixPcscBridge is installed, stopped\n\tDisplayName: VeldaNix PC/SC Bridge\n", output);
+                Assert.Contains("\tStartType: Automatic\n", output);
+
+                Assert.Equal(0, Cli("service-start"));
+                Assert.Equal(0, Cli("service-status", out output));
+                Assert.Contains("is installed, running", output);
+                WaitFor(() => Regex.IsMatch(Status(), @"Running in: service(\n\t.*)*\n\tStatus: RUNNING, CONNECTED TO READER"), "instance running in the service");
+
+                Assert.Equal(0, Cli("service-stop"));
+                Assert.Equal(0, Cli("service-status", out output));
+                Assert.Contains("is installed, stopped", output);
             }
-            // service-status does not catch it.
-            Assert.NotEqual(0, Cli("service-status", out string status));
-            Assert.Contains("System.NotImplementedException", status);
-            Assert.Contains("ServiceController.GetServices", status);
+            finally
+            {
+                Assert.Equal(0, Cli("service-uninstall"));
+            }
+            Assert.Equal(0, Cli("service-status", out output));
+            Assert.Contains("VeldaNixPcscBridge is not installed", output);
         }
     }
 }

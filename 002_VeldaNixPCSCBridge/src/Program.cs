@@ -2517,9 +2517,7 @@ namespace VeldaNix.PCSC.Bridge
                         }
                     }
                     Console.WriteLine("\tServiceType: {0}", scController.ServiceType.ToString());
-                    // Read by name: Mono's ServiceController has no StartType, and a direct read
-                    // keeps this whole method from compiling there (MissingMethodException).
-                    Console.WriteLine("\tStartType: {0}", typeof(ServiceController).GetProperty("StartType").GetValue(scController).ToString());
+                    Console.WriteLine("\tStartType: {0}", scController.StartType.ToString());
 
                     Console.Write("\tStatus: ");
                     Console.BackgroundColor = backColor;
