@@ -13,6 +13,7 @@ namespace VeldaNix.LibCs
     public static class Translation
     {
         private static readonly Dictionary<string, string> messages = new Dictionary<string, string>();
+        private static string loadedCulture;
 
         public static CultureInfo DefaultCulture { get; set; } = CultureInfo.GetCultureInfo("en");
         public static CultureInfo Culture { get; set; } = CultureInfo.CurrentUICulture;
@@ -20,6 +21,13 @@ namespace VeldaNix.LibCs
         public static void AddCatalog(string name)
         {
             CultureInfo culture = Culture ?? DefaultCulture;
+            // A load for another culture than the last one starts from an empty table.
+            lock (messages)
+                if (culture.Name != loadedCulture)
+                {
+                    messages.Clear();
+                    loadedCulture = culture.Name;
+                }
             string file = Path.Combine(AppInfo.ExecutionDirectory, "locale", culture.TwoLetterISOLanguageName, name + ".po");
             if (!File.Exists(file))
                 return;
