@@ -22,7 +22,7 @@ namespace PcscBridge.Tests
 
             DriverAccess.DriverInfo driver = DriverAccess.GetDriver(first);
             Assert.NotNull(driver);
-            Assert.Equal(string.Format(@"root\springcardccid{0:00}", first + 1), driver.DriverId);
+            Assert.Equal(string.Format(@"root\veldanixccid{0:00}", first + 1), driver.DriverId);
             Assert.Equal(DriverConstants.GetDriverInstanceName(first), driver.InstanceName);
             Assert.Contains("VeldaNix ", driver.DriverName);
             Assert.EndsWith(".inf", driver.InfFileName);

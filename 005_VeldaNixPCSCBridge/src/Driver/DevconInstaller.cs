@@ -214,7 +214,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
         {
             // Hardware IDs are one-based with two digits: instance 0 gives root\veldanixccid01,
             // instance 9 gives root\veldanixccid10.
-            DriverId = string.Format("root\\springcardccid{0:00}", InstanceNumber + 1);
+            DriverId = string.Format("root\\veldanixccid{0:00}", InstanceNumber + 1);
             logger.trace(string.Format("DriverId set to {0}", DriverId));
 
             string infFile = DriverConstants.GetCompleteInfFileName();
