@@ -144,9 +144,10 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 UInt32 RequiredSize_UInt32 = (UInt32)oDetail.cbSize;
 
                 // First call with a null buffer only reports the size needed in
-                // DeviceDetailNeeded.
+                // DeviceDetailNeeded, which stays 0 when no interface was found; the buffer still
+                // holds the cbSize written below.
                 SetupDiGetDeviceInterfaceDetail(hDevInfo, ref oInterface, IntPtr.Zero, 0, ref DeviceDetailNeeded, IntPtr.Zero);
-                oDeviceDetail = Marshal.AllocHGlobal(DeviceDetailNeeded);
+                oDeviceDetail = Marshal.AllocHGlobal(Math.Max(DeviceDetailNeeded, sizeof(int)));
 
                 // The first DWORD of the native buffer is its cbSize, written with the same 8 or
                 // 4+char rule.
@@ -158,6 +159,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                     RequiredSize_UInt32, ref DeviceDetailNeeded, IntPtr.Zero);
                 LastError = GetLastError();
                 Marshal.FreeHGlobal(oDeviceDetail);
+                SetupDiDestroyDeviceInfoList(hDevInfo);
 
 
                 SP_DEVINFO_DATA DeviceInfoData = new SP_DEVINFO_DATA();
@@ -166,10 +168,10 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 for (i = 0; SetupDiEnumDeviceInfo(hDedvInfo, i, ref DeviceInfoData); i++)
                 {
                     // 200 bytes holds up to 100 UTF-16 characters of device ID; CM_Get_Device_ID
-                    // receives 200 as the buffer length.
+                    // receives 100, the buffer length in characters.
                     IntPtr pBuff = Marshal.AllocHGlobal(200);
 
-                    CM_Get_Device_ID(DeviceInfoData.DevInst, pBuff, 200, 0);
+                    CM_Get_Device_ID(DeviceInfoData.DevInst, pBuff, 100, 0);
                     string szFriendlyIdentifier = Marshal.PtrToStringAuto(pBuff);
 
                     Marshal.FreeHGlobal(pBuff);
@@ -408,7 +410,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 // The device ID is read back with the same 200-byte buffer used in Uninstall.
                 IntPtr pBuffer = Marshal.AllocHGlobal(200);
 
-                CM_Get_Device_ID(DeviceInfoData.DevInst, pBuffer, 200, 0);
+                CM_Get_Device_ID(DeviceInfoData.DevInst, pBuffer, 100, 0);
                 string szFriendlyIdentifier = Marshal.PtrToStringAuto(pBuffer);
 
                 Marshal.FreeHGlobal(pBuffer);
@@ -467,6 +469,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 logger.debug("Checking already installed instances...");
 
                 var subKeyNames = openSubKey.GetSubKeyNames();
+                openSubKey.Close();
                 for (int subKey = 0; subKey < 10000; subKey++)
                 {
                     // Names are zero-padded to four digits to compare with the enum keys, e.g. 7

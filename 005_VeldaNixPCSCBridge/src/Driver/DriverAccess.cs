@@ -162,6 +162,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
 
                     drivers.Add(driver);
                 }
+                smartcardreaderKey.Close();
             }
             catch (Exception ex)
             {
@@ -225,13 +226,14 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 return null;
             }
 
-            // This first pass only logs device IDs. A 200-byte buffer holds 100 UTF-16 chars, and
-            // a longer ID makes CM_Get_Device_ID fail, so that ID is not logged.
+            // This first pass only logs device IDs. A 200-byte buffer holds 100 UTF-16 chars, the
+            // length CM_Get_Device_ID is given, and a longer ID makes it fail, so that ID is not
+            // logged.
             ptrDest = Marshal.AllocHGlobal(200);
 
             for (index = 0; SafeNativeMethods.SetupDiEnumDeviceInfo(hInterfaceList, index, ref devInfoData); index++)
             {
-                if (SafeNativeMethods.CM_Get_Device_ID(devInfoData.DevInst, ptrDest, 200, 0) == SafeNativeMethods.CR_SUCCESS)
+                if (SafeNativeMethods.CM_Get_Device_ID(devInfoData.DevInst, ptrDest, 100, 0) == SafeNativeMethods.CR_SUCCESS)
                 {
                     path = Marshal.PtrToStringAuto(ptrDest);
                     logger.debug("Found instance {0}", path);

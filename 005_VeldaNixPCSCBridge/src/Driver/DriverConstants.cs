@@ -98,6 +98,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
             catch
             {
             }
+            managementObjectSearcher.Dispose();
             return kvp;
         }
         public static string GetCompleteInfFileName()
@@ -113,15 +114,16 @@ namespace VeldaNix.PCSC.Bridge.Driver
 
             logger.debug("OS Version: {0} {1}", osvc.Key, osvc.Value);
 
+            // Windows 8 reports version 6.2 and Windows 8.1 6.3.
             if (osvc.Value.StartsWith("10."))
             {
                 inf = Path.Combine(inf, "UMDF215");
             }
-            else if (osvc.Value.StartsWith("8.0"))
+            else if (osvc.Value.StartsWith("6.2"))
             {
                 inf = Path.Combine(inf, "KMDF");
             }
-            else if (osvc.Value.StartsWith("8.1"))
+            else if (osvc.Value.StartsWith("6.3"))
             {
                 inf = Path.Combine(inf, "UMDF200");
             }

@@ -30,6 +30,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 if (!m.WaitOne(30000))
                 {
                     logger.error("Failed to acquire mutex {0}", "Global\\VeldaNixPcscDriverOperation");
+                    m.Dispose();
                     return false;
                 }
             }

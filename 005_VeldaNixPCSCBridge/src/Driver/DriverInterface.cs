@@ -97,10 +97,10 @@ namespace VeldaNix.PCSC.Bridge.Driver
             }
 
             /* The first N=SlotCount pipes are for data are for to the slots, and the last one is for PC/SC command interface */
-            if (DriverInfo.PathNames.Count < DriverInfo.Parameters.SlotCount + 1)
+            if (DriverInfo.PathNames.Count < SlotCount + 1)
             {
                 logger.trace(
-                    $"Driver is not OK ({DriverInfo.PathNames.Count} paths to driver, {DriverInfo.Parameters.SlotCount+1} expected)");
+                    $"Driver is not OK ({DriverInfo.PathNames.Count} paths to driver, {SlotCount+1} expected)");
                 return false;
             }
 
@@ -169,6 +169,8 @@ namespace VeldaNix.PCSC.Bridge.Driver
             catch (Exception ex)
             {
                 logger.warning($"Exception {ex.Message} in OpenDriver");
+                foreach (DriverDataLink link in DataLinks)
+                    link.Dispose();
                 return false;
             }
 
@@ -184,10 +186,10 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 return;
             }
 
-            // If the instance no longer enumerates, the links are left open and Active stays true.
+            // An instance that no longer enumerates still has its links closed.
             if (!Valid())
             {
-                return;
+                logger.trace("Driver instance is gone");
             }
 
             logger.trace("CloseDriver...");

@@ -77,10 +77,12 @@ namespace VeldaNix.PCSC.Bridge.Driver
             catch (FileNotFoundException ex)
             {
                 logger.debug(string.Format(ex.ToString() + ": " + ex.Message));
+                return false;
             }
             catch (Exception ex)
             {
                 logger.debug(string.Format(ex.ToString() + ": " + ex.Message));
+                return false;
             }
 
             return true;
@@ -146,10 +148,12 @@ namespace VeldaNix.PCSC.Bridge.Driver
             catch (FileNotFoundException ex)
             {
                 logger.debug(string.Format(ex.ToString() + ": " + ex.Message));
+                return false;
             }
             catch (Exception ex)
             {
                 logger.debug(string.Format(ex.ToString() + ": " + ex.Message));
+                return false;
             }
 
             return true;

@@ -208,10 +208,14 @@ namespace VeldaNix.PCSC.Bridge.Driver
             try
             {
                 RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                if (rk.OpenSubKey(RegistryKeyName, RegistryKeyPermissionCheck.ReadSubTree) == null)
+                RegistryKey existing = rk.OpenSubKey(RegistryKeyName, RegistryKeyPermissionCheck.ReadSubTree);
+                if (existing == null)
                     logger.trace("Key {0} does not exist", RegistryKeyName);
                 else
+                {
+                    existing.Close();
                     rk.DeleteSubKeyTree(RegistryKeyName, true);
+                }
                 return true;
             }
             catch (DirectoryNotFoundException)
@@ -246,6 +250,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                     }
                 }
                 rk2.Flush();
+                rk2.Close();
                 return true;
             }
             catch (Exception ex)

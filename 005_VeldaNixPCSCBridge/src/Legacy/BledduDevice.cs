@@ -146,10 +146,14 @@ namespace VeldaNix.PCSC.Bridge.Legacy
             {}
         }
 
+        /// <summary>
+        /// Throws when the scan does not start, so the caller can tell the user.
+        /// </summary>
         public void Start()
         {
             running = true;
-            BeginScan(_bleAdapter, OnBleScanResponse);
+            if (!BeginScan(_bleAdapter, OnBleScanResponse))
+                throw new InvalidOperationException("The BLE scan did not start");
         }
 
         public void Stop()
