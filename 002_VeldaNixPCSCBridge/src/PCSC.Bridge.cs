@@ -51,9 +51,8 @@ namespace VeldaNix.PCSC.Bridge
 
 		public PcscBridgeService(string[] args)
 		{
-			// This is always true, so debug output is always on and syslog, if configured, opens
-			// at Notice whatever LogLevel says.
-			bool simulateLinux = true;
+			// Off: debug output follows LogDebug and syslog, if configured, opens at LogLevel.
+			bool simulateLinux = false;
 
 			serviceLogger = new Logger(Program.logger, ServiceName);
 			serviceLogger.openEventLog(Logger.Level.Info, "Application", ServiceName);
@@ -282,7 +281,8 @@ namespace VeldaNix.PCSC.Bridge
 			running = true;
 
 			/* StartUp delay ? */
-			if (Environment.TickCount < SystemStartUpTimeout)
+			// Read unsigned: the signed count goes negative after about 25 days of uptime.
+			if ((uint)Environment.TickCount < SystemStartUpTimeout)
 			{
 				serviceLogger.trace("System is starting-up");
 
@@ -358,6 +358,10 @@ namespace VeldaNix.PCSC.Bridge
 					{
 						serviceLogger.warning("Can't control PC/SC Service");
 						serviceLogger.warning(e.Message);
+					}
+					finally
+					{
+						pcsc.Dispose();
 					}
 				}
 				else
@@ -682,13 +686,19 @@ namespace VeldaNix.PCSC.Bridge
 											new_rgReaderStates[i - 1] = rgReaderStates[i];
 
 										rgReaderStates = new_rgReaderStates;
+										// The next entry has moved into slot j.
+										j--;
 									}
 								}
 							}
 						}
+
+						// The context is dead without the service: a new one is established.
+						if (rv == SCARD.E_NO_SERVICE || rv == SCARD.E_SERVICE_STOPPED)
+							break;
 					}
 
-					// Reached only when the middle loop ends, after running is cleared.
+					// Reached when the middle loop ends: running is cleared, or the service is gone.
 					SCARD.ReleaseContext(hContext);
 					hContext = IntPtr.Zero;
 				}
@@ -814,7 +824,10 @@ namespace VeldaNix.PCSC.Bridge
 			// instance at a time.
 			instanceStartingMutex.WaitOne();
 			if (!running)
+			{
+				instanceStartingMutex.ReleaseMutex();
 				return;
+			}
 
 			instanceLogger.info("Starting instance {0}", staticInstanceConfig.InstanceNumber);
 

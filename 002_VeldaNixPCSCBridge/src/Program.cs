@@ -2016,10 +2016,10 @@ namespace VeldaNix.PCSC.Bridge
                 }
 
                 // When RunElevated returns false, this process never performs the action itself.
-                // It returns either Success or ElevationFailed, depending on userCanceled.
+                // It returns Success once the elevated copy has started, else ElevationFailed.
                 if (!LibCs.Windows.Uac.RunElevated(elevationArgs, out bool userCanceled))
                 {
-                    if (userCanceled)
+                    if (!userCanceled)
                     {
                         logger.info("Elevation OK, exiting caller process");
                         return ResultE.Success;

@@ -19,7 +19,7 @@ using Microsoft.Win32;
 
 namespace System.ServiceProcess
 {
-    internal class ServiceController
+    internal class ServiceController : IDisposable
     {
         internal const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
 
@@ -38,6 +38,13 @@ namespace System.ServiceProcess
         }
 
         public string ServiceName { get; }
+
+        /// <summary>
+        /// Holds no handle: every member reads the registry and the state folder anew.
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         public string DisplayName => present.TryGetValue(ServiceName, out string name) ? name : (string)Read("DisplayName", ServiceName);
 

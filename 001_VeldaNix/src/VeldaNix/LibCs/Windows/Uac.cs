@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Windows.Forms;
@@ -39,8 +38,8 @@ namespace VeldaNix.LibCs.Windows
 
         /// <summary>
         /// True when this process is elevated and goes on. Otherwise an elevated copy is started
-        /// (userCanceled tells whether the user declined it) and false is returned, so this copy
-        /// stops.
+        /// (userCanceled tells that it did not start: the user declined it, or the start failed)
+        /// and false is returned, so this copy stops.
         /// </summary>
         public static bool RunElevated(string[] args, out bool userCanceled)
         {
@@ -52,13 +51,11 @@ namespace VeldaNix.LibCs.Windows
             {
                 uac.RunAsAdmin(args);
             }
-            catch (Win32Exception e)
-            {
-                // ERROR_CANCELLED: the user declined the elevation prompt.
-                userCanceled = (e.NativeErrorCode == 1223);
-            }
             catch (Exception)
             {
+                // No elevated copy: the user declined the prompt (ERROR_CANCELLED) or the start
+                // failed.
+                userCanceled = true;
             }
             return false;
         }
