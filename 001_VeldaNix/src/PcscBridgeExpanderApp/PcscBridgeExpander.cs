@@ -41,6 +41,7 @@ namespace PcscBridgeExpanderApp
 				if (header != null)
 				{
 					Controls.Remove(header);
+					header.Dispose();
 				}
 				header = value;
 				header.Dock = DockStyle.Top;
@@ -64,6 +65,8 @@ namespace PcscBridgeExpanderApp
 					Controls.Remove(content);
 				}
 				content = value;
+				// Recorded at once, so Redraw before any collapse keeps this height.
+				contentHeight = content.Height;
 				Size = new Size(Width, header.Height + content.Height);
 				content.Top = header.Height;
 				Controls.Add(content);

@@ -173,11 +173,12 @@ namespace VeldaNix.PCSC.Bridge.Forms
 			Logger.Trace("Configuration of instance #{0} has changed", instanceNumber);
 
 			// Hide optional fields first so that a change of link type does not leave the previous
-			// type's fields showing. Ping stays disabled unless a case turns it on.
+			// type's fields showing. Ping is shown again but stays disabled unless a case turns it on.
 			lbConfigurationTitle1.Visible = false;
 			eConfigurationValue1.Visible = false;
 			lbConfigurationTitle2.Visible = false;
 			eConfigurationValue2.Visible = false;
+			btnPing.Visible = true;
 			btnPing.Enabled = false;
 
 			switch (bridgeStaticConfig.LinkType)

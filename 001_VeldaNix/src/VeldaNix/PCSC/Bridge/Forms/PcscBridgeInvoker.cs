@@ -99,6 +99,11 @@ namespace VeldaNix.PCSC.Bridge.Forms
 				Logger.Error("Failed to execute {0}", new object[] { program });
 				Logger.Error("Exception {0}", new object[] { ex.Message });
 			}
+			finally
+			{
+				// Releases the handle only: a shown program goes on running.
+				process.Dispose();
+			}
 			return false;
 		}
 	}
