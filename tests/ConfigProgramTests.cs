@@ -115,6 +115,34 @@ namespace PcscBridge.Tests
             Assert.True(read.ServiceEnabled);
             Assert.True(read.DynamicEnabled);
             read.LogToFile = read.LogToSyslog = read.ServiceEnabled = read.DynamicEnabled = false;
+
+            // With the service installed its box is locked checked, and the dynamic choice is
+            // still written.
+            using (var form = new PcscBridgeOptionsForm(new BridgeConfig(), true))
+            using (var script = new UiScript(
+                Do(() => Find<CheckBox>("cbDynamicEnabled").BeginInvoke(new Action(() => Find<CheckBox>("cbDynamicEnabled").Checked = true))),
+                Answer("Yes"),
+                () => Click("btnClose")))
+            {
+                form.ShowDialog();
+                script.AssertDone();
+            }
+            read = new BridgeConfig();
+            Assert.True(read.DynamicEnabled);
+            Assert.False(read.ServiceEnabled);
+            read.DynamicEnabled = false;
+        }
+
+        [Fact]
+        public void AnExpanderRedrawnBeforeAnyCollapseKeepsItsContent()
+        {
+            using (var expander = new PcscBridgeExpanderApp.PcscBridgeExpander())
+            {
+                expander.Header = new ToolStrip();
+                expander.Content = new Panel { Height = 200 };
+                expander.Redraw();
+                Assert.Equal(expander.Header.Height + 200, expander.Height);
+            }
         }
 
         private static Func<bool>[] NetworkManualPage()
@@ -223,15 +251,44 @@ namespace PcscBridge.Tests
                     Find<RadioButton>("rbModeTcpServer").Checked = true;
                     Find<CheckBox>("cbTcpServerDefaultPort").Checked = false;
                     Find<NumericUpDown>("udTcpServerPort").Value = port;
-                    Find<RadioButton>("rbTcpServerClosed").Checked = true;
+                    Find<RadioButton>("rbTcpServerOpen").Checked = true;
                 }),
                 () => Click("btnTcpServerTest"));
-            AssertBridged(c => c.LinkType == "TcpServer" && c.TcpPort == port);
+            // Open: it listens beyond this computer too.
+            AssertBridged(c => c.LinkType == "TcpServer" && c.TcpPort == port && c.TcpServerOpen);
 
             ExpertInstall(
                 Do(() => { Find<RadioButton>("rbModePipeClient").Checked = true; Find<TextBox>("ePipeName").Text = pipe; }),
                 () => Click("btnPipeTest"));
             AssertBridged(c => c.LinkType == "PipeClient" && c.PipeName == pipe);
+        }
+
+        [Fact]
+        public void ClosingTheWizardWhileItsServerProbeWaitsEndsTheProbeQuietly()
+        {
+            int port = FreePort();
+            Func<bool> listening = () =>
+            {
+                try { var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port); l.Start(); l.Stop(); return false; }
+                catch (System.Net.Sockets.SocketException) { return true; }
+            };
+            Assert.False(RunWizard(true, new List<string>(),
+                Do(() => Find<RadioButton>("rbExpert").Checked = true),
+                () => Click("btnNext"),
+                () => Find<RadioButton>("rbModeTcpServer") != null && Find<RadioButton>("rbModeTcpServer").Visible,
+                Do(() => { Find<RadioButton>("rbModeTcpServer").Checked = true; Find<CheckBox>("cbTcpServerDefaultPort").Checked = false; Find<NumericUpDown>("udTcpServerPort").Value = port; }),
+                // The page's own test only waits for a connection.
+                () =>
+                {
+                    new Thread(() => { Thread.Sleep(1000); using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) Thread.Sleep(2000); }).Start();
+                    return Click("btnTcpServerTest");
+                },
+                () => Find<Button>("btnNext").Enabled && Click("btnNext"),
+                listening,
+                Do(() => Window("WizardAddDevice").Close())));
+            // The device comes once the wizard is gone: the probe ends without its page.
+            StartReader("--tcp-connect=" + port, out string _);
+            WaitFor(() => !listening(), "probe ended");
         }
 
         [Fact]

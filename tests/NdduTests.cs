@@ -122,7 +122,8 @@ namespace PcscBridge.Tests
             var texts = new List<string>();
             Reader reader = StartReader();
             reader.LookUpHere();
-            bool installed = RunWizard(
+            // A known reader whose address merely begins with this one's is another reader.
+            bool installed = RunWizard(false, new List<string> { "TcpClient:127.0.0.10:" + reader.TcpPort },
                 ChooseNetworkAuto(),
                 SelectRow(reader.Mac, cells),
                 () => Click("btnNext"),
@@ -153,8 +154,8 @@ namespace PcscBridge.Tests
                 // Back on the page, the lookups go to the other reader.
                 () => { pcsc.LookUpHere(); return Click("btnNext"); },
                 SelectRow(pcsc.Mac, installed),
-                () => { nextForInstalled = Find<Button>("btnNext").Enabled; return Click("btnPrevious"); },
-                () => Click("btnCancel")));
+                // Cancel on this page ends the wizard.
+                () => { nextForInstalled = Find<Button>("btnNext").Enabled; return Click("btnCancel"); }));
             Assert.Equal("Not supported", notSupported.Last());
             Assert.False(nextForNotSupported);
             Assert.Equal("Already installed", installed.Last());

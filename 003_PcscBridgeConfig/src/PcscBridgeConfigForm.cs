@@ -337,7 +337,7 @@ namespace PcscBridgeConfig
 
             try
             {
-                ServiceController controller = new ServiceController("VeldaNixPcscBridge");
+                using ServiceController controller = new ServiceController("VeldaNixPcscBridge");
                 // ServiceController.Status throws InvalidOperationException when no such service
                 // exists. Any exception leaves the status at ServiceStatusNotInstalled.
                 status = controller.Status;
@@ -464,6 +464,7 @@ namespace PcscBridgeConfig
                 // The control sits inside its expander (see AddDriverEntry), so the expander is
                 // what must leave pStatic.
                 pStatic.Controls.Remove(installedDriverControls[instanceNumber].hExpander);
+                installedDriverControls[instanceNumber].hExpander.Dispose();
                 installedDriverControls[instanceNumber].Dispose();
                 installedDriverControls.Remove(instanceNumber);
             }

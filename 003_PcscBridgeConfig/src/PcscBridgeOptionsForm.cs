@@ -145,15 +145,15 @@ namespace PcscBridgeConfig
             config.LogToSyslog = cbSyslog.Checked;
 
             // This Enabled state stands for "service not installed". DynamicEnabled is written
-            // only while the service box is checked, so unchecking the service keeps the stored
-            // dynamic value.
+            // only while the service box is checked (an installed service keeps it checked), so
+            // unchecking the service keeps the stored dynamic value.
             if (cbServiceEnabled.Enabled)
             {
                 config.ServiceEnabled = cbServiceEnabled.Checked;
-                if (cbServiceEnabled.Checked)
-                {
-                    config.DynamicEnabled = cbDynamicEnabled.Checked;
-                }
+            }
+            if (cbServiceEnabled.Checked)
+            {
+                config.DynamicEnabled = cbDynamicEnabled.Checked;
             }
 
             UpdateState();
@@ -262,7 +262,7 @@ namespace PcscBridgeConfig
                     // prompt and calls SaveState.
                     cbDynamicEnabled.Checked = false;
                     // The nested SaveState does not write DynamicEnabled while the service box is
-                    // disabled, so it is cleared here as well.
+                    // unchecked, so it is cleared here as well.
                     config.DynamicEnabled = false;
                     return;
                 }

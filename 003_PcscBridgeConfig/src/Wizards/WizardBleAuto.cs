@@ -201,6 +201,8 @@ namespace PcscBridgeConfig.Wizards
 				if (rowData.when < dateTime)
 				{
 					RemoveDevice("" + rowData.device._bt_address);
+					// The next row has moved into slot i.
+					i--;
 				}
 			}
 		}

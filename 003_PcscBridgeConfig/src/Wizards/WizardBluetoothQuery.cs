@@ -207,6 +207,9 @@ namespace PcscBridgeConfig.Wizards
         /// </summary>
         public bool Progress(ProbeProgressStep step)
         {
+            // A closed wizard has disposed this page: the probe then ends unreported.
+            if (IsDisposed)
+                return false;
             if (this.InvokeRequired)
             {
                 this.Invoke(new ProbeProgressCallback(Progress), step);
@@ -224,6 +227,8 @@ namespace PcscBridgeConfig.Wizards
 
         public void Failed(String problem, String solution)
         {
+            if (IsDisposed)
+                return;
             if (this.InvokeRequired)
             {
                 this.Invoke(new FailedInvoker(Failed), problem, solution);
@@ -251,6 +256,8 @@ namespace PcscBridgeConfig.Wizards
 
         public void Success(DeviceMetaData deviceMetaData)
         {
+            if (IsDisposed)
+                return;
             if (this.InvokeRequired)
             {
                 this.Invoke(new SuccessInvoker(Success), deviceMetaData);
@@ -307,6 +314,7 @@ namespace PcscBridgeConfig.Wizards
             this.Progress(ProbeProgressStep.ReadMetaData);
             if (!BLE.VerifyGattProfile())
             {
+                BLE.Disconnect();
                 this.Failed(T._("Failed to read Gatt's service {0}.", Data.Server),
                         T._("Please verify that the device is properly configured for PC/SC mode and that no other computer is already connected to the device."));
                 return;
@@ -317,6 +325,7 @@ namespace PcscBridgeConfig.Wizards
                 this.Progress(ProbeProgressStep.VerifyDescriptors);
                 if (!BLE.ReadSoftwareVersion())
                 {
+                    BLE.Disconnect();
                     this.Failed(T._("Failed to read Software version {0}.", Data.Server),
                         T._("Please verify that the device is properly configured for PC/SC mode and that no other computer is already connected to the device."));
                     return;
@@ -324,6 +333,7 @@ namespace PcscBridgeConfig.Wizards
             }
             if (!BLE.GetDescriptors())
             {
+                BLE.Disconnect();
                 this.Failed(T._("Failed to read Software version {0}.", Data.Server),
                         T._("Please verify that the device is properly configured for PC/SC mode and that no other computer is already connected to the device."));
                 return;

@@ -156,32 +156,32 @@ namespace PcscBridgeConfig.Wizards
             {
                 case WizardAddDevice.Mode.ExpertTcpServer:
                     rbModeTcpServer.Checked = true;
-                    rbModeTcpClient.Checked = true;
-                    rbModePipeServer.Checked = true;
-                    rbModePipeClient.Checked = true;
+                    rbModeTcpClient.Checked = false;
+                    rbModePipeServer.Checked = false;
+                    rbModePipeClient.Checked = false;
                     Wizard.EnableNext(WizardNextText.Done);
                     break;
 
                 case WizardAddDevice.Mode.ExpertTcpClient:
-                    rbModeTcpServer.Checked = true;
+                    rbModeTcpServer.Checked = false;
                     rbModeTcpClient.Checked = true;
-                    rbModePipeServer.Checked = true;
-                    rbModePipeClient.Checked = true;
+                    rbModePipeServer.Checked = false;
+                    rbModePipeClient.Checked = false;
                     Wizard.EnableNext(WizardNextText.Done);
                     break;
 
                 case WizardAddDevice.Mode.ExpertPipeServer:
-                    rbModeTcpServer.Checked = true;
-                    rbModeTcpClient.Checked = true;
+                    rbModeTcpServer.Checked = false;
+                    rbModeTcpClient.Checked = false;
                     rbModePipeServer.Checked = true;
-                    rbModePipeClient.Checked = true;
+                    rbModePipeClient.Checked = false;
                     Wizard.EnableNext(WizardNextText.Done);
                     break;
 
                 case WizardAddDevice.Mode.ExpertPipeClient:
-                    rbModeTcpServer.Checked = true;
-                    rbModeTcpClient.Checked = true;
-                    rbModePipeServer.Checked = true;
+                    rbModeTcpServer.Checked = false;
+                    rbModeTcpClient.Checked = false;
+                    rbModePipeServer.Checked = false;
                     rbModePipeClient.Checked = true;
                     Wizard.EnableNext(WizardNextText.Done);
                     break;

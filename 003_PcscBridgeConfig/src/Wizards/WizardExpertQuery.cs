@@ -62,12 +62,14 @@ namespace PcscBridgeConfig.Wizards
 
             // Captions are rewritten per link type before any probe runs, because the Set* methods
             // add and strip a trailing "..." on whatever text the caption holds.
+            lbCaptionHandshake.Text = new System.ComponentModel.ComponentResourceManager(typeof(WizardExpertQuery))
+                .GetString("lbCaptionHandshake.Text");
             if (Data.LinkType == "PipeServer") {
                 lbCaptionResolve.Text = "Create a Pipe";
                 lbCaptionPing.Text = "Open Pipe";
                 lbCaptionConnect.Text = "Start Server";
-                // Only the server modes relabel Handshake; the client modes keep the designer text
-                // for it.
+                // Only the server modes relabel Handshake; the client modes get the designer text
+                // back above.
                 lbCaptionHandshake.Text = "Wait incomming connection";
              } else if (Data.LinkType == "PipeClient") {
                 lbCaptionResolve.Text = "Open Pipe connection";
@@ -256,10 +258,13 @@ namespace PcscBridgeConfig.Wizards
         /// <summary>
         /// Called from the worker thread, and by ProbeDevice as its progress callback. Invoke
         /// blocks until the UI thread has applied the update, so stages are shown in the order they
-        /// are reported. Always returns true.
+        /// are reported. Returns true while the page is open.
         /// </summary>
         public bool Progress(ProbeProgressStep step)
         {
+			// A closed wizard has disposed this page: the probe then ends unreported.
+			if (IsDisposed)
+				return false;
 			if ( this.InvokeRequired )
 			{
                 this.Invoke( new ProbeProgressCallback( Progress ), new object[]{ step } );
@@ -288,6 +293,8 @@ namespace PcscBridgeConfig.Wizards
         /// </summary>
         public void Failed( string problem, string solution )
         {
+			if (IsDisposed)
+				return;
 			if ( this.InvokeRequired )
 			{
 				this.Invoke( new FailedInvoker( Failed ), new object[]{ problem, solution } );
@@ -330,6 +337,8 @@ namespace PcscBridgeConfig.Wizards
         /// </summary>
         public void Success( DeviceMetaData deviceMetaData )
         {
+			if (IsDisposed)
+				return;
 			if ( this.InvokeRequired )
 			{
 				this.Invoke( new SuccessInvoker( Success ), new object[]{ deviceMetaData } );
@@ -559,8 +568,10 @@ namespace PcscBridgeConfig.Wizards
                 SetTodo(step);
 
             // The probe runs off the UI thread, so the form keeps repainting during the blocking
-            // link and probe calls.
+            // link and probe calls. In the background, so a probe still waiting does not keep the
+            // program alive once its windows are closed.
             thread = new Thread(new ThreadStart(RunProc));
+            thread.IsBackground = true;
             thread.Start();
         }
 

@@ -305,7 +305,8 @@ namespace PcscBridgeConfig.Wizards
 			BridgeConfig.InstanceConfig instanceConfig = BridgeConfig.StaticInstanceConfig.Create(instanceNumber);
 			instanceConfig.LinkType = Data.LinkType;
 			// LinkType is matched by lower-case substring. A type containing "tcp" and "client"
-			// gets both Server and TcpPort; one with "tcp" but not "client" gets only TcpPort.
+			// gets both Server and TcpPort; one with "tcp" but not "client" gets only TcpPort and
+			// whether it listens beyond this computer.
 			if (instanceConfig.LinkType.ToLower().Contains("tcp"))
 			{
 				if (instanceConfig.LinkType.ToLower().Contains("client"))
@@ -313,6 +314,7 @@ namespace PcscBridgeConfig.Wizards
 					instanceConfig.Server = Data.Server;
 				}
 				instanceConfig.TcpPort = Data.TcpPort;
+				instanceConfig.TcpServerOpen = Data.ServerOpen;
 			}
 			if (instanceConfig.LinkType.ToLower().Contains("pipe"))
 			{

@@ -381,7 +381,7 @@ namespace PcscBridgeConfig.Wizards
 
             // Link types are matched by case-insensitive substring, so one value can hit several
             // branches. A type containing "tcp" and "client" sets Server and TcpPort. A TCP type
-            // without "client" sets only TcpPort.
+            // without "client" sets only TcpPort and whether it listens beyond this computer.
             if (c.LinkType.ToLower().Contains("tcp"))
             {
                 if (c.LinkType.ToLower().Contains("client"))
@@ -389,6 +389,7 @@ namespace PcscBridgeConfig.Wizards
                     c.Server = Data.Server;
                 }
                 c.TcpPort = Data.TcpPort;
+                c.TcpServerOpen = Data.ServerOpen;
             }
 
             if (c.LinkType.ToLower().Contains("pipe"))

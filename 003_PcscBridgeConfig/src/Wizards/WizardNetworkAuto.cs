@@ -214,7 +214,7 @@ namespace PcscBridgeConfig.Wizards
         public void CancelClicked(ref WizardCancelAccept Accept)
         {
             StopNddu();
-            Accept = WizardCancelAccept.Refuse;
+            Accept = WizardCancelAccept.Accept;
         }
 
         #endregion
@@ -242,14 +242,15 @@ namespace PcscBridgeConfig.Wizards
             // about seven unanswered lookups.
             DateTime threshold = DateTime.Now.Subtract(new TimeSpan(0, 0, 7));
 
-            // When a row is removed, the next row shifts into index i and is skipped. It is
-            // checked on the next tick.
+            // When a row is removed, the next row shifts into index i, so i is stepped back to
+            // check it too.
             for (int i = 0; i < dataGridDiscovery.Rows.Count; i++)
             {
                 RowData row_data = (RowData)dataGridDiscovery.Rows[i].Tag;
                 if (row_data.when < threshold)
                 {
                     RemoveDevice(row_data.device.MacAddress);
+                    i--;
                 }
             }
         }
@@ -435,7 +436,7 @@ namespace PcscBridgeConfig.Wizards
         }
 
         /// <summary>
-        /// Returns false when a known id starts with "&lt;LinkType&gt;:&lt;ip&gt;". The prefix test
+        /// Returns false when a known id starts with "&lt;LinkType&gt;:&lt;ip&gt;:". The prefix test
         /// covers the exact match with the port, so any port on that address counts as installed.
         /// </summary>
         private bool IsAvailable(string IpAddress, int TcpPort)
@@ -448,7 +449,7 @@ namespace PcscBridgeConfig.Wizards
                 {
                     return false;
                 }
-                if (knownInstId.StartsWith(instance))
+                if (knownInstId.StartsWith(instance + ":"))
                 {
                     return false;
                 }

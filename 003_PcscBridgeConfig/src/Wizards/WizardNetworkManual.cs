@@ -143,7 +143,7 @@ namespace PcscBridgeConfig.Wizards
                     return;
                 }
 
-                if (InstanceId.StartsWith(TestInstanceId))
+                if (InstanceId.StartsWith(TestInstanceId + ":"))
                 {
                     DialogResult Result = MessageBox.Show(this,
                         T._("Host {0} is already associated to an existing PC/SC Bridge (connection parameters: {1}).", eServer.Text, InstanceId) + "\n\n" +

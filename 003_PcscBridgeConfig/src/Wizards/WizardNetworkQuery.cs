@@ -256,6 +256,9 @@ namespace PcscBridgeConfig.Wizards
 
 		public bool Progress(ProbeProgressStep step)
 		{
+			// A closed wizard has disposed this page: the probe then ends unreported.
+			if (IsDisposed)
+				return false;
 			if (InvokeRequired)
 			{
 				// Invoke blocks the worker thread until the labels are updated. Returning true
@@ -285,6 +288,8 @@ namespace PcscBridgeConfig.Wizards
 		public delegate void FailedInvoker(string problem, string solution);
 		public void Failed(string problem, string solution)
 		{
+			if (IsDisposed)
+				return;
 			if (InvokeRequired)
 			{
 				Invoke(new FailedInvoker(Failed), new object [] { problem, solution });
@@ -310,6 +315,8 @@ namespace PcscBridgeConfig.Wizards
 		public delegate void SuccessInvoker(DeviceMetaData deviceMetaData);
 		public void Success(DeviceMetaData deviceMetaData)
 		{
+			if (IsDisposed)
+				return;
 			if (InvokeRequired)
 			{
 				Invoke(new SuccessInvoker(Success), new object [] { deviceMetaData });
