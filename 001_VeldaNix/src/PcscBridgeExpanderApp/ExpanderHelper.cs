@@ -16,44 +16,43 @@ namespace PcscBridgeExpanderApp
 		{
 			ToolStrip toolStrip = new ToolStrip();
 			toolStrip.BackColor = backColor;
-			ToolStripItem toolStripItem = new ToolStripLabel();
-			toolStripItem.Text = labelEntry;
-			toolStripItem.AutoSize = false;
-			toolStripItem.ForeColor = Color.Black;
-			toolStripItem.Font = new Font(toolStripItem.Font, FontStyle.Bold);
+			ToolStripItem label = new ToolStripLabel();
+			label.Text = labelEntry;
+			label.AutoSize = false;
+			label.ForeColor = Color.Black;
+			label.Font = new Font(label.Font, FontStyle.Bold);
 			// The label takes 80% of the expander width, so 636 wide gives 508.
-			toolStripItem.Size = new Size(expander.Size.Width * 80 / 100, 20);
-			toolStripItem.TextAlign = ContentAlignment.MiddleLeft;
-			toolStrip.Items.Add(toolStripItem);
-			ToolStripSeparator value = new ToolStripSeparator();
-			toolStrip.Items.Add(value);
-			ToolStripItem toolStripItem2 = new ToolStripLabel();
+			label.Size = new Size(expander.Size.Width * 80 / 100, 20);
+			label.TextAlign = ContentAlignment.MiddleLeft;
+			toolStrip.Items.Add(label);
+			toolStrip.Items.Add(new ToolStripSeparator());
+			ToolStripItem connectedLight = new ToolStripLabel();
 			// Each light is the same Webdings glyph, and only its colour shows the state.
-			toolStripItem2.Text = "n";
-			toolStripItem2.AutoSize = true;
+			connectedLight.Text = "n";
+			connectedLight.AutoSize = true;
 			// Initial colours use the same mapping as OnHeaderRefresh, so a status looks the same
 			// before and after a refresh.
-			toolStripItem2.ForeColor = ((status == PcscBridgeInstanceControl.StatusE.Connected) ? Color.Chartreuse : Color.Gray);
-			toolStripItem2.Font = new Font("Webdings", 12f, FontStyle.Bold);
-			toolStripItem2.TextAlign = ContentAlignment.MiddleCenter;
-			toolStripItem2.Size = new Size(20, 20);
-			toolStrip.Items.Add(toolStripItem2);
-			ToolStripItem toolStripItem3 = new ToolStripLabel();
-			toolStripItem3.Text = "n";
-			toolStripItem3.AutoSize = true;
-			toolStripItem3.ForeColor = ((status == PcscBridgeInstanceControl.StatusE.Running) ? Color.Yellow : Color.Gray);
-			toolStripItem3.Font = new Font("Webdings", 12f, FontStyle.Bold);
-			toolStripItem3.TextAlign = ContentAlignment.MiddleCenter;
-			toolStripItem3.Size = new Size(20, 20);
-			toolStrip.Items.Add(toolStripItem3);
-			ToolStripItem toolStripItem4 = new ToolStripLabel();
-			toolStripItem4.Text = "n";
-			toolStripItem4.AutoSize = true;
-			toolStripItem4.ForeColor = ((status == PcscBridgeInstanceControl.StatusE.Error) ? Color.FromArgb(216, 20, 29) : Color.Gray);
-			toolStripItem4.Font = new Font("Webdings", 12f, FontStyle.Bold);
-			toolStripItem4.TextAlign = ContentAlignment.MiddleCenter;
-			toolStripItem4.Size = new Size(20, 20);
-			toolStrip.Items.Add(toolStripItem4);
+			connectedLight.ForeColor = (status == PcscBridgeInstanceControl.StatusE.Connected) ? Color.Chartreuse : Color.Gray;
+			connectedLight.Font = new Font("Webdings", 12f, FontStyle.Bold);
+			connectedLight.TextAlign = ContentAlignment.MiddleCenter;
+			connectedLight.Size = new Size(20, 20);
+			toolStrip.Items.Add(connectedLight);
+			ToolStripItem runningLight = new ToolStripLabel();
+			runningLight.Text = "n";
+			runningLight.AutoSize = true;
+			runningLight.ForeColor = (status == PcscBridgeInstanceControl.StatusE.Running) ? Color.Yellow : Color.Gray;
+			runningLight.Font = new Font("Webdings", 12f, FontStyle.Bold);
+			runningLight.TextAlign = ContentAlignment.MiddleCenter;
+			runningLight.Size = new Size(20, 20);
+			toolStrip.Items.Add(runningLight);
+			ToolStripItem errorLight = new ToolStripLabel();
+			errorLight.Text = "n";
+			errorLight.AutoSize = true;
+			errorLight.ForeColor = (status == PcscBridgeInstanceControl.StatusE.Error) ? Color.FromArgb(216, 20, 29) : Color.Gray;
+			errorLight.Font = new Font("Webdings", 12f, FontStyle.Bold);
+			errorLight.TextAlign = ContentAlignment.MiddleCenter;
+			errorLight.Size = new Size(20, 20);
+			toolStrip.Items.Add(errorLight);
 			// A click anywhere on the strip toggles the panel.
 			toolStrip.Click += delegate(object sender, EventArgs e)
 			{

@@ -233,16 +233,16 @@ namespace PcscBridgeExpanderApp
 		/// </summary>
 		public void ArrangeLayout()
 		{
-			int num = 0;
+			int height = 0;
 			if (header != null)
 			{
-				num += header.Height;
+				height += header.Height;
 			}
 			if (Expanded && content != null)
 			{
-				num += content.Height;
+				height += content.Height;
 			}
-			Size = new Size(Width, num);
+			Size = new Size(Width, height);
 		}
 
 		protected override void Dispose(bool disposing)

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using VeldaNix.LibCs;
 using VeldaNix.PCSC.Bridge.Config;
 using VeldaNix.PCSC.Bridge.Driver;
+using VeldaNix.PCSC.Bridge.Link;
 
 namespace VeldaNix.PCSC.Bridge.Forms
 {
@@ -61,22 +62,22 @@ namespace VeldaNix.PCSC.Bridge.Forms
 		/// </summary>
 		public void UpdateHeight()
 		{
-			int Height = 0;
+			int height = 0;
 
 			if(this.pDriverInfo.Visible)
-				Height += this.pDriverInfo.Height;
+				height += this.pDriverInfo.Height;
 
 			if(this.pDriverConfig.Visible)
-				Height += this.pDriverConfig.Height;
+				height += this.pDriverConfig.Height;
 
 			if(this.pBridgeStatus.Visible)
-				Height += this.pBridgeStatus.Height;
+				height += this.pBridgeStatus.Height;
 
-			if (this.Height != Height)
+			if (this.Height != height)
 			{
-				Logger.Trace("Height changed from {0} to {1}", this.Height, Height);
+				Logger.Trace("Height changed from {0} to {1}", this.Height, height);
 
-				this.Height = Height;
+				this.Height = height;
 
 				if (OnSizeChanged != null)
 				{
@@ -127,20 +128,20 @@ namespace VeldaNix.PCSC.Bridge.Forms
 
 			if(driverInfo.Parameters != null)
 			{
-				string[] Lines = driverInfo.Parameters.ReaderNames;
-				ePcscReaders.Lines = Lines;
+				string[] lines = driverInfo.Parameters.ReaderNames;
+				ePcscReaders.Lines = lines;
 
 				// Each extra reader name adds 15 px to the text box and the panel. For example, 3
 				// names give 20 + 15*2 = 50 for the box and 46 + 30 = 76 for the panel.
-				if (Lines.Length <= 1)
+				if (lines.Length <= 1)
 				{
 					ePcscReaders.Height = 20;
 					pDriverInfo.Height = 46;
 				}
 				else
 				{
-					ePcscReaders.Height = 20 + (15 * (Lines.Length - 1));
-					pDriverInfo.Height = 46 + (15 * (Lines.Length - 1));
+					ePcscReaders.Height = 20 + (15 * (lines.Length - 1));
+					pDriverInfo.Height = 46 + (15 * (lines.Length - 1));
 				}
 			}
 			else
@@ -208,7 +209,7 @@ namespace VeldaNix.PCSC.Bridge.Forms
 					lbConfigurationTitle2.Text = T._("TCP port:");
 					// A port of 0 means the default, which is shown as 3999.
 					if (bridgeStaticConfig.TcpPort == 0)
-						eConfigurationValue2.Text = T._("Default ({0})", 3999);
+						eConfigurationValue2.Text = T._("Default ({0})", BridgeLink.DefaultTcpPort);
 					else
 						eConfigurationValue2.Text = bridgeStaticConfig.TcpPort.ToString();
 					lbConfigurationTitle2.Visible = true;
@@ -223,7 +224,7 @@ namespace VeldaNix.PCSC.Bridge.Forms
 					eConfigurationValue1.Visible = true;
 					lbConfigurationTitle2.Text = T._("TCP port:");
 					if (bridgeStaticConfig.TcpPort == 0)
-						eConfigurationValue2.Text = T._("Default ({0})", 3999);
+						eConfigurationValue2.Text = T._("Default ({0})", BridgeLink.DefaultTcpPort);
 					else
 						eConfigurationValue2.Text = bridgeStaticConfig.TcpPort.ToString();
 					lbConfigurationTitle2.Visible = true;

@@ -42,21 +42,21 @@ namespace VeldaNix.PCSC.Bridge.Forms
 				// A shown window is started through the shell and is not waited on.
 				process.StartInfo.UseShellExecute = true;
 			}
-			Logger.Trace("Launching {0}", new object[] { process.StartInfo.FileName });
-			Logger.Trace("Arguments: {0}", new object[] { process.StartInfo.Arguments });
-			Logger.Trace("Directory: {0}", new object[] { process.StartInfo.WorkingDirectory });
+			Logger.Trace("Launching {0}", process.StartInfo.FileName);
+			Logger.Trace("Arguments: {0}", process.StartInfo.Arguments);
+			Logger.Trace("Directory: {0}", process.StartInfo.WorkingDirectory);
 			try
 			{
 				if (process.Start())
 				{
 					if (show)
 					{
-						Logger.Trace("Launched OK, process Id={0}, leaving window open until termination", new object[] { process.Id });
+						Logger.Trace("Launched OK, process Id={0}, leaving window open until termination", process.Id);
 						// No exit code is available here, so true means only that the process
 						// started.
 						return true;
 					}
-					Logger.Trace("Launched OK, process Id={0}, waiting for termination", new object[] { process.Id });
+					Logger.Trace("Launched OK, process Id={0}, waiting for termination", process.Id);
 					// Waits at most 3000 ms. A tool still running after that counts as a failure
 					// and false is returned.
 					if (process.WaitForExit(3000))
@@ -66,38 +66,25 @@ namespace VeldaNix.PCSC.Bridge.Forms
 							Logger.Trace("Exited OK");
 							return true;
 						}
-						Logger.Error("Command {0} {1} has exited with error {2}", new object[]
-						{
-							program,
-							arguments,
-							process.ExitCode
-						});
+						Logger.Error("Command {0} {1} has exited with error {2}", program, arguments, process.ExitCode);
 						return false;
 					}
 					else
 					{
-						Logger.Error("Command {0} {1} did not exit", new object[]
-						{
-							program,
-							arguments
-						});
+						Logger.Error("Command {0} {1} did not exit", program, arguments);
 					}
 				}
 				else
 				{
-					Logger.Error("Failed to execute {0} {1}", new object[]
-					{
-						program,
-						arguments
-					});
+					Logger.Error("Failed to execute {0} {1}", program, arguments);
 				}
 			}
 			catch (Exception ex)
 			{
 				// Start throws for a missing or unlaunchable program. That is logged and reported
 				// as false.
-				Logger.Error("Failed to execute {0}", new object[] { program });
-				Logger.Error("Exception {0}", new object[] { ex.Message });
+				Logger.Error("Failed to execute {0}", program);
+				Logger.Error("Exception {0}", ex.Message);
 			}
 			finally
 			{

@@ -41,7 +41,7 @@ namespace VeldaNix.PCSC.Bridge.Forms
 			foreach (DriverAccess.DriverInfo driverInfo in DriverAccess.EnumDrivers(DriverAccess.AccessModeE.All))
 			{
 				ListViewItem listViewItem = null;
-				Driver.DriverParameters driverParameters = Driver.DriverParameters.Load(driverInfo.InstanceNumber);
+				DriverParameters driverParameters = DriverParameters.Load(driverInfo.InstanceNumber);
 				BridgeConfig.InstanceRuntime instanceRuntime = BridgeConfig.InstanceRuntime.Load(driverInfo.InstanceNumber);
 				BridgeConfig.StaticInstanceConfig staticInstanceConfig = BridgeConfig.StaticInstanceConfig.Load(driverInfo.InstanceNumber);
 				// Missing driver parameters put the error text in the status column.
