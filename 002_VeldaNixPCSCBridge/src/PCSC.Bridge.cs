@@ -233,27 +233,27 @@ namespace VeldaNix.PCSC.Bridge
 			StopAllInstances();
 
 			serviceLogger.trace("Waiting for all threads to terminate...");
-			foreach (var e in runnerThreads)
+			foreach (var entry in runnerThreads)
 			{
-				if (e.Value.IsAlive)
+				if (entry.Value.IsAlive)
 				{
-					serviceLogger.trace("Waiting for termination of instance {0}", e.Key);
+					serviceLogger.trace("Waiting for termination of instance {0}", entry.Key);
 					// Each instance gets 3 s to finish after StopAllInstances. A thread still
 					// running after that is interrupted and then aborted, which .NET Framework
 					// allows.
-					if (e.Value.Join(3000))
-						serviceLogger.trace("Instance {0} has stopped", e.Key);
+					if (entry.Value.Join(3000))
+						serviceLogger.trace("Instance {0} has stopped", entry.Key);
 					else
 					{
-						serviceLogger.trace("Killing instance {0} that is still running...", e.Key);
+						serviceLogger.trace("Killing instance {0} that is still running...", entry.Key);
 						try
 						{
-							e.Value.Interrupt();
+							entry.Value.Interrupt();
 						}
 						catch (Exception) { }
 						try
 						{
-							e.Value.Abort();
+							entry.Value.Abort();
 						}
 						catch (Exception) { }
 					}

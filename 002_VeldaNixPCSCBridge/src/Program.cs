@@ -149,7 +149,7 @@ namespace VeldaNix.PCSC.Bridge
 
             VeldaNix.LibCs.Logger.Trace("Creating driver interface (instance={0})", staticInstanceNumber);
             DriverInterface driver = new DriverInterface(staticInstanceNumber, logger);
-            if ((!driver.Valid()))
+            if (!driver.Valid())
             {
                 VeldaNix.LibCs.Logger.Error("No driver interface for instance {0}", staticInstanceNumber);
                 return ResultE.DriverNotInstalled;
@@ -331,7 +331,7 @@ namespace VeldaNix.PCSC.Bridge
 
                 if (port <= 0)
                 {
-                    port = 3999;
+                    port = Link.BridgeLink.DefaultTcpPort;
                 }
 
                 if (clientMode)
@@ -1611,41 +1611,41 @@ namespace VeldaNix.PCSC.Bridge
             // Several long names share one short code: name and reader-name, the four slot
             // spellings, instance and static, host/addr/address, clear and cleanup, window and
             // windows. Any of them sets the same field.
-            opts.Add(new LongOpt("server", Argument.No, null, (int)'S'));
-            opts.Add(new LongOpt("client", Argument.No, null, (int)'C'));
-            opts.Add(new LongOpt("tcp", Argument.No, null, (int)'T'));
-            opts.Add(new LongOpt("pipe", Argument.Optional, null, (int)'P'));
+            opts.Add(new LongOpt("server", Argument.No, null, 'S'));
+            opts.Add(new LongOpt("client", Argument.No, null, 'C'));
+            opts.Add(new LongOpt("tcp", Argument.No, null, 'T'));
+            opts.Add(new LongOpt("pipe", Argument.Optional, null, 'P'));
 
-            opts.Add(new LongOpt("name", Argument.Required, null, (int)'n'));
-            opts.Add(new LongOpt("reader-name", Argument.Required, null, (int)'n'));
+            opts.Add(new LongOpt("name", Argument.Required, null, 'n'));
+            opts.Add(new LongOpt("reader-name", Argument.Required, null, 'n'));
 
-            opts.Add(new LongOpt("slots", Argument.Required, null, (int)'s'));
-            opts.Add(new LongOpt("slot-names", Argument.Required, null, (int)'s'));
-            opts.Add(new LongOpt("slot", Argument.Required, null, (int)'s'));
-            opts.Add(new LongOpt("slot-name", Argument.Required, null, (int)'s'));
+            opts.Add(new LongOpt("slots", Argument.Required, null, 's'));
+            opts.Add(new LongOpt("slot-names", Argument.Required, null, 's'));
+            opts.Add(new LongOpt("slot", Argument.Required, null, 's'));
+            opts.Add(new LongOpt("slot-name", Argument.Required, null, 's'));
 
-            opts.Add(new LongOpt("instance", Argument.Required, null, (int)'i'));
-            opts.Add(new LongOpt("static", Argument.Required, null, (int)'i'));
-            opts.Add(new LongOpt("dynamic", Argument.Required, null, (int)'d'));
+            opts.Add(new LongOpt("instance", Argument.Required, null, 'i'));
+            opts.Add(new LongOpt("static", Argument.Required, null, 'i'));
+            opts.Add(new LongOpt("dynamic", Argument.Required, null, 'd'));
 
-            opts.Add(new LongOpt("host", Argument.Required, null, (int)'a'));
-            opts.Add(new LongOpt("addr", Argument.Required, null, (int)'a'));
-            opts.Add(new LongOpt("address", Argument.Required, null, (int)'a'));
-            opts.Add(new LongOpt("port", Argument.Required, null, (int)'p'));
-            opts.Add(new LongOpt("open", Argument.Optional, null, (int)'o'));
+            opts.Add(new LongOpt("host", Argument.Required, null, 'a'));
+            opts.Add(new LongOpt("addr", Argument.Required, null, 'a'));
+            opts.Add(new LongOpt("address", Argument.Required, null, 'a'));
+            opts.Add(new LongOpt("port", Argument.Required, null, 'p'));
+            opts.Add(new LongOpt("open", Argument.Optional, null, 'o'));
 
-            opts.Add(new LongOpt("auth-mode", Argument.Required, null, (int)'m'));
-            opts.Add(new LongOpt("auth-key", Argument.Required, null, (int)'k'));
+            opts.Add(new LongOpt("auth-mode", Argument.Required, null, 'm'));
+            opts.Add(new LongOpt("auth-key", Argument.Required, null, 'k'));
 
-            opts.Add(new LongOpt("all", Argument.No, null, (int)'y'));
-            opts.Add(new LongOpt("clear", Argument.No, null, (int)'z'));
-            opts.Add(new LongOpt("cleanup", Argument.No, null, (int)'z'));
+            opts.Add(new LongOpt("all", Argument.No, null, 'y'));
+            opts.Add(new LongOpt("clear", Argument.No, null, 'z'));
+            opts.Add(new LongOpt("cleanup", Argument.No, null, 'z'));
 
-            opts.Add(new LongOpt("window", Argument.No, null, (int)'W'));
-            opts.Add(new LongOpt("windows", Argument.No, null, (int)'W'));
-            opts.Add(new LongOpt("verbose", Argument.Optional, null, (int)'v'));
-            opts.Add(new LongOpt("pause", Argument.No, null, (int)'w'));
-            opts.Add(new LongOpt("help", Argument.No, null, (int)'h'));
+            opts.Add(new LongOpt("window", Argument.No, null, 'W'));
+            opts.Add(new LongOpt("windows", Argument.No, null, 'W'));
+            opts.Add(new LongOpt("verbose", Argument.Optional, null, 'v'));
+            opts.Add(new LongOpt("pause", Argument.No, null, 'w'));
+            opts.Add(new LongOpt("help", Argument.No, null, 'h'));
 
             // In the short-option string, a single ':' means the option requires a value and '::'
             // means the value is optional. That is why P, o and v may appear with or without a
@@ -2233,7 +2233,7 @@ namespace VeldaNix.PCSC.Bridge
 
             // Any non-zero result is also raised through Alert, so with --window a message box
             // appears for every failed action.
-            if (rc != 0)
+            if (rc != ResultE.Success)
             {
                 Alert("Execution error, code {0}.", rc);
             }
