@@ -685,19 +685,19 @@ namespace PcscBridgeConfig
 
             entry.hExpander = exp;
 
-            AddExpanderInPannel(exp);
+            AddExpanderInPanel(exp);
 
             return true;
         }
 
-        private delegate void AddExpanderInPannelInvoker(PcscBridgeExpanderApp.PcscBridgeExpander exp);
-        private void AddExpanderInPannel(PcscBridgeExpanderApp.PcscBridgeExpander exp)
+        private delegate void AddExpanderInPanelInvoker(PcscBridgeExpanderApp.PcscBridgeExpander exp);
+        private void AddExpanderInPanel(PcscBridgeExpanderApp.PcscBridgeExpander exp)
         {
             if (this.InvokeRequired)
             {
                 // Off the UI thread the add is posted with BeginInvoke and not awaited, so the
                 // expander may not be in pStatic yet when this returns.
-                this.BeginInvoke(new AddExpanderInPannelInvoker(AddExpanderInPannel), new object[] { exp });
+                this.BeginInvoke(new AddExpanderInPanelInvoker(AddExpanderInPanel), new object[] { exp });
                 return;
             }
 

@@ -33,7 +33,7 @@ namespace PcscBridgeConfig.Wizards
         {
             public Mode WizardMode = Mode.None;
             public bool LicenseOpen;
-            public List<string> KnowInstanceIds = new List<string>();
+            public List<string> KnownInstanceIds = new List<string>();
 
             public string LinkType;
             public string Server;
@@ -65,7 +65,7 @@ namespace PcscBridgeConfig.Wizards
         {
             Data data = new Data();
             data.LicenseOpen = licenseOpen;
-            data.KnowInstanceIds.AddRange(knownInstanceIds);
+            data.KnownInstanceIds.AddRange(knownInstanceIds);
 
             using (WizardAddDevice wizard = new WizardAddDevice())
             {

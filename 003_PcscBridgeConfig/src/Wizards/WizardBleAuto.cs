@@ -1,3 +1,4 @@
+using VeldaNix.LibCs;
 using VeldaNix.LibCs.Windows;
 using VeldaNix.LibCs.Windows.Forms;
 using VeldaNix.PCSC.Bridge.Legacy;
@@ -76,12 +77,12 @@ namespace PcscBridgeConfig.Wizards
 
 		public string GetTitle()
 		{
-			return global::VeldaNix.LibCs.T._("Looking for BLE devices...");
+			return T._("Looking for BLE devices...");
 		}
 
 		public string GetSubtitle()
 		{
-			return global::VeldaNix.LibCs.T._("The list below shows all the VeldaNix Bluetooth-compliants that are available. If the device you were expecting does not appear in the list, verify that Bluetooth is enabled.");
+			return T._("The list below shows all the VeldaNix Bluetooth-compliants that are available. If the device you were expecting does not appear in the list, verify that Bluetooth is enabled.");
 		}
 
 		public void Disappear()
@@ -178,7 +179,7 @@ namespace PcscBridgeConfig.Wizards
 			}
 			catch
 			{
-				WinUtils.ShowMessage(global::VeldaNix.LibCs.T._("The wizard has been unable to bind to BLE reader. Please make sure that no other software is using this BLE device before retrying."));
+				WinUtils.ShowMessage(T._("The wizard has been unable to bind to BLE reader. Please make sure that no other software is using this BLE device before retrying."));
 			}
 		}
 
@@ -194,11 +195,11 @@ namespace PcscBridgeConfig.Wizards
 
 		private void WatchDevices()
 		{
-			DateTime dateTime = DateTime.Now.Subtract(new TimeSpan(0, 0, 7));
+			DateTime threshold = DateTime.Now.Subtract(new TimeSpan(0, 0, 7));
 			for (int i = 0; i < dataGridDiscovery.Rows.Count; i++)
 			{
 				RowData rowData = (RowData) dataGridDiscovery.Rows[i].Tag;
-				if (rowData.when < dateTime)
+				if (rowData.when < threshold)
 				{
 					RemoveDevice("" + rowData.device._bt_address);
 					// The next row has moved into slot i.
@@ -305,16 +306,16 @@ namespace PcscBridgeConfig.Wizards
 
 		private void dataGridDiscovery_SelectionChanged(object sender, EventArgs e)
 		{
-			bool flag = false;
+			bool available = false;
 			if (dataGridDiscovery.SelectedRows != null && dataGridDiscovery.SelectedRows.Count == 1 && dataGridDiscovery.SelectedRows[0].Tag != null)
 			{
 				RowData rowData = (RowData)dataGridDiscovery.SelectedRows[0].Tag;
 				if (rowData.compliant && rowData.available)
 				{
-					flag = true;
+					available = true;
 				}
 			}
-			if (flag)
+			if (available)
 			{
 				Wizard.EnableNext(WizardNextText.Next);
 			}
@@ -344,7 +345,7 @@ namespace PcscBridgeConfig.Wizards
 		private void InitializeComponent()
 		{
 			components = new System.ComponentModel.Container();
-			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(PcscBridgeConfig.Wizards.WizardBleAuto));
+			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(WizardBleAuto));
 			this.timerLookup = new System.Windows.Forms.Timer(components);
 			this.dataGridDiscovery = new System.Windows.Forms.DataGridView();
 			this.columnType = new System.Windows.Forms.DataGridViewTextBoxColumn();

@@ -76,7 +76,7 @@ namespace PcscBridgeConfig.Wizards
             }
         }
 
-        public new void Disappear()
+        public void Disappear()
         {
             this.Visible = false;
         }

@@ -29,7 +29,7 @@ namespace PcscBridgeConfig.Wizards
         /// Set by OnWaitClient when a device connects during the TCP server test. Auto-reset means
         /// each signal releases one wait only.
         /// </summary>
-        private AutoResetEvent EventTodo = new AutoResetEvent(false);
+        private AutoResetEvent clientConnected = new AutoResetEvent(false);
 
         private WizardAddDevice.Data Data;
 
@@ -90,7 +90,7 @@ namespace PcscBridgeConfig.Wizards
                 Data.LinkType = "TcpClient";
 
                 if (cbTcpClientDefaultPort.Checked)
-                    Data.TcpPort = 3999;
+                    Data.TcpPort = BridgeLink.DefaultTcpPort;
                 else
                     Data.TcpPort = (int)udTcpClientPort.Value;
             }
@@ -100,7 +100,7 @@ namespace PcscBridgeConfig.Wizards
                 Data.ServerOpen = rbTcpServerOpen.Checked;
 
                 if (cbTcpServerDefaultPort.Checked)
-                    Data.TcpPort = 3999;
+                    Data.TcpPort = BridgeLink.DefaultTcpPort;
                 else
                     Data.TcpPort = (int)udTcpServerPort.Value;
             }
@@ -349,7 +349,7 @@ namespace PcscBridgeConfig.Wizards
             connected = false;
 
             // Tests the port that will be stored, so "Use default" gives 3999 here too.
-            int port = cbTcpClientDefaultPort.Checked ? 3999 : (int)udTcpClientPort.Value;
+            int port = cbTcpClientDefaultPort.Checked ? BridgeLink.DefaultTcpPort : (int)udTcpClientPort.Value;
             BridgeLink.TcpClient link = new BridgeLink.TcpClient(eTcpClientServerNameOrAddress.Text, port, null);
 
             // Waits up to 1000 ms. The probe link is disconnected on both outcomes, so the test
@@ -446,7 +446,7 @@ namespace PcscBridgeConfig.Wizards
         /// </summary>
         private void OnWaitClient()
         {
-            EventTodo.Set();
+            clientConnected.Set();
         }
 
         private void btnTcpServerTest_Click(object sender, EventArgs e)
@@ -454,7 +454,7 @@ namespace PcscBridgeConfig.Wizards
             BridgeLink.TcpServer bridge = null;
 
             if (cbTcpServerDefaultPort.Checked)
-                bridge = new BridgeLink.TcpServer(3999, rbTcpServerOpen.Checked, null);
+                bridge = new BridgeLink.TcpServer(BridgeLink.DefaultTcpPort, rbTcpServerOpen.Checked, null);
             else
                 bridge = new BridgeLink.TcpServer((int)udTcpServerPort.Value, rbTcpServerOpen.Checked, null);
 
@@ -467,7 +467,7 @@ namespace PcscBridgeConfig.Wizards
             bridge.OnConnected = OnWaitClient;
             if (bridge.Start())
             {
-                if (EventTodo.WaitOne(5000))
+                if (clientConnected.WaitOne(5000))
                 {
                     resolved = pinged = connected = true;
                 }

@@ -64,12 +64,12 @@ namespace PcscBridgeConfig.Wizards
 
 		public string GetTitle()
 		{
-			return global::VeldaNix.LibCs.T._("Performing installation...");
+			return T._("Performing installation...");
 		}
 
 		public string GetSubtitle()
 		{
-			return global::VeldaNix.LibCs.T._("Please wait while the Wizard declares the new PC/SC Bridge reader, and activate the new Bridge and Driver.");
+			return T._("Please wait while the Wizard declares the new PC/SC Bridge reader, and activate the new Bridge and Driver.");
 		}
 
 		public void Appear(object data)
@@ -115,30 +115,30 @@ namespace PcscBridgeConfig.Wizards
 				Invoke(new SetInvoker(SetTodo), step);
 				return;
 			}
-			string text = $"lbStatus{step}";
+			string controlName = $"lbStatus{step}";
 			try
 			{
-				Label label = (Label)base.Controls[text];
-				label.Font = new Font("Wingdings 3", 12f, FontStyle.Bold);
-				label.Text = "w";
+				Label lbStatus = (Label)base.Controls[controlName];
+				lbStatus.Font = new Font("Wingdings 3", 12f, FontStyle.Bold);
+				lbStatus.Text = "w";
 			}
 			catch
 			{
-				Logger.Error("No control named {0}", text);
+				Logger.Error("No control named {0}", controlName);
 			}
-			text = $"lbCaption{step}";
+			controlName = $"lbCaption{step}";
 			try
 			{
-				Label label2 = (Label)base.Controls[text];
-				label2.Font = Font;
-				if (label2.Text.EndsWith("..."))
+				Label lbCaption = (Label)base.Controls[controlName];
+				lbCaption.Font = Font;
+				if (lbCaption.Text.EndsWith("..."))
 				{
-					label2.Text = label2.Text.Substring(0, label2.Text.Length - 3);
+					lbCaption.Text = lbCaption.Text.Substring(0, lbCaption.Text.Length - 3);
 				}
 			}
 			catch
 			{
-				Logger.Error("No control named {0}", text);
+				Logger.Error("No control named {0}", controlName);
 			}
 		}
 
@@ -149,32 +149,32 @@ namespace PcscBridgeConfig.Wizards
 				Invoke(new SetInvoker(SetPending), step);
 				return;
 			}
-			string text = $"lbStatus{step}";
+			string controlName = $"lbStatus{step}";
 			try
 			{
-				Label label = (Label)base.Controls[text];
-				label.Font = new Font("Wingdings 3", 12f, FontStyle.Bold);
-				label.Text = "u";
+				Label lbStatus = (Label)base.Controls[controlName];
+				lbStatus.Font = new Font("Wingdings 3", 12f, FontStyle.Bold);
+				lbStatus.Text = "u";
 			}
 			catch
 			{
-				Logger.Error("No control named {0}", text);
+				Logger.Error("No control named {0}", controlName);
 			}
-			text = $"lbCaption{step}";
+			controlName = $"lbCaption{step}";
 			try
 			{
-				Label label2 = (Label)base.Controls[text];
-				label2.Font = new Font(Font, FontStyle.Bold);
+				Label lbCaption = (Label)base.Controls[controlName];
+				lbCaption.Font = new Font(Font, FontStyle.Bold);
 				// The "..." is added only once, since the EndsWith check stops it from stacking.
 				// The other states strip it again.
-				if (!label2.Text.EndsWith("..."))
+				if (!lbCaption.Text.EndsWith("..."))
 				{
-					label2.Text += "...";
+					lbCaption.Text += "...";
 				}
 			}
 			catch
 			{
-				Logger.Error("No control named {0}", text);
+				Logger.Error("No control named {0}", controlName);
 			}
 		}
 
@@ -185,30 +185,30 @@ namespace PcscBridgeConfig.Wizards
 				Invoke(new SetInvoker(SetError), step);
 				return;
 			}
-			string text = $"lbStatus{step}";
+			string controlName = $"lbStatus{step}";
 			try
 			{
-				Label label = (Label)base.Controls[text];
-				label.Font = new Font("Webdings", 12f, FontStyle.Bold);
-				label.Text = "r";
+				Label lbStatus = (Label)base.Controls[controlName];
+				lbStatus.Font = new Font("Webdings", 12f, FontStyle.Bold);
+				lbStatus.Text = "r";
 			}
 			catch
 			{
-				Logger.Error("No control named {0}", text);
+				Logger.Error("No control named {0}", controlName);
 			}
-			text = $"lbCaption{step}";
+			controlName = $"lbCaption{step}";
 			try
 			{
-				Label label2 = (Label)base.Controls[text];
-				label2.Font = new Font(Font, FontStyle.Bold);
-				if (label2.Text.EndsWith("..."))
+				Label lbCaption = (Label)base.Controls[controlName];
+				lbCaption.Font = new Font(Font, FontStyle.Bold);
+				if (lbCaption.Text.EndsWith("..."))
 				{
-					label2.Text = label2.Text.Substring(0, label2.Text.Length - 3);
+					lbCaption.Text = lbCaption.Text.Substring(0, lbCaption.Text.Length - 3);
 				}
 			}
 			catch
 			{
-				Logger.Error("No control named {0}", text);
+				Logger.Error("No control named {0}", controlName);
 			}
 		}
 
@@ -219,30 +219,30 @@ namespace PcscBridgeConfig.Wizards
 				Invoke(new SetInvoker(SetSuccess), step);
 				return;
 			}
-			string text = $"lbStatus{step}";
+			string controlName = $"lbStatus{step}";
 			try
 			{
-				Label label = (Label)base.Controls[text];
-				label.Font = new Font("Webdings", 12f, FontStyle.Bold);
-				label.Text = "a";
+				Label lbStatus = (Label)base.Controls[controlName];
+				lbStatus.Font = new Font("Webdings", 12f, FontStyle.Bold);
+				lbStatus.Text = "a";
 			}
 			catch
 			{
-				Logger.Error("No control named {0}", text);
+				Logger.Error("No control named {0}", controlName);
 			}
-			text = $"lbCaption{step}";
+			controlName = $"lbCaption{step}";
 			try
 			{
-				Label label2 = (Label)base.Controls[text];
-				label2.Font = Font;
-				if (label2.Text.EndsWith("..."))
+				Label lbCaption = (Label)base.Controls[controlName];
+				lbCaption.Font = Font;
+				if (lbCaption.Text.EndsWith("..."))
 				{
-					label2.Text = label2.Text.Substring(0, label2.Text.Length - 3);
+					lbCaption.Text = lbCaption.Text.Substring(0, lbCaption.Text.Length - 3);
 				}
 			}
 			catch
 			{
-				Logger.Error("No control named {0}", text);
+				Logger.Error("No control named {0}", controlName);
 			}
 		}
 
@@ -256,7 +256,7 @@ namespace PcscBridgeConfig.Wizards
 				Invoke(new FailedInvoker(Failed));
 				return;
 			}
-			MessageBox.Show(this, global::VeldaNix.LibCs.T._("The Wizard has been unable to install the PC/SC Bridge.") + "\n\n" + global::VeldaNix.LibCs.T._("Please try again, running the application in verbose mode to create a log and investigate the error."), global::VeldaNix.LibCs.T._("Bridge installation Failed"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			MessageBox.Show(this, T._("The Wizard has been unable to install the PC/SC Bridge.") + "\n\n" + T._("Please try again, running the application in verbose mode to create a log and investigate the error."), T._("Bridge installation Failed"), MessageBoxButtons.OK, MessageBoxIcon.Error);
 			Wizard.EnableCancel(WizardCancelText.Cancel);
 		}
 

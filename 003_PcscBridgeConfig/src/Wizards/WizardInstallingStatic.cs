@@ -185,25 +185,25 @@ namespace PcscBridgeConfig.Wizards
                 return;
             }
 
-            string ctl_name_action;
-            string ctl_name_title;
+            string ctl_name_status;
+            string ctl_name_caption;
 
-            ctl_name_action = String.Format("lbStatus{0}", step);
+            ctl_name_status = String.Format("lbStatus{0}", step);
             try
             {
-                Label lb = (Label)Controls[ctl_name_action];
+                Label lb = (Label)Controls[ctl_name_status];
                 lb.Font = new Font("Wingdings 3", 12, FontStyle.Bold);
                 lb.Text = "u";
             }
             catch
             {
-                Logger.Error("No control named {0}", ctl_name_action);
+                Logger.Error("No control named {0}", ctl_name_status);
             }
 
-            ctl_name_title = String.Format("lbCaption{0}", step);
+            ctl_name_caption = String.Format("lbCaption{0}", step);
             try
             {
-                Label lb = (Label)Controls[ctl_name_title];
+                Label lb = (Label)Controls[ctl_name_caption];
                 lb.Font = new Font(Font, FontStyle.Bold);
                 // The check keeps the suffix from doubling if a step is set pending twice.
                 if (!lb.Text.EndsWith("..."))
@@ -213,7 +213,7 @@ namespace PcscBridgeConfig.Wizards
             }
             catch
             {
-                Logger.Error("No control named {0}", ctl_name_title);
+                Logger.Error("No control named {0}", ctl_name_caption);
             }
         }
 
@@ -229,25 +229,25 @@ namespace PcscBridgeConfig.Wizards
                 return;
             }
 
-            string ctl_name_action;
-            string ctl_name_title;
+            string ctl_name_status;
+            string ctl_name_caption;
 
-            ctl_name_action = String.Format("lbStatus{0}", step);
+            ctl_name_status = String.Format("lbStatus{0}", step);
             try
             {
-                Label lb = (Label)Controls[ctl_name_action];
+                Label lb = (Label)Controls[ctl_name_status];
                 lb.Font = new Font("Webdings", 12, FontStyle.Bold);
                 lb.Text = "r";
             }
             catch
             {
-                Logger.Error("No control named {0}", ctl_name_action);
+                Logger.Error("No control named {0}", ctl_name_status);
             }
 
-            ctl_name_title = String.Format("lbCaption{0}", step);
+            ctl_name_caption = String.Format("lbCaption{0}", step);
             try
             {
-                Label lb = (Label)Controls[ctl_name_title];
+                Label lb = (Label)Controls[ctl_name_caption];
                 lb.Font = new Font(Font, FontStyle.Bold);
                 if (lb.Text.EndsWith("..."))
                 {
@@ -256,7 +256,7 @@ namespace PcscBridgeConfig.Wizards
             }
             catch
             {
-                Logger.Error("No control named {0}", ctl_name_title);
+                Logger.Error("No control named {0}", ctl_name_caption);
             }
         }
 
@@ -271,25 +271,25 @@ namespace PcscBridgeConfig.Wizards
                 return;
             }
 
-            string ctl_name_action;
-            string ctl_name_title;
+            string ctl_name_status;
+            string ctl_name_caption;
 
-            ctl_name_action = String.Format("lbStatus{0}", step);
+            ctl_name_status = String.Format("lbStatus{0}", step);
             try
             {
-                Label lb = (Label)Controls[ctl_name_action];
+                Label lb = (Label)Controls[ctl_name_status];
                 lb.Font = new Font("Webdings", 12, FontStyle.Bold);
                 lb.Text = "a";
             }
             catch
             {
-                Logger.Error("No control named {0}", ctl_name_action);
+                Logger.Error("No control named {0}", ctl_name_status);
             }
 
-            ctl_name_title = String.Format("lbCaption{0}", step);
+            ctl_name_caption = String.Format("lbCaption{0}", step);
             try
             {
-                Label lb = (Label)Controls[ctl_name_title];
+                Label lb = (Label)Controls[ctl_name_caption];
                 lb.Font = Font;
                 if (lb.Text.EndsWith("..."))
                 {
@@ -298,7 +298,7 @@ namespace PcscBridgeConfig.Wizards
             }
             catch
             {
-                Logger.Error("No control named {0}", ctl_name_title);
+                Logger.Error("No control named {0}", ctl_name_caption);
             }
         }
 
@@ -375,32 +375,31 @@ namespace PcscBridgeConfig.Wizards
             SetSuccess("Install");
             SetPending("Config");
 
-            BridgeConfig.StaticInstanceConfig c;
-            c = BridgeConfig.StaticInstanceConfig.Create(instance);
-            c.LinkType = Data.LinkType;
+            BridgeConfig.StaticInstanceConfig instanceConfig = BridgeConfig.StaticInstanceConfig.Create(instance);
+            instanceConfig.LinkType = Data.LinkType;
 
             // Link types are matched by case-insensitive substring, so one value can hit several
             // branches. A type containing "tcp" and "client" sets Server and TcpPort. A TCP type
             // without "client" sets only TcpPort and whether it listens beyond this computer.
-            if (c.LinkType.ToLower().Contains("tcp"))
+            if (instanceConfig.LinkType.ToLower().Contains("tcp"))
             {
-                if (c.LinkType.ToLower().Contains("client"))
+                if (instanceConfig.LinkType.ToLower().Contains("client"))
                 {
-                    c.Server = Data.Server;
+                    instanceConfig.Server = Data.Server;
                 }
-                c.TcpPort = Data.TcpPort;
-                c.TcpServerOpen = Data.ServerOpen;
+                instanceConfig.TcpPort = Data.TcpPort;
+                instanceConfig.TcpServerOpen = Data.ServerOpen;
             }
 
-            if (c.LinkType.ToLower().Contains("pipe"))
+            if (instanceConfig.LinkType.ToLower().Contains("pipe"))
             {
-                c.PipeName = Data.PipeName;
-                c.Server = Data.Server;
+                instanceConfig.PipeName = Data.PipeName;
+                instanceConfig.Server = Data.Server;
             }
 
-            if (c.LinkType.ToLower().Contains("ble") && c.LinkType.ToLower().Contains("client"))
+            if (instanceConfig.LinkType.ToLower().Contains("ble") && instanceConfig.LinkType.ToLower().Contains("client"))
             {
-                c.Server = Data.Server;
+                instanceConfig.Server = Data.Server;
             }
             SetSuccess("Config");
             SetPending("Start");

@@ -108,7 +108,7 @@ namespace PcscBridgeConfig.Wizards
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.Controls.Add(this.dataGridDiscovery);
             this.Name = "WizardNetworkAuto";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.WizardAuto_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.WizardNetworkAuto_FormClosing);
             ((System.ComponentModel.ISupportInitialize)(this.dataGridDiscovery)).EndInit();
             this.ResumeLayout(false);
         }

@@ -9,6 +9,7 @@ using VeldaNix.LibCs.Windows.Forms;
 
 using VeldaNix.PCSC.Bridge.Forms;
 using VeldaNix.PCSC.Bridge.Driver;
+using VeldaNix.PCSC.Bridge.Link;
 
 namespace PcscBridgeConfig.Wizards
 {
@@ -122,7 +123,7 @@ namespace PcscBridgeConfig.Wizards
             }
             catch
             {
-                WinUtils.ShowMessage(T._("The wizard has been unable to bind to UDP port {0}. Please make sure that no other software is using this port before retrying.", 3999));
+                WinUtils.ShowMessage(T._("The wizard has been unable to bind to UDP port {0}. Please make sure that no other software is using this port before retrying.", NdduManager.Port));
             }
         }
 
@@ -273,7 +274,7 @@ namespace PcscBridgeConfig.Wizards
             }
         }
 
-        private void WizardAuto_FormClosing(object sender, FormClosingEventArgs e)
+        private void WizardNetworkAuto_FormClosing(object sender, FormClosingEventArgs e)
         {
             StopNddu();
         }
@@ -361,7 +362,7 @@ namespace PcscBridgeConfig.Wizards
             }
             if (port == 0)
             {
-                port = 3999;
+                port = BridgeLink.DefaultTcpPort;
             }
 
             // Availability depends on the wizard's current link type as well as the address.
@@ -443,7 +444,7 @@ namespace PcscBridgeConfig.Wizards
         {
             string instance = Data.LinkType + ":" + IpAddress;
             string instance_port = instance + ":" + TcpPort.ToString();
-            foreach (string knownInstId in Data.KnowInstanceIds)
+            foreach (string knownInstId in Data.KnownInstanceIds)
             {
                 if (knownInstId.Equals(instance_port))
                 {

@@ -67,7 +67,7 @@ namespace PcscBridgeConfig.Wizards
                 // udTcpPort_ValueChanged while the box is already checked and is ignored there.
                 this.cbTcpPortDefault.Checked = true;
                 this.udTcpPort.Enabled = false;
-                this.udTcpPort.Value = 3999;
+                this.udTcpPort.Value = BridgeLink.DefaultTcpPort;
             }
             else
             {
@@ -120,7 +120,7 @@ namespace PcscBridgeConfig.Wizards
                 this.Data.TcpPort = 0;
                 // TcpPort is stored as 0 for the default, but the key spells out 3999. A device
                 // saved with the default therefore matches one saved with an explicit 3999.
-                InstanceIdToAppend = InstanceIdToAppend + ":" + 3999.ToString();
+                InstanceIdToAppend = InstanceIdToAppend + ":" + BridgeLink.DefaultTcpPort.ToString();
             }
             else
             {
@@ -131,7 +131,7 @@ namespace PcscBridgeConfig.Wizards
             // An exact match is refused outright. A match on link type and address alone, with a
             // different port, only asks for confirmation. The exact test must come first because
             // an exact id also passes the StartsWith test.
-            foreach (string InstanceId in this.Data.KnowInstanceIds)
+            foreach (string InstanceId in this.Data.KnownInstanceIds)
             {
                 if (InstanceId.Equals(InstanceIdToAppend))
                 {
@@ -333,7 +333,7 @@ namespace PcscBridgeConfig.Wizards
             {
                 // default port
                 this.udTcpPort.Enabled = false;
-                this.udTcpPort.Value = 3999;
+                this.udTcpPort.Value = BridgeLink.DefaultTcpPort;
             }
             else
             {
@@ -348,7 +348,7 @@ namespace PcscBridgeConfig.Wizards
             this.connected = false;
 
             // udTcpPort holds 3999 whenever the default box is checked, so this covers both modes.
-            BridgeLink.TcpClient Client = new BridgeLink.TcpClient(this.eAddress.Text, (int)this.udTcpPort.Value, (Logger)null);
+            BridgeLink.TcpClient Client = new BridgeLink.TcpClient(this.eAddress.Text, (int)this.udTcpPort.Value, null);
 
             if (!Client.Connect(1000))
             {

@@ -271,9 +271,9 @@ namespace PcscBridgeConfig.Wizards
 			// Marks the step before this one as done, so the step values must run in execution
 			// order with no gaps. For example, step 3 marks step 2 as done, but step 1 marks
 			// nothing, because 1 - 1 is not greater than 0.
-			if (((int) step - 1) > 0)
+			if (step - 1 > 0)
 			{
-				SetSuccess((ProbeProgressStep) ((int) step - 1));
+				SetSuccess(step - 1);
 			}
 
 			SetPending(step);
@@ -304,7 +304,7 @@ namespace PcscBridgeConfig.Wizards
 			// The message box is modal, so the worker thread stays blocked in Invoke until the
 			// user dismisses it.
 			MessageBox.Show(this, problem + "\n\n" + solution, T._("Device installation is not possible"),
-					MessageBoxButtons.OK, MessageBoxIcon.Hand);
+					MessageBoxButtons.OK, MessageBoxIcon.Error);
 			Wizard.EnableCancel(WizardCancelText.Cancel);
 			Wizard.EnablePrevious();
 			Wizard.DisableNext();
@@ -377,7 +377,7 @@ namespace PcscBridgeConfig.Wizards
 			// later steps see it.
 			if (Data.TcpPort == 0)
 			{
-				Data.TcpPort = 3999;
+				Data.TcpPort = BridgeLink.DefaultTcpPort;
 			}
 
 			Logger.Info("Ping OK, trying connect to host {0}, TCP port {1}", Data.Server, Data.TcpPort);
@@ -419,7 +419,7 @@ namespace PcscBridgeConfig.Wizards
 
 			// Resets every row from Resolve through Success. This assumes the values between them
 			// are consecutive and each has a matching pair of labels.
-			for (ProbeProgressStep step = ProbeProgressStep.Resolve; step <= ProbeProgressStep.Success; step = (ProbeProgressStep) ((int) step + 1))
+			for (ProbeProgressStep step = ProbeProgressStep.Resolve; step <= ProbeProgressStep.Success; step++)
 			{
 				SetTodo(step);
 			}

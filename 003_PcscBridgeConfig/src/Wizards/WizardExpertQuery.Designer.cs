@@ -184,7 +184,7 @@ namespace PcscBridgeConfig.Wizards
             this.cbIgnorePingError.Name = "cbIgnorePingError";
             this.cbIgnorePingError.UseVisualStyleBackColor = true;
             // 
-            // WizardPipeQuery
+            // WizardExpertQuery
             // 
             resources.ApplyResources(this, "$this");
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -208,7 +208,7 @@ namespace PcscBridgeConfig.Wizards
             this.Controls.Add(this.lbStatusConnect);
             this.Controls.Add(this.lbCaptionPing);
             this.Controls.Add(this.lbStatusPing);
-            this.Name = "WizardPipeQuery";
+            this.Name = "WizardExpertQuery";
             this.ResumeLayout(false);
             this.PerformLayout();
 
