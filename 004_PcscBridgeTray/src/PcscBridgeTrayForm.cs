@@ -28,7 +28,7 @@ namespace PcscBridgeTray
         private EventWaitHandle stopEvent;
         private Thread stopThread;
         private BridgeConfig config;
-        private string configExeName;
+        private string configExePath;
         private bool quiet;
         private bool admin;
         private bool show_splash;
@@ -377,15 +377,15 @@ namespace PcscBridgeTray
                 this.miLicense.Visible = true;
             }
 
-            configExeName = Path.Combine(AppInfo.ExecutionDirectory, "PcscBridgeConfig.exe");
-            if (!File.Exists(configExeName))
+            configExePath = Path.Combine(AppInfo.ExecutionDirectory, "PcscBridgeConfig.exe");
+            if (!File.Exists(configExePath))
             {
-                logger.warning("{0} not found", configExeName);
+                logger.warning("{0} not found", configExePath);
                 allowMenuConfig = false;
             }
             else
             {
-                logger.debug("{0} found", configExeName);
+                logger.debug("{0} found", configExePath);
             }
 
             // The configuration menu is disabled when either the non-admin policy or a missing
@@ -636,7 +636,7 @@ namespace PcscBridgeTray
 
         private void miConfiguration_Click(object sender, EventArgs e)
         {
-            PcscBridgeInvoker.Execute(configExeName, null, true);
+            PcscBridgeInvoker.Execute(configExePath, null, true);
         }
 
         /// <summary>

@@ -72,7 +72,7 @@ namespace PcscBridgeTray
 
             // The named event is shared between copies: a running tray waits on it, a --stop copy
             // sets it. ManualReset keeps it set until someone resets it.
-            EventWaitHandle wh = new EventWaitHandle(false, EventResetMode.ManualReset, StopEventName);
+            EventWaitHandle stopEvent = new EventWaitHandle(false, EventResetMode.ManualReset, StopEventName);
 
             if (install || uninstall)
             {
@@ -117,7 +117,7 @@ namespace PcscBridgeTray
             {
                 logger.info("Sending the stop signal...");
 
-                wh.Set();
+                stopEvent.Set();
             }
 
             // With --run the stop signal and install steps above still happen, then the tray
@@ -170,22 +170,22 @@ namespace PcscBridgeTray
             // Clear the stop event before launching, because a --stop from this or another copy
             // may have left the manual-reset event signalled, which would make the new tray stop
             // at once.
-            wh.Reset();
+            stopEvent.Reset();
             
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
             logger.trace("Launching VeldaNix PC/SC Bridge tray");
 
-            Application.Run(new PcscBridgeTrayForm(is_admin, bridgeConfig, wh, quiet));
+            Application.Run(new PcscBridgeTrayForm(is_admin, bridgeConfig, stopEvent, quiet));
 
             logger.trace("VeldaNix PC/SC Bridge tray has exited");
 
             logger.debug("Cleaning stop event");
 
             // Disposing after Close is harmless; both release the same handle.
-            wh.Close();
-            wh.Dispose();
+            stopEvent.Close();
+            stopEvent.Dispose();
 
             logger.debug("Done");
 
@@ -295,9 +295,9 @@ namespace PcscBridgeTray
                         Logger.ConsoleLevel = Logger.Level.Trace;
                         // Support for log level with value
                         {
-                            int l;
-                            if ((optarg != null) && int.TryParse(optarg, out l))
-                                Logger.ConsoleLevel = Logger.IntToLevel(l);
+                            int level;
+                            if ((optarg != null) && int.TryParse(optarg, out level))
+                                Logger.ConsoleLevel = Logger.IntToLevel(level);
                         }
                         break;
 
