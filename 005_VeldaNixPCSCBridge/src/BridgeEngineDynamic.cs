@@ -11,7 +11,7 @@ namespace VeldaNix.PCSC.Bridge
     /// </summary>
     public class BridgeEngineDynamic : BridgeEngine
     {
-        private Driver.DriverAccess.DriverInfo activeDriverInfo = null;
+        private DriverAccess.DriverInfo activeDriverInfo = null;
 
         /// <summary>
         /// Create a dynamic engine (creates a PC/SC virtual reader for the Bridge)
@@ -61,7 +61,7 @@ namespace VeldaNix.PCSC.Bridge
             {
                 logger.info("Dynamic driver installed, instance number={0}", instanceNumber);
 
-                Driver.DriverAccess.DriverInfo driverInfo = null;
+                DriverAccess.DriverInfo driverInfo = null;
 
                 // Polls up to 40 times at 250 ms, so the driver has about 10 seconds to start
                 // before activation gives up.

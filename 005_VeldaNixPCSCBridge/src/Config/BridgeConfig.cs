@@ -301,9 +301,9 @@ namespace VeldaNix.PCSC.Bridge.Config
                 switch ((LinkType ?? "").ToLower())
                 {
                     case "tcpclient":
-                        return string.Format("{0}:{1}:{2}", LinkType, Server, (TcpPort == 0) ? 3999 : TcpPort);
+                        return string.Format("{0}:{1}:{2}", LinkType, Server, (TcpPort == 0) ? Link.BridgeLink.DefaultTcpPort : TcpPort);
                     case "tcpserver":
-                        return string.Format("{0}:{1}:{2}", LinkType, TcpServerOpen ? "0.0.0.0" : "127.0.0.1", (TcpPort == 0) ? 3999 : TcpPort);
+                        return string.Format("{0}:{1}:{2}", LinkType, TcpServerOpen ? "0.0.0.0" : "127.0.0.1", (TcpPort == 0) ? Link.BridgeLink.DefaultTcpPort : TcpPort);
                     case "pipeclient":
                     case "pipeserver":
                         return string.Format("{0}:{1}", LinkType, PipeName);

@@ -28,7 +28,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
             private SafeFileHandle _hPipe = new SafeFileHandle(IntPtr.Zero, true);
             private SafeFileHandle _hDeviceIO = new SafeFileHandle(IntPtr.Zero, true);
             private String deviceName = "";
-            private AsyncWriter m_StdDeviceIO;                     // ctrlPdevice.crekEyov: Contact Reader
+            private AsyncWriter m_StdDeviceIO;                     // Control writer
 
             Boolean disposed = false;
 
@@ -144,14 +144,14 @@ namespace VeldaNix.PCSC.Bridge.Driver
             Logger logger;
 
             private readonly IAsyncDriverCallbacks callbacks;
-            AsyncReader m_StdReadIO;   // ctrlPdata.crekDov: Data Reader
+            AsyncReader m_StdReadIO;   // Data reader
             private SafeFileHandle _hPipe = new SafeFileHandle(IntPtr.Zero, true);                   // device
-            private SafeFileHandle _hReadIO = new SafeFileHandle(IntPtr.Zero, true);                 // ctrlPdata.hDataReadIO
+            private SafeFileHandle _hReadIO = new SafeFileHandle(IntPtr.Zero, true);
 
             private String deviceFriendlyName;
             private String deviceName = "";
 
-            private AsyncWriter m_StdWriteIO; // ctrlPdata.cwekDov: Data Writer
+            private AsyncWriter m_StdWriteIO; // Data writer
             private byte slotNumber;
             private AutoResetEvent writeEventTodo = new AutoResetEvent(false);
             private AutoResetEvent readerlink_started = new AutoResetEvent(false);
@@ -301,7 +301,6 @@ namespace VeldaNix.PCSC.Bridge.Driver
             /// </summary>
             private void OffReceivedEvent(System.Object sender, EventArgs e)
             {
-                byte[] memory_recv = (byte[])sender;
                 logger.debug("OffReceivedEvent");
                 callbacks.OnDriverDisconnected();
             }

@@ -94,7 +94,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
         /// </summary>
         public bool Uninstall(string InstanceName)
         {
-            IntPtr hDedvInfo;
+            IntPtr hReaderDevInfo;
             Guid SmartCardReaderClassGuid = DriverConstants.SmartCardReaderClassGuid;
 
             try
@@ -102,8 +102,8 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 logger.info("Uninstall all smartcard drivers");
 
                 // 2u is DIGCF_PRESENT, so only devices currently present are listed and removed.
-                hDedvInfo = SetupDiGetClassDevs(ref SmartCardReaderClassGuid, IntPtr.Zero, IntPtr.Zero, 2u); /* DIGCF_PRESENT */
-                if (hDedvInfo == Win32.INVALID_HANDLE_VALUE)
+                hReaderDevInfo = SetupDiGetClassDevs(ref SmartCardReaderClassGuid, IntPtr.Zero, IntPtr.Zero, 2u); /* DIGCF_PRESENT */
+                if (hReaderDevInfo == Win32.INVALID_HANDLE_VALUE)
                 {
                     LastError = GetLastError();
                     logger.error(string.Format("SetupDiGetClassDevs({0}) failed with error {1}", SmartCardReaderClassGuid.ToString(), LastError));
@@ -111,27 +111,27 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 }
 
                 UInt32 i = 0;
-                Guid PKEY_Device_DriverDate = new Guid("50DD5230-BA8A-11D1-BF5D-0000F805F530");
+                Guid GUID_DEVINTERFACE_SMARTCARD_READER = new Guid("50DD5230-BA8A-11D1-BF5D-0000F805F530");
                 SP_DEVICE_INTERFACE_DATA oInterface = new SP_DEVICE_INTERFACE_DATA();
                 // This second set, its first interface and its detail data are queried but never
                 // feed the removal loop; their results only go to LastError.
-                IntPtr hDevInfo = SetupDiGetClassDevs(ref PKEY_Device_DriverDate, IntPtr.Zero, IntPtr.Zero, 26u); /* DIGCF_DEVICEINTERFACE | DIGCF_PROFILE | DIGCF_PRESENT */
+                IntPtr hDevInfo = SetupDiGetClassDevs(ref GUID_DEVINTERFACE_SMARTCARD_READER, IntPtr.Zero, IntPtr.Zero, 26u); /* DIGCF_DEVICEINTERFACE | DIGCF_PROFILE | DIGCF_PRESENT */
                 if (hDevInfo == Win32.INVALID_HANDLE_VALUE)
                 {
                     LastError = GetLastError();
-                    logger.error(string.Format("SetupDiGetClassDevs({0}) failed with error {1}", PKEY_Device_DriverDate.ToString(), LastError));
+                    logger.error(string.Format("SetupDiGetClassDevs({0}) failed with error {1}", GUID_DEVINTERFACE_SMARTCARD_READER.ToString(), LastError));
                     return false;
                 }
 
                 oInterface.cbSize = Marshal.SizeOf(oInterface);
-                SetupDiEnumDeviceInterfaces(hDevInfo, IntPtr.Zero, ref PKEY_Device_DriverDate, i, ref oInterface);
+                SetupDiEnumDeviceInterfaces(hDevInfo, IntPtr.Zero, ref GUID_DEVINTERFACE_SMARTCARD_READER, i, ref oInterface);
                 LastError = GetLastError();
                 IntPtr oDeviceDetail = IntPtr.Zero;
                 int DeviceDetailNeeded = 0;
                 SP_DEVINFO_DATA devInfoData = new SP_DEVINFO_DATA();
                 devInfoData.cbSize = Marshal.SizeOf(devInfoData);
                 SP_DEVICE_INTERFACE_DETAIL_DATA oDetail = new SP_DEVICE_INTERFACE_DETAIL_DATA();
-                oDetail.DevicePath = new byte[(int)ANYSIZE_ARRAY];
+                oDetail.DevicePath = new byte[ANYSIZE_ARRAY];
 
                 // cbSize must be the size of the fixed part of the native detail struct, not of
                 // the whole buffer: 8 on 64-bit because of padding, 4 plus one character on
@@ -165,43 +165,43 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 SP_DEVINFO_DATA DeviceInfoData = new SP_DEVINFO_DATA();
                 DeviceInfoData.cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
                 // Enumeration ends when SetupDiEnumDeviceInfo returns false at the end of the set.
-                for (i = 0; SetupDiEnumDeviceInfo(hDedvInfo, i, ref DeviceInfoData); i++)
+                for (i = 0; SetupDiEnumDeviceInfo(hReaderDevInfo, i, ref DeviceInfoData); i++)
                 {
                     // 200 bytes holds up to 100 UTF-16 characters of device ID; CM_Get_Device_ID
                     // receives 100, the buffer length in characters.
                     IntPtr pBuff = Marshal.AllocHGlobal(200);
 
                     CM_Get_Device_ID(DeviceInfoData.DevInst, pBuff, 100, 0);
-                    string szFriendlyIdentifier = Marshal.PtrToStringAuto(pBuff);
+                    string deviceId = Marshal.PtrToStringAuto(pBuff);
 
                     Marshal.FreeHGlobal(pBuff);
-                    logger.debug(string.Format("\t{0}", szFriendlyIdentifier));
+                    logger.debug(string.Format("\t{0}", deviceId));
                     // Backslashes become '#' so IDs match the instance-name form, e.g.
                     // ROOT\SMARTCARDREADER\0003 becomes ROOT#SMARTCARDREADER#0003.
-                    szFriendlyIdentifier = szFriendlyIdentifier.Replace('\\', '#');
+                    deviceId = deviceId.Replace('\\', '#');
 
-                    if (szFriendlyIdentifier.IndexOf("ROOT#SMARTCARDREADER#") >= 0)
+                    if (deviceId.IndexOf("ROOT#SMARTCARDREADER#") >= 0)
                     {
-                        if (InstanceName != null && InstanceName != szFriendlyIdentifier)
+                        if (InstanceName != null && InstanceName != deviceId)
                         {
-                            logger.debug(string.Format("Ignoring {0} (not the expected instance)", szFriendlyIdentifier));
+                            logger.debug(string.Format("Ignoring {0} (not the expected instance)", deviceId));
                             continue;
                         }
 
-                        logger.info(string.Format("Removing driver {0}...", szFriendlyIdentifier));
-                        // 5u is DIF_REMOVE. On the first failure the set is destroyed and the
-                        // remaining matches are left installed.
-                        if (!SetupDiCallClassInstaller(5u /* DIF_REMOVE */, hDedvInfo, ref DeviceInfoData))
+                        logger.info(string.Format("Removing driver {0}...", deviceId));
+                        // On the first failure the set is destroyed and the remaining matches are
+                        // left installed.
+                        if (!SetupDiCallClassInstaller(Constants.DIF_REMOVE, hReaderDevInfo, ref DeviceInfoData))
                         {
                             LastError = GetLastError();
-                            logger.error(string.Format("SetupDiCallClassInstaller(REMOVE, {0}) failed with error {1}", szFriendlyIdentifier, LastError));
-                            SetupDiDestroyDeviceInfoList(hDedvInfo);
+                            logger.error(string.Format("SetupDiCallClassInstaller(REMOVE, {0}) failed with error {1}", deviceId, LastError));
+                            SetupDiDestroyDeviceInfoList(hReaderDevInfo);
                             return false;
                         }
-                        logger.trace(string.Format("Driver {0} removed OK", szFriendlyIdentifier));
+                        logger.trace(string.Format("Driver {0} removed OK", deviceId));
                     }
                 }
-                SetupDiDestroyDeviceInfoList(hDedvInfo);
+                SetupDiDestroyDeviceInfoList(hReaderDevInfo);
             }
             catch (Exception ex)
             {
@@ -247,7 +247,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
             StringBuilder HardwareIDs = new StringBuilder(260);
             IntPtr hDevInfo;
             SP_DEVINFO_DATA DeviceInfoData;
-            IntPtr pBuff = new IntPtr(0);
+            IntPtr rebootRequired = new IntPtr(0);
 
             logger.trace(string.Format("Installing driver"));
             logger.trace(string.Format("\tInfFile={0}", InfFileName));
@@ -336,7 +336,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
 
                 // This binds the INF to every present device matching DriverId, which can include
                 // instances installed earlier under the same hardware ID.
-                if (!UpdateDriverForPlugAndPlayDevices(IntPtr.Zero, DriverId, InfFileName, flags, pBuff))
+                if (!UpdateDriverForPlugAndPlayDevices(IntPtr.Zero, DriverId, InfFileName, flags, rebootRequired))
                 {
                     LastError = GetLastError();
                     string hint = null;
@@ -351,7 +351,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                         case 0x00000057: // ERROR_INVALID_PARAMETER
                             hint = "ERROR_INVALID_PARAMETER";
                             break;
-                        case 0x00000103: // ERROR_NO_MORE_ITEMS
+                        case ERROR_NO_MORE_ITEMS:
                             hint = "ERROR_NO_MORE_ITEMS";
                             break;
                         case 0xe000020b: // ERROR_NO_SUCH_DEVINST
@@ -411,29 +411,29 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 IntPtr pBuffer = Marshal.AllocHGlobal(200);
 
                 CM_Get_Device_ID(DeviceInfoData.DevInst, pBuffer, 100, 0);
-                string szFriendlyIdentifier = Marshal.PtrToStringAuto(pBuffer);
+                string deviceId = Marshal.PtrToStringAuto(pBuffer);
 
                 Marshal.FreeHGlobal(pBuffer);
-                logger.trace(string.Format("Driver installed, instance name={0}", szFriendlyIdentifier));
+                logger.trace(string.Format("Driver installed, instance name={0}", deviceId));
                 SetupDiDestroyDeviceInfoList(hDevInfo);
 
-                szFriendlyIdentifier = szFriendlyIdentifier.Replace('\\', '#');
-                logger.info(string.Format("Driver installed, instance name={0}", szFriendlyIdentifier));
+                deviceId = deviceId.Replace('\\', '#');
+                logger.info(string.Format("Driver installed, instance name={0}", deviceId));
 
-                string[] split = szFriendlyIdentifier.Split('#');
+                string[] split = deviceId.Split('#');
                 // The last '#'-separated part is the generated suffix, e.g. 0003 parses to 3.
                 if (!int.TryParse(split[split.Length - 1], out int instance_number))
                 {
-                    logger.error(string.Format("Driver instance name {0} is invalid", szFriendlyIdentifier));
+                    logger.error(string.Format("Driver instance name {0} is invalid", deviceId));
                     // The '#'-form ID is passed, matching the comparison form Uninstall uses for a
                     // named instance.
-                    Uninstall(szFriendlyIdentifier);
+                    Uninstall(deviceId);
                     return false;
                 }
                 if (instance_number != ExpectedInstanceNumber)
                 {
                     logger.error(string.Format("Driver instance number is {0}, instead of {1}", instance_number, ExpectedInstanceNumber));
-                    Uninstall(szFriendlyIdentifier);
+                    Uninstall(deviceId);
                     return false;
                 }
                 logger.trace(string.Format("Driver instance number {0} is OK", instance_number));

@@ -101,17 +101,17 @@ namespace VeldaNix.PCSC.Bridge.Driver
                     try
                     {
 
-                        object idetifActObj = driverKey.GetValue("HardwareID");
+                        object hardwareId = driverKey.GetValue("HardwareID");
                         // HardwareID is normally a multi-string, and only its first entry is kept.
                         // A plain string is also accepted; any other type leaves DriverId null
                         // without skipping the driver.
-                        if (idetifActObj is string[] ar)
+                        if (hardwareId is string[] hardwareIds)
                         {
-                            driver.DriverId = (ar)[0];
+                            driver.DriverId = hardwareIds[0];
                         }
-                        else if (idetifActObj is string ar2)
+                        else if (hardwareId is string singleHardwareId)
                         {
-                            driver.DriverId = ar2;
+                            driver.DriverId = singleHardwareId;
                         }
                         logger.trace("\t\tDriverId={0}", driver.DriverId);
                     }
@@ -184,7 +184,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
             SafeNativeMethods.SP_DEVICE_INTERFACE_DATA devInterfaceData;
             SafeNativeMethods.SP_DEVINFO_DATA devInfoData;
 
-            String path;
+            String deviceId;
             IntPtr ptrDest;
 
 
@@ -208,7 +208,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                                                                 0x1A /* DIGCF_PRESENT | DIGCF_PROFILE | DIGCF_DEVICEINTERFACE */);
 
 
-            if (hInterfaceList == (IntPtr)SafeNativeMethods.INVALID_HANDLE_VALUE)
+            if (hInterfaceList == Win32.INVALID_HANDLE_VALUE)
             {
                 logger.trace("SetupDiGetClassDevs error {0}", SafeNativeMethods.GetLastError());
                 return null;
@@ -235,8 +235,8 @@ namespace VeldaNix.PCSC.Bridge.Driver
             {
                 if (SafeNativeMethods.CM_Get_Device_ID(devInfoData.DevInst, ptrDest, 100, 0) == SafeNativeMethods.CR_SUCCESS)
                 {
-                    path = Marshal.PtrToStringAuto(ptrDest);
-                    logger.debug("Found instance {0}", path);
+                    deviceId = Marshal.PtrToStringAuto(ptrDest);
+                    logger.debug("Found instance {0}", deviceId);
                 }
             }
 
@@ -247,7 +247,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
 
             try
             {
-                if (hInterfaceList != (IntPtr)SafeNativeMethods.INVALID_HANDLE_VALUE)
+                if (hInterfaceList != Win32.INVALID_HANDLE_VALUE)
                 {
                     // The loop ends when SetupDiEnumDeviceInterfaces returns false, normally with
                     // ERROR_NO_MORE_ITEMS. It also ends on the first failed detail call, since
@@ -392,10 +392,10 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 {
                     if (!String.IsNullOrEmpty(Description))
                     {
-                        var tmp1 = Description.Split(';');
-                        if (tmp1.Length >= 2)
+                        var parts = Description.Split(';');
+                        if (parts.Length >= 2)
                         {
-                            return tmp1[1];
+                            return parts[1];
                         }
                     }
                     return "{Not defined}";
@@ -408,11 +408,11 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 {
                     if (!String.IsNullOrEmpty(Description))
                     {
-                        var tmp1 = Description.Split(';');
-                        if (tmp1.Length >= 2)
+                        var parts = Description.Split(';');
+                        if (parts.Length >= 2)
                         {
-                            var tmp2 = tmp1[0].Split(',');
-                            return tmp2[0];
+                            var infParts = parts[0].Split(',');
+                            return infParts[0];
                         }
                     }
                     return "{Not defined}";

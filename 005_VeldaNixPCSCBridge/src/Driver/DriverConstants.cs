@@ -23,7 +23,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
         {
             Guid[] guids = new Guid[1];
             uint size = 0;
-            if (SafeNativeMethods.SetupDiClassGuidsFromName(SmartCardReaderClassName, ref guids[0], size, ref size) == false && SafeNativeMethods.GetLastError() != (uint)122 /* ERROR_INSUFFICIENT_BUFFER */)
+            if (!SafeNativeMethods.SetupDiClassGuidsFromName(SmartCardReaderClassName, ref guids[0], size, ref size) && SafeNativeMethods.GetLastError() != (uint)122 /* ERROR_INSUFFICIENT_BUFFER */)
             {
                 logger.error("SetupDiClassGuidsFromName error {0}", SafeNativeMethods.GetLastError());
                 return new Guid();
@@ -36,7 +36,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
             }
 
             guids = new Guid[size];
-            if (SafeNativeMethods.SetupDiClassGuidsFromName(SmartCardReaderClassName, ref guids[0], size, ref size) == false)
+            if (!SafeNativeMethods.SetupDiClassGuidsFromName(SmartCardReaderClassName, ref guids[0], size, ref size))
             {
                 logger.error("SetupDiClassGuidsFromName: read GUID for class {0} failed {1}", SmartCardReaderClassName, SafeNativeMethods.GetLastError());
                 return new Guid();
@@ -56,7 +56,7 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 return -1;
 
             int instanceNumber = -1;
-            if (int.TryParse(instanceName.Substring(SmartCardReaderDriverRoot.Length), out instanceNumber) == false)
+            if (!int.TryParse(instanceName.Substring(SmartCardReaderDriverRoot.Length), out instanceNumber))
                 return -1;
 
             return instanceNumber;

@@ -39,13 +39,13 @@ namespace VeldaNix.PCSC.Bridge.Driver
             }
         }
 
-        public DriverInterface(int InstanceNumber, Logger parentLogger = null)
+        public DriverInterface(int instanceNumber, Logger parentLogger = null)
         {
-            this.FriendlyName = String.Format("Instance{0}", InstanceNumber);
+            this.FriendlyName = String.Format("Instance{0}", instanceNumber);
             this.logger = new Logger(parentLogger, this, FriendlyName);
             this.logger.level = Library.Debug ? Logger.Level.Debug : Logger.Level.Info;
 
-            this.InstanceNumber = InstanceNumber;
+            this.InstanceNumber = instanceNumber;
 
             Active = false;
         }
@@ -142,22 +142,20 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 }
 
                 // Ouverture du pipe pour le controle de PC/SC
-                logger.trace($"ConnectDriver DriverControlLink");
+                logger.trace("ConnectDriver DriverControlLink");
 
-                // The interpolation always yields VeldaNix-CCID-0, the same text as slot 0's pipe
-                // name.
-                string pipeControl = $"VeldaNix-CCID-{0}";
+                // The same text as slot 0's pipe name.
+                string pipeControl = "VeldaNix-CCID-0";
                 // The control path is always the last entry, whatever the count beyond SlotCount +
                 // 1.
                 logger.trace($"Control: pipe={pipeControl} path={DriverInfo.PathNames[DriverInfo.PathNames.Count - 1]}");
 
-                DriverControlLink controlLink = new DriverControlLink(
+                ControlLink = new DriverControlLink(
                     FriendlyName,
                     pipeControl,
                     DriverInfo.PathNames[DriverInfo.PathNames.Count - 1],
                     logger
                 );
-                ControlLink = controlLink;
                 logger.trace("Driver is open");
 
                 /* Let's start the dataLinks after the controlLink */
@@ -217,12 +215,12 @@ namespace VeldaNix.PCSC.Bridge.Driver
             Active = false;
         }
 
-        /* When IAsyncDriverCallback().OnDriverDisconnect is received from driver/client */
+        /* When IAsyncDriverCallbacks.OnDriverDisconnected is received from driver/client */
         public delegate void DriverStateCallback();
 
         public DriverStateCallback OnDisconnect;
 
-        /* When IAsyncDriverCallback().OnDriverRecv is received from driver/client */
+        /* When IAsyncDriverCallbacks.OnDriverRecv is received from driver/client */
         public delegate void DriverRecvBulkOutCallback(byte slot_id, byte[] buffer);
 
         public DriverRecvBulkOutCallback OnRecv;

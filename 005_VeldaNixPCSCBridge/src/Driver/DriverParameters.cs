@@ -87,8 +87,8 @@ namespace VeldaNix.PCSC.Bridge.Driver
                     int i = 0;
                     foreach (string name in SlotNames)
                     {
-                        string key_name = string.Format("SlotName{0}", i);
-                        rk3.SetValue(key_name, name, RegistryValueKind.String);
+                        string valueName = string.Format("SlotName{0}", i);
+                        rk3.SetValue(valueName, name, RegistryValueKind.String);
                         i++;
                     }
                     SlotCount = i;
@@ -156,9 +156,9 @@ namespace VeldaNix.PCSC.Bridge.Driver
                 parameters.SlotNames = new string[parameters.SlotCount];
                 for (int i = 0; i < parameters.SlotCount; i++)
                 {
-                    string key_name = string.Format("SlotName{0}", i);
-                    parameters.SlotNames[i] = (string)rk.GetValue(key_name, "");
-                    logger.trace("\t\t{0}={1}", key_name, parameters.SlotNames[i]);
+                    string valueName = string.Format("SlotName{0}", i);
+                    parameters.SlotNames[i] = (string)rk.GetValue(valueName, "");
+                    logger.trace("\t\t{0}={1}", valueName, parameters.SlotNames[i]);
                 }
 
                 parameters.Dynamic = Convert.ToInt32(rk.GetValue("Dynamic", "0")) != 0;

@@ -12,7 +12,7 @@ namespace VeldaNix.PCSC.Bridge.Legacy
         public BluetoothAddress _bt_address;
         public string _bt_name;
         public string _bt_uuid;
-        public string _bt_rsii;
+        public string _bt_rssi;
         public string _bt_status;
 
         public const string CcidUnbondedServiceUuid = "F91C914F-367C-4108-AC3E-3D30CFDD0A1A";
@@ -118,7 +118,7 @@ namespace VeldaNix.PCSC.Bridge.Legacy
                 BledduDevice d = new BledduDevice();
                 d._bt_address = deviceInfo.Address;
                 d._bt_name = deviceInfo.GetNameString();
-                d._bt_rsii = deviceInfo.GetRssiString();
+                d._bt_rssi = deviceInfo.GetRssiString();
                 d._bt_status = deviceInfo.GetStatusString();
 
                 if (deviceInfo.PrimaryServicesUuid.Count > 0){

@@ -285,7 +285,7 @@ namespace PcscBridgeConfig.Wizards
 			Console.WriteLine("Insert: " + row_data.device._bt_address);
 			// Values must follow the column order set in InitializeComponent: type, BLE, UUID,
 			// info, status.
-			int index = dataGridDiscovery.Rows.Add(row_data.device._bt_name, "" + row_data.device._bt_address, row_data.device._bt_uuid, row_data.device._bt_rsii, row_data.device._bt_status);
+			int index = dataGridDiscovery.Rows.Add(row_data.device._bt_name, "" + row_data.device._bt_address, row_data.device._bt_uuid, row_data.device._bt_rssi, row_data.device._bt_status);
 			dataGridDiscovery.Rows[index].Tag = row_data;
 			// Adding or updating a row can change the selection, so the Next button state is
 			// recomputed.
@@ -298,7 +298,7 @@ namespace PcscBridgeConfig.Wizards
 			dataGridDiscovery.Rows[row_index].Cells[0].Value = row_data.device._bt_name;
 			dataGridDiscovery.Rows[row_index].Cells[1].Value = "" + row_data.device._bt_address;
 			dataGridDiscovery.Rows[row_index].Cells[2].Value = row_data.device._bt_uuid;
-			dataGridDiscovery.Rows[row_index].Cells[3].Value = row_data.device._bt_rsii;
+			dataGridDiscovery.Rows[row_index].Cells[3].Value = row_data.device._bt_rssi;
 			dataGridDiscovery.Rows[row_index].Cells[4].Value = row_data.device._bt_status;
 			dataGridDiscovery.Rows[row_index].Tag = row_data;
 			dataGridDiscovery_SelectionChanged(null, null);
