@@ -19,7 +19,7 @@ using Xunit;
 namespace PcscBridge.Tests
 {
     /// <summary>
-    /// The tray program (004) and the forms it opens, run as under Xvfb (the test runner has a
+    /// The tray program and the forms it opens, run as under Xvfb (the test runner has a
     /// display). The jobs of the menu are driven through the form's own handlers.
     /// </summary>
     public class TrayTests : TestBase
